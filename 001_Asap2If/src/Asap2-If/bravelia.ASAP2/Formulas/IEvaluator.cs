@@ -1,0 +1,7 @@
+namespace bravelia.ASAP2.Formulas
+{
+    public interface IEvaluator
+    {
+        double eval(double x);
+    }
+}

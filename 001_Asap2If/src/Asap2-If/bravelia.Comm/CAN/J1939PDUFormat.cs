@@ -1,0 +1,8 @@
+namespace bravelia.Comm.CAN
+{
+    public enum J1939PDUFormat
+    {
+        PDU1,
+        PDU2
+    }
+}

@@ -1,0 +1,9 @@
+namespace bravelia.Helpers
+{
+    public enum MessageType
+    {
+        Info,
+        Warning,
+        Error
+    }
+}

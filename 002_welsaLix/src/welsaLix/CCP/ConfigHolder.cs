@@ -1,0 +1,6 @@
+partial class ConfigHolder
+{
+    private static ConfigEntry[] entries;
+
+    private static ConfigEntry[] alternateEntries;
+}

@@ -1,0 +1,6 @@
+internal class EmptyHolder
+{
+	public EmptyHolder()
+	{
+	}
+}

@@ -1,0 +1,4 @@
+internal static class MiscStrings
+{
+	internal static readonly string MiscString1 = ResourceStringLoader.pv(24546);
+}

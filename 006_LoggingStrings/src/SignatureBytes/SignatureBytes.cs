@@ -1,0 +1,8 @@
+internal class SignatureBytes
+{
+	internal static readonly byte[] SignatureBlob;
+
+	public SignatureBytes()
+	{
+	}
+}

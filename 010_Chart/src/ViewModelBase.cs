@@ -1,0 +1,34 @@
+using System.ComponentModel;
+using System.Windows;
+using System.Windows.Media;
+
+namespace welsaLix.Chart;
+
+/// <summary>
+/// Base class for the data that needs to be bound
+/// </summary>
+public abstract class ViewModelBase : INotifyPropertyChanged
+{
+    protected internal const string
+        PREFIX_UP = "⯅ ",
+        PREFIX_DOWN = "⯆ ";
+
+    /// <summary>
+    /// Event that triggered if a property has been changed.
+    /// Note that this is the event that WPF interacts with.
+    /// </summary>
+    public event PropertyChangedEventHandler PropertyChanged;
+
+    protected internal static SolidColorBrush[] mDiffBrushes = new SolidColorBrush[] { new SolidColorBrush(Colors.DarkGreen), SystemColors.WindowTextBrush, new SolidColorBrush(Colors.Red) };
+
+    //Called if a particular property has been changed
+    //This passes the event further
+    /// <summary>
+    /// Passes the event it gets further
+    /// </summary>
+    /// <param name="property"></param>
+    public void OnPropertyChanged(string property)
+    {
+        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(property));
+    }
+}

@@ -1,0 +1,47 @@
+using welsaLix.Common;
+using welsaLix.Emulator;
+
+internal sealed class ViewModelValue : CharacteristicViewModel
+{
+    private double val;
+
+    private string text;
+
+    public ViewModelValue(EmulatorMemoryData ecu, bravelia.ASAP2.A2LCHARACTERISTIC a2lChar) : base(ecu, a2lChar)
+    {
+        this.ReloadValues(false);
+        double num = (double)this.workValue.Value;
+        this.val = num;
+        this.text = (num.ToString(this.FormatString) ?? "");
+    }
+
+    public double Value
+    {
+        get
+        {
+            return this.val;
+        }
+        set
+        {
+            this.workValue.Value = value;
+            this.CommitValue(this.workValue);
+            double num = (double)this.workValue.Value;
+            this.StrValue = (num.ToString(this.FormatString) ?? "");
+            base.SetValue<double>("Value", ref this.val, num, false);
+            this.OnPropertyChanged("Value");
+            this.OnPropertyChanged("ValueStr");
+        }
+    }
+
+    public string StrValue
+    {
+        get
+        {
+            return this.text;
+        }
+        set
+        {
+            base.SetValue<string>("ValueStr", ref this.text, value, true);
+        }
+    }
+}
