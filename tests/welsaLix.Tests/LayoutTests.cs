@@ -1,0 +1,14 @@
+using System.Reflection;
+using Xunit;
+
+namespace welsaLix.Tests
+{
+    public class LayoutTests
+    {
+        [Fact]
+        public void ProgramAssemblyLoads()
+        {
+            Assert.NotNull(Assembly.Load("welsaLix"));
+        }
+    }
+}
