@@ -525,7 +525,7 @@ namespace bravelia.Helpers
                     throw new NotSupportedException(instance.ToString());
             }
         }
-        public static byte[] numToArray(long num, int size)
+        public static byte[] numToArray(this long num, int size)
         {
             var b = new byte[size];
             if (BitConverter.IsLittleEndian)
@@ -543,7 +543,7 @@ namespace bravelia.Helpers
             }
             return b;
         }
-        public static long arrayToNum(IList<byte> data, ref int offset, int size)
+        public static long arrayToNum(this IList<byte> data, ref int offset, int size)
         {
             ulong value = 0;
             int shift = size - 1;
@@ -556,6 +556,7 @@ namespace bravelia.Helpers
         public static long setBitmask(long i64Value, DATA_TYPE dt, bool shiftdown, ulong bm = UInt64.MaxValue)
         {
             if (bm == UInt64.MaxValue) return i64Value;
+            if (!shiftdown) i64Value <<= getShiftCount(bm);
             long ret;
             switch (dt)
             {
@@ -584,8 +585,6 @@ namespace bravelia.Helpers
             // shift it down?
             if (shiftdown)
                 ret >>= getShiftCount(bm);
-            else
-                ret <<= getShiftCount(bm);
             return ret;
         }
         public static double getSingleRawValue(IntPtr buffer, int offset, DATA_TYPE dt, BYTEORDER_TYPE bo, ulong bm = UInt64.MaxValue)
@@ -627,7 +626,7 @@ namespace bravelia.Helpers
             }
             return setBitmask(i64Value, dt, true, bm);
         }
-        public static double getSingleRawValue(byte[] buffer, int offset, DATA_TYPE dt, BYTEORDER_TYPE bo, ulong bm = UInt64.MaxValue, int bitfieldLen = 1)
+        public static double getSingleRawValue(this byte[] buffer, int offset, DATA_TYPE dt, BYTEORDER_TYPE bo, ulong bm = UInt64.MaxValue, int bitfieldLen = 1)
         {
             var swapit = BitConverter.IsLittleEndian && bo == BYTEORDER_TYPE.MSB_FIRST;
             long i64Value;
@@ -690,54 +689,54 @@ namespace bravelia.Helpers
             {
                 case DATA_TYPE.UBYTE:
                     u = (byte)Math.Max(0, Math.Min(rawValue, byte.MaxValue));
-                    setBitmask(u, dt, false, bm);
+                    u = (byte)setBitmask(u, dt, false, bm);
                     ret = new byte[] { u };
                     break;
                 case DATA_TYPE.SBYTE:
                     u = (byte)Math.Max(sbyte.MinValue, Math.Min(rawValue, sbyte.MaxValue));
-                    setBitmask(u, dt, false, bm);
+                    u = (byte)setBitmask(u, dt, false, bm);
                     ret = new byte[] { u }; // move bits if neccessary
                     break;
                 case DATA_TYPE.UWORD:
                     var nu16 = (ushort)Math.Max(0, Math.Min(rawValue, ushort.MaxValue));
-                    setBitmask(nu16, dt, false, bm); // move bits if neccessary
+                    nu16 = (ushort)setBitmask(nu16, dt, false, bm); // move bits if neccessary
                     ret = BitConverter.GetBytes(nu16);
                     break;
                 case DATA_TYPE.SWORD:
                     var ni16 = (Int16)Math.Max(Int16.MinValue, Math.Min(rawValue, Int16.MaxValue));
-                    setBitmask(ni16, dt, false, bm); // move bits if neccessary
+                    ni16 = (Int16)setBitmask(ni16, dt, false, bm); // move bits if neccessary
                     ret = BitConverter.GetBytes(ni16);
                     break;
                 case DATA_TYPE.ULONG:
                     var nu = (uint)Math.Max(0, Math.Min(rawValue, uint.MaxValue));
-                    setBitmask(nu, dt, false, bm);  // move bits if neccessary
+                    nu = (uint)setBitmask(nu, dt, false, bm);  // move bits if neccessary
                     ret = BitConverter.GetBytes(nu);
                     break;
                 case DATA_TYPE.SLONG:
                     var ni = (Int32)Math.Max(Int32.MinValue, Math.Min(rawValue, Int32.MaxValue));
-                    setBitmask(ni, dt, false, bm); // move bits if neccessary
+                    ni = (Int32)setBitmask(ni, dt, false, bm); // move bits if neccessary
                     ret = BitConverter.GetBytes(ni);
                     break;
                 case DATA_TYPE.A_UINT64:
                     var n = (ulong)Math.Max(0, Math.Min(rawValue, ulong.MaxValue));
-                    setBitmask((long)n, dt, false, bm); // move bits if neccessary
+                    n = (ulong)setBitmask((long)n, dt, false, bm); // move bits if neccessary
                     ret = BitConverter.GetBytes(n);
                     break;
                 case DATA_TYPE.A_INT64:
                     var ni64 = (long)Math.Max(long.MinValue, Math.Min(rawValue, long.MaxValue));
-                    setBitmask(ni64, dt, false, bm); // move bits if neccessary
+                    ni64 = setBitmask(ni64, dt, false, bm); // move bits if neccessary
                     ret = BitConverter.GetBytes(ni64);
                     break;
                 case DATA_TYPE.FLOAT32_IEEE:
                     rawValue = Math.Max(Single.MinValue, Math.Min(rawValue, Single.MaxValue));
                     uint ns = BitConverter.ToUInt32(BitConverter.GetBytes(((float)rawValue)), 0);
-                    setBitmask(ns, dt, false, bm); // move bits if neccessary
+                    ns = (uint)setBitmask(ns, dt, false, bm); // move bits if neccessary
                     ret = BitConverter.GetBytes(ns);
                     break;
                 case DATA_TYPE.FLOAT64_IEEE:
                     rawValue = Math.Max(double.MinValue, Math.Min(rawValue, double.MaxValue));
                     ulong d64 = BitConverter.ToUInt64(BitConverter.GetBytes(((double)rawValue)), 0);
-                    setBitmask((long)d64, dt, false, bm); // move bits if neccessary
+                    d64 = (ulong)setBitmask((long)d64, dt, false, bm); // move bits if neccessary
                     ret = BitConverter.GetBytes(d64);
                     break;
                 default:

@@ -45,7 +45,13 @@ namespace bravelia.Helpers
         [Description("Raw values (hexadecimal)")]
         RawHex,
         [Description("Raw values (binary)")]
-        RawBin
+        RawBin,
+        [Description("Physical values (multidimensional array)")]
+        MultidimArray,
+        [Description("Physical values")]
+        Common = Physical,
+        [Description("Physical values (decimal)")]
+        DecValue = Physical
     }
 
     public enum BYTEORDER_TYPE
@@ -58,6 +64,8 @@ namespace bravelia.Helpers
         MSB_LAST,
         [Description("Little endian")]
         LITTLE_ENDIAN = 2,
+        [Description("Little endian")]
+        BYTEORDER_LITTLE_ENDIAN = 2,
         [Description("Not set")]
         NotSet = 0
     }

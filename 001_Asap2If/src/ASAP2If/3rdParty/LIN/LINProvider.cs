@@ -102,13 +102,6 @@ namespace bravelia.Comm.LIN
                                     catch { }
                         }
                     }
-
-                    foreach (LINFrame frame in framesList)
-                    {
-                        LINFrameQueue.Instance.enqueueFrame(frame, this);
-                        if (!frame.IsMasterFrame)
-                            mMsgTransferred++;
-                    }
                 }
             }
         }
