@@ -53,7 +53,12 @@ namespace bravelia.ASAP2
         }
 
         /// <summary>Reads an .a2l file into a project tree.</summary>
-        public static A2LPROJECT Load(string path) => Parse(File.ReadAllText(path, Encoding.Latin1));
+        public static A2LPROJECT Load(string path)
+        {
+            // Latin-1 unless the file starts with a byte order mark
+            using (var reader = new StreamReader(path, Encoding.Latin1, true))
+                return Parse(reader.ReadToEnd());
+        }
 
         /// <summary>Builds the project tree of an .a2l text.</summary>
         public static A2LPROJECT Parse(string text)

@@ -44,6 +44,7 @@ namespace welsaLix.Tests.A2l
 
             var curve = Char("Curve1");
             Assert.Equal((CHAR_TYPE.CURVE, 0x1010u, "rpm", false), (curve.CharType, curve.Address, curve.Unit, curve.isReadOnly()));
+            Assert.Equal((0.0, 1000.0, 1, "RL_CURVE"), (curve.LowerLimit, curve.UpperLimit, curve.DecimalCount, curve.RefRecordLayout.Name));
             var axis = curve.getNodeList<A2LAXIS_DESCR>(false).Single();
             Assert.Equal((AXIS_TYPE.STD_AXIS, 4, speed), (axis.AxisType, axis.MaxAxisPoints, axis.RefMeasurement));
             var func = Project.getNode<A2LMODULE>(false).enumChildNodes<A2LREFBASE>().Single(f => f.Type == A2LType.tfunction);
