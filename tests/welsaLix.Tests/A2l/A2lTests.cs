@@ -29,6 +29,9 @@ namespace welsaLix.Tests.A2l
             curve.CopyTo(b, 0x10);                        // 3 points 1000/2000/3000, values 5/10/20 (x10)
             byte[] map = { 3, 2, 16, 32, 48, 1, 2, 0, 100, 0, 200, 1, 44, 1, 144, 1, 244, 2, 88 };
             map.CopyTo(b, 0x40);                          // x 16/32/48, y 1/2, rows 100 200 300 / 400 500 600 (big endian)
+            byte[] axis = { 3, 0xEC, 0xFF, 0, 0, 80, 0 };
+            axis.CopyTo(b, 0x80);                         // shared axis -20/0/80 (SWORD)
+            new[] { 1.5f, -2.25f, 0.125f }.SelectMany(System.BitConverter.GetBytes).ToArray().CopyTo(b, 0x90);
             return new MemoryImage(0x1000, b);
         }
 
@@ -103,6 +106,22 @@ namespace welsaLix.Tests.A2l
             v.modifyValue(1, false, CharacteristicValue.modifyAddFunc, new List<int[]> { new[] { 2, 0, 0 } });
             CharacteristicValue.setValue(img, v);
             Assert.Equal(new byte[] { 0x01, 0x2D, 0x01, 0x90 }, img.Read(0x104B, 4));
+        }
+
+        [Fact]
+        public void CommonAxisCurve_FloatValuesAndAxisStepWrittenBack()
+        {
+            var img = Image();
+            var v = CharacteristicValue.createValue(img, Char("Curve2"), ValueObjectFormat.Physical);
+            Assert.Equal(new[] { -20.0, 0.0, 80.0 }, v.AxisValue[0]);
+            Assert.Equal(new[] { 1.5, -2.25, 0.125 }, (double[])v.Value);
+            Assert.Equal(new A2LNODE[] { Char("Curve2") }, Project.CharDict["Temp_Axis"].getRefNodes());
+            v.modifyValue(0.5, false, CharacteristicValue.modifyAddFunc, new List<int[]> { new[] { 2, 0, 0 } });
+            CharacteristicValue.setValue(img, v);
+            Assert.Equal(System.BitConverter.GetBytes(0.625f), img.Read(0x1098, 4));
+            Assert.True(v.increment(img, AxisValueType.Axis1, 1, new[] { 1 }));      // 0 → 1
+            Assert.False(v.increment(img, AxisValueType.Axis1, 100, new[] { 1 }));   // 101 would pass the next point 80
+            Assert.Equal(new byte[] { 0xEC, 0xFF, 1, 0, 80, 0 }, img.Read(0x1081, 6));
         }
 
         [Theory]

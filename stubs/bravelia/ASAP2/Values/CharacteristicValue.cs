@@ -156,7 +156,11 @@ namespace bravelia.ASAP2.Values
             (a.AxisType == AXIS_TYPE.COM_AXIS || a.AxisType == AXIS_TYPE.RES_AXIS) && a.RefAxisPtsRef != null ? a.RefAxisPtsRef : a;
 
         private double toPhys(A2LCONVERSION_REF c, double r) => raw ? r : c.RefCompuMethod.toPhysical(r);
-        private double toRaw(A2LCONVERSION_REF c, double p) => raw ? p : Math.Round(c.RefCompuMethod.toRaw(p));
+        private double toRaw(A2LCONVERSION_REF c, double p, DATA_TYPE dt)
+        {
+            double r = raw ? p : c.RefCompuMethod.toRaw(p);
+            return dt == DATA_TYPE.FLOAT32_IEEE || dt == DATA_TYPE.FLOAT64_IEEE || dt == DATA_TYPE.FLOAT16_IEEE ? r : Math.Round(r);
+        }
 
         private static double readRaw(MemoryImage img, uint address, DATA_TYPE dt, BYTEORDER_TYPE bo, ulong bm = ulong.MaxValue)
         {
@@ -323,23 +327,26 @@ namespace bravelia.ASAP2.Values
             int size = dt.getSizeInByte();
             uint fncAddr = ch.Address + (uint)layout.FncOffset;
             if (ch.CharType == CHAR_TYPE.VALUE)
-                writeRaw(img, fncAddr, toRaw(ch, Convert.ToDouble(value, CultureInfo.InvariantCulture)), dt, bo, ch.BitMask);
+                writeRaw(img, fncAddr, toRaw(ch, Convert.ToDouble(value, CultureInfo.InvariantCulture), dt), dt, bo, ch.BitMask);
             else
             {
                 var arr = (Array)value;
-                forEach(layout.Counts, idx => writeRaw(img, fncAddr + (uint)(linearIndex(idx) * size), toRaw(ch, (double)arr.GetValue(idx)), dt, bo, ch.BitMask));
+                forEach(layout.Counts, idx => writeRaw(img, fncAddr + (uint)(linearIndex(idx) * size), toRaw(ch, (double)arr.GetValue(idx), dt), dt, bo, ch.BitMask));
             }
             for (int k = 0; k < axes.Count; k++)
             {
                 var a = axes[k];
-                var rawPts = AxisValue[k].Select(p => toRaw(axisConv(a), p)).ToArray();
                 if (a.AxisType == AXIS_TYPE.STD_AXIS && layout.AxisItem[k] != null)
-                    writeArray(img, ch.Address + (uint)layout.AxisOffset[k], layout.AxisItem[k], rawPts, bo);
+                {
+                    var item = layout.AxisItem[k];
+                    writeArray(img, ch.Address + (uint)layout.AxisOffset[k], item, AxisValue[k].Select(p => toRaw(a, p, item.DataType)).ToArray(), bo);
+                }
                 else if ((a.AxisType == AXIS_TYPE.COM_AXIS || a.AxisType == AXIS_TYPE.RES_AXIS) && a.RefAxisPtsRef != null)
                 {
                     var pts = a.RefAxisPtsRef;
                     readAxisPts(img, pts, out var pl);
-                    writeArray(img, pts.Address + (uint)pl.AxisOffset[0], pl.AxisItem[0], rawPts, pts.ByteOrder);
+                    var item = pl.AxisItem[0];
+                    writeArray(img, pts.Address + (uint)pl.AxisOffset[0], item, AxisValue[k].Select(p => toRaw(pts, p, item.DataType)).ToArray(), pts.ByteOrder);
                 }
             }
         }
