@@ -111,10 +111,27 @@ namespace bravelia.ASAP2
             get
             {
                 var module = getParent<A2LMODULE>();
-                if (module == null) yield break;
+                var project = getParent<A2LPROJECT>();
+                if (module == null || project == null) yield break;
                 foreach (var name in Names)
-                    if (module.Lookup.TryGetValue(name, out var n))
-                        yield return n;
+                {
+                    A2LNAMEDNODE n;
+                    switch (Type)
+                    {
+                        case A2LType.A2L_TYPE_DEF_CHARACTERISTIC:
+                        case A2LType.A2L_TYPE_REF_CHARACTERISTIC:
+                            n = project.findChar(name);
+                            break;
+                        case A2LType.A2L_TYPE_SUB_FUNCTION:
+                        case A2LType.A2L_TYPE_SUB_GROUP:
+                            n = module.Functions.TryGetValue(name, out var f) ? f : null;
+                            break;
+                        default:
+                            n = project.findMeasurement(name);
+                            break;
+                    }
+                    if (n != null) yield return n;
+                }
             }
         }
     }
@@ -325,8 +342,8 @@ namespace bravelia.ASAP2
         internal readonly Dictionary<string, A2LCOMPU_METHOD> CompuMethods = new Dictionary<string, A2LCOMPU_METHOD>();
         internal readonly Dictionary<string, A2LCOMPU_TAB_BASE> CompuTabs = new Dictionary<string, A2LCOMPU_TAB_BASE>();
         internal readonly Dictionary<string, A2LRECORD_LAYOUT> RecordLayouts = new Dictionary<string, A2LRECORD_LAYOUT>();
-        /// <summary>Measurements, characteristics, axis points, functions and groups by name.</summary>
-        internal readonly Dictionary<string, A2LNAMEDNODE> Lookup = new Dictionary<string, A2LNAMEDNODE>();
+        /// <summary>Functions and groups by name.</summary>
+        internal readonly Dictionary<string, A2LREFBASE> Functions = new Dictionary<string, A2LREFBASE>();
         internal BYTEORDER_TYPE ByteOrder = BYTEORDER_TYPE.NotSet;
     }
 

@@ -179,19 +179,16 @@ namespace bravelia.ASAP2
                     case "MEASUREMENT":
                         var m = readMeasurement(b);
                         module.addChild(m);
-                        module.Lookup[m.Name] = m;
                         project.MeasDict[m.Name] = m;
                         break;
                     case "CHARACTERISTIC":
                         var c = readCharacteristic(b);
                         module.addChild(c);
-                        module.Lookup[c.Name] = c;
                         project.CharDict[c.Name] = c;
                         break;
                     case "AXIS_PTS":
                         var a = readAxisPts(b);
                         module.addChild(a);
-                        module.Lookup[a.Name] = a;
                         project.CharDict[a.Name] = a;
                         break;
                     case "RECORD_LAYOUT":
@@ -228,7 +225,7 @@ namespace bravelia.ASAP2
                             f.addChild(r);
                         }
                         module.addChild(f);
-                        module.Lookup[f.Name] = f;
+                        module.Functions[f.Name] = f;
                         break;
                     case "IF_DATA":
                         readIfData(module, b);

@@ -66,6 +66,7 @@ namespace welsaLix.Tests.A2l
         [Theory]
         [InlineData("Speed_Lim", 104.0, 50.0)]     // rational: raw = 2*phys + 4
         [InlineData("Curve1", 7.0, 70.0)]          // linear: phys = 10*raw
+        [InlineData("Gain", 15.0, 250.0)]          // table, interpolated between 10→100 and 20→400
         public void NumericConversion_RawToPhysicalAndBack(string name, double raw, double phys)
         {
             var cm = Char(name).RefCompuMethod;
