@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using bravelia.ASAP2.Formulas;
 using bravelia.Helpers;
 
 namespace bravelia.ASAP2
@@ -16,6 +17,8 @@ namespace bravelia.ASAP2
         /// <summary>RAT_FUNC coefficients a..f: phys = (f*raw - c) / (b - e*raw) with a = d = 0 (the usual linear case);
         /// the general case solves a*x² + b*x + c = raw * (d*x² + e*x + f) for x.</summary>
         internal double[] Coeffs;
+        /// <summary>FORM: FORMULA and FORMULA_INV (raw from physical; solved numerically when absent).</summary>
+        internal IEvaluator Formula, FormulaInv;
 
         public CONVERSION_TYPE ConversionType { get; internal set; }
         public string Format { get; internal set; }
@@ -37,6 +40,8 @@ namespace bravelia.ASAP2
                 case CONVERSION_TYPE.LINEAR:
                 case CONVERSION_TYPE.RAT_FUNC:
                     return ratToPhysical(raw);
+                case CONVERSION_TYPE.FORM:
+                    return Formula != null ? Formula.eval(raw) : raw;
                 case CONVERSION_TYPE.TAB_INTP:
                 case CONVERSION_TYPE.TAB_NOINTP:
                     return RefCompuTab is A2LCOMPU_TAB tab ? tab.toPhysical(raw, ConversionType == CONVERSION_TYPE.TAB_INTP) : raw;
@@ -53,12 +58,27 @@ namespace bravelia.ASAP2
                 case CONVERSION_TYPE.LINEAR:
                 case CONVERSION_TYPE.RAT_FUNC:
                     return ratToRaw(phys);
+                case CONVERSION_TYPE.FORM:
+                    return FormulaInv != null ? FormulaInv.eval(phys) : Formula != null ? solve(phys) : phys;
                 case CONVERSION_TYPE.TAB_INTP:
                 case CONVERSION_TYPE.TAB_NOINTP:
                     return RefCompuTab is A2LCOMPU_TAB tab ? tab.toRaw(phys, ConversionType == CONVERSION_TYPE.TAB_INTP) : phys;
                 default:
                     return phys;
             }
+        }
+
+        /// <summary>Raw value whose FORMULA gives phys (secant method).</summary>
+        private double solve(double phys)
+        {
+            double x0 = phys, x1 = phys + 1, f0 = Formula.eval(x0) - phys, f1 = Formula.eval(x1) - phys;
+            for (int i = 0; i < 100 && Math.Abs(f1) > 1e-12 && f1 != f0; i++)
+            {
+                double x2 = x1 - f1 * (x1 - x0) / (f1 - f0);
+                x0 = x1; f0 = f1;
+                x1 = x2; f1 = Formula.eval(x1) - phys;
+            }
+            return x1;
         }
 
         // RAT_FUNC: raw = (a*x² + b*x + c) / (d*x² + e*x + f), x physical

@@ -417,6 +417,13 @@ namespace bravelia.ASAP2
             if (cm.Coeffs == null && (cm.ConversionType == CONVERSION_TYPE.LINEAR || cm.ConversionType == CONVERSION_TYPE.RAT_FUNC))
                 cm.Coeffs = new double[] { 0, 1, 0, 0, 0, 1 };
             cm.CompuTabRef = b.Kw("COMPU_TAB_REF", 1, 5)?[0];
+            var fb = b.Blocks.FirstOrDefault(x => x.Keyword == "FORMULA");
+            if (fb != null)
+            {
+                cm.Formula = new Formulas.FormulaEvaluator(fb.Str(0));
+                var inv = fb.Kw("FORMULA_INV", 1, 1);
+                if (inv != null) cm.FormulaInv = new Formulas.FormulaEvaluator(inv[0]);
+            }
             return cm;
         }
 

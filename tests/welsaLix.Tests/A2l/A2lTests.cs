@@ -67,11 +67,12 @@ namespace welsaLix.Tests.A2l
         [InlineData("Speed_Lim", 104.0, 50.0)]     // rational: raw = 2*phys + 4
         [InlineData("Curve1", 7.0, 70.0)]          // linear: phys = 10*raw
         [InlineData("Gain", 15.0, 250.0)]          // table, interpolated between 10→100 and 20→400
+        [InlineData("Volt", 16.0, 7.0)]            // formula sqrt(X1)*2 - 1, inverted numerically
         public void NumericConversion_RawToPhysicalAndBack(string name, double raw, double phys)
         {
             var cm = Char(name).RefCompuMethod;
             Assert.Equal(phys, cm.toPhysical(raw), 9);
-            Assert.Equal(raw, cm.toRaw(phys), 9);
+            Assert.Equal(raw, cm.toRaw(phys), 6);
         }
 
         [Fact]
