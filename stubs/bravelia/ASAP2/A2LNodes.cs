@@ -176,8 +176,7 @@ namespace bravelia.ASAP2
             get
             {
                 if (ByteOrderSet != BYTEORDER_TYPE.NotSet) return ByteOrderSet;
-                for (A2LNODE p = Parent; p != null; p = p.Parent)
-                    if (p is A2LAXIS_DESCR ad && ad.ByteOrderSet != BYTEORDER_TYPE.NotSet) return ad.ByteOrderSet;
+                if (Parent is A2LCONVERSION_REF owner) return owner.ByteOrder;   // an axis: its characteristic's
                 var module = getParent<A2LMODULE>();
                 return module != null && module.ByteOrder != BYTEORDER_TYPE.NotSet ? module.ByteOrder : BYTEORDER_TYPE.MSB_LAST;
             }
