@@ -53,7 +53,12 @@ namespace bravelia.ASAP2
         }
 
         /// <summary>Reads an .a2l file into a project tree.</summary>
-        public static A2LPROJECT Load(string path) => Parse(File.ReadAllText(path, Encoding.Latin1));
+        public static A2LPROJECT Load(string path)
+        {
+            // Latin-1 unless the file starts with a byte order mark
+            using (var reader = new StreamReader(path, Encoding.Latin1, true))
+                return Parse(reader.ReadToEnd());
+        }
 
         /// <summary>Builds the project tree of an .a2l text.</summary>
         public static A2LPROJECT Parse(string text)
@@ -174,19 +179,16 @@ namespace bravelia.ASAP2
                     case "MEASUREMENT":
                         var m = readMeasurement(b);
                         module.addChild(m);
-                        module.Lookup[m.Name] = m;
                         project.MeasDict[m.Name] = m;
                         break;
                     case "CHARACTERISTIC":
                         var c = readCharacteristic(b);
                         module.addChild(c);
-                        module.Lookup[c.Name] = c;
                         project.CharDict[c.Name] = c;
                         break;
                     case "AXIS_PTS":
                         var a = readAxisPts(b);
                         module.addChild(a);
-                        module.Lookup[a.Name] = a;
                         project.CharDict[a.Name] = a;
                         break;
                     case "RECORD_LAYOUT":
@@ -223,7 +225,7 @@ namespace bravelia.ASAP2
                             f.addChild(r);
                         }
                         module.addChild(f);
-                        module.Lookup[f.Name] = f;
+                        module.Functions[f.Name] = f;
                         break;
                     case "IF_DATA":
                         readIfData(module, b);
@@ -415,6 +417,13 @@ namespace bravelia.ASAP2
             if (cm.Coeffs == null && (cm.ConversionType == CONVERSION_TYPE.LINEAR || cm.ConversionType == CONVERSION_TYPE.RAT_FUNC))
                 cm.Coeffs = new double[] { 0, 1, 0, 0, 0, 1 };
             cm.CompuTabRef = b.Kw("COMPU_TAB_REF", 1, 5)?[0];
+            var fb = b.Blocks.FirstOrDefault(x => x.Keyword == "FORMULA");
+            if (fb != null)
+            {
+                cm.Formula = new Formulas.FormulaEvaluator(fb.Str(0));
+                var inv = fb.Kw("FORMULA_INV", 1, 1);
+                if (inv != null) cm.FormulaInv = new Formulas.FormulaEvaluator(inv[0]);
+            }
             return cm;
         }
 
