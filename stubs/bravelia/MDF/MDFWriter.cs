@@ -144,8 +144,8 @@ namespace bravelia.MDF
             g.RecordSize = Math.Max(g.RecordSize, offset + ch.DataType.getSizeInByte());
         }
 
-        /// <summary>A channel of an A2L measurement; its conversion is written when it is linear or a numeric table,
-        /// any other conversion leaves raw values.</summary>
+        /// <summary>A channel of an A2L measurement; its conversion is written when it is linear (LINEAR, or a RAT_FUNC /
+        /// FORM that gives a straight line) or a numeric table, any other conversion leaves raw values.</summary>
         private static Channel fromA2L(A2LMEASUREMENT m)
         {
             var ch = new Channel
@@ -158,6 +158,7 @@ namespace bravelia.MDF
             {
                 case CONVERSION_TYPE.LINEAR:
                 case CONVERSION_TYPE.RAT_FUNC:
+                case CONVERSION_TYPE.FORM:
                     double p0 = cm.toPhysical(0), p1 = cm.toPhysical(1) - p0, p1000 = cm.toPhysical(1000);
                     if (!double.IsNaN(p0 + p1) && !double.IsInfinity(p0 + p1) && Math.Abs(p1000 - (p0 + 1000 * p1)) <= 1e-9 * Math.Max(1, Math.Abs(p1000)))
                     {
