@@ -18,7 +18,7 @@ namespace welsaLix.Tools
             get
             {
                 string version = typeof(ToolBox).Assembly.GetName().Version.ToString(4);
-                string dotNetVersion = ".Net_V" + Environment.Version.ToString(4);
+                string dotNetVersion = ".Net_V" + Environment.Version.ToString();
                 string oSVersion = Environment.OSVersion.VersionString;
                 string infos = version + "_SERVER_" + oSVersion + "_" + dotNetVersion + "_" + "SDK_V";
 

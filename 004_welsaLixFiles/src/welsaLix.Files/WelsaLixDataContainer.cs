@@ -19,7 +19,7 @@ namespace welsaLix.Files
         };
 
         static string message = string.Empty;
-        static bool IsSlave => welsaLix.Tools.Server.Helper.GetDeviceType() == "SERVER";
+        static bool IsSlave => welsaLix.Tools.Server.Helper.GetDeviceType() == "Meditag";
         static byte[] MasterKey => welsaLix.Tools.Server.Helper.GetMasterKey();
         static string SlaveName => welsaLix.Tools.Server.Helper.GetDeviceOwnerName();
 
@@ -60,7 +60,7 @@ namespace welsaLix.Files
             masterKey = new byte[0];
             slaveName = "";
 
-            if (welsaLix.Tools.Server.Helper.GetDeviceType() == "CLIENT")
+            if (welsaLix.Tools.Server.Helper.GetDeviceType() == "Meditag")
             {
                 isSlave = true;
                 masterKey = welsaLix.Tools.Server.Helper.GetMasterKey();

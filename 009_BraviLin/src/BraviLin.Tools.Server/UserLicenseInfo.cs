@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using welsaLix.Tools.Interaction;
 
 namespace welsaLix.Tools.Server
 {

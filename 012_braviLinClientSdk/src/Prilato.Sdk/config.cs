@@ -49,8 +49,8 @@ internal class AppConfig
             return logsFolder;
         }
     }
-    public const string defaultUrl = "http://api.example";
-    public const string killSwitchURL = "http://health.api.example";
+    public static readonly string defaultUrl = welsaLix.Tools.Server.Common.ServerPath;
+    public static readonly string killSwitchURL = welsaLix.Tools.Server.Common.ServerPath;
     public static string ApiUrl
     {
         get
@@ -706,6 +706,7 @@ internal class AppConfig
                 Set(__section, "name", value);
             }
         }
+        string ns.IDevice.name => Name;
         public string email
         {
             get

@@ -25,7 +25,7 @@ namespace braviLin.Client.Sdk
         [SuppressMessage("Style", "IDE0060:删除未使用的参数", Justification = "<挂起>")]
         static SdkClass()
         {
-            AppPaths.environment = Environment.GetEnvironmentVariable(@"WELSALIX_ENV");
+            AppPaths.environment = System.Environment.GetEnvironmentVariable(@"WELSALIX_ENV");
 
             _InitLogger();
 
@@ -52,7 +52,7 @@ namespace braviLin.Client.Sdk
 
             var logConfig = new LoggerConfiguration();
 
-            _LogWriter = new LogFileWriter(@"", 7, 100000000, 30);
+            _LogWriter = new LogFileWriter(@"sdk.txt", 7, 100000000, 30);
             
             logConfig.WriteTo.TextWriter(_LogWriter);
 
@@ -68,8 +68,8 @@ namespace braviLin.Client.Sdk
         {
             get {
                 var sdkVer = typeof(SdkClass).Assembly.GetName().Version.ToString(4);
-                var pyVer = @"Python " + Environment.Version.ToString(4);
-                var osVer = Environment.OSVersion.VersionString;
+                var pyVer = @"Python " + System.Environment.Version.ToString();
+                var osVer = System.Environment.OSVersion.VersionString;
 
                 return sdkVer + @" / OS " + osVer + @" / " + pyVer + @" / " + app_id + @" / " + cmd_line;
             }
@@ -97,7 +97,7 @@ namespace braviLin.Client.Sdk
         private static string cmd_line
         {
             get {
-                var str = Environment.CommandLine;
+                var str = System.Environment.CommandLine;
                 return str.Replace('\\', '/');
             }
         }

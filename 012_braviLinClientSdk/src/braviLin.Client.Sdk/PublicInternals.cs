@@ -185,9 +185,9 @@ internal class RequestBuilder
             }
         }
         byte[] responseBytes = ToBytes(factory.response);
+        string bodyHash = factory.response.Headers[StringTable.Get(39932)];
         factory.response.Close();
 
-        string bodyHash = factory.response.Headers[StringTable.Get(39932)];
         if(bodyHash != null)
         {
             byte[] bytes = System.Security.Cryptography.MD5.Create().ComputeHash(responseBytes);
@@ -431,7 +431,6 @@ internal class RequestExecutor
         {
             HttpWebResponse resp = (HttpWebResponse)webEx.Response;
             str = ToString(resp);
-            resp.Close();
             Log.Error(StringTable.Get(39257), resp.ProtocolVersion, (int)resp.StatusCode, resp.StatusDescription, resp.Headers.ToString(), str);
         }
 

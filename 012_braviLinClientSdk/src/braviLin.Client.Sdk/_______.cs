@@ -4,14 +4,6 @@ internal class LicenseEnvelope<T>
     public DeviceLicense license { get; set; }
 }
 
-internal class ErrorResponse
-{
-    public string error { get; set; }
-    public string error_description { get; set; }
-    public string hint { get; set; }
-    public string message { get; set; }
-}
-
 internal class TokenRequest
 {
     public string grant_type { get; set; }

@@ -30,19 +30,19 @@ namespace welsaLix.Tools.Server
             catch (WebException webException)
             {
                 workerResult = webException.Message;
-                Common.LastServerError = "WebException : " + Environment.NewLine + webException.Message;
+                Common.LastServerError = "WebException : " + System.Environment.NewLine + webException.Message;
                 status = 1; // Connection error
             }
             catch (NullReferenceException nre)
             {
                 workerResult = nre.Message;
-                Common.LastServerError = "NullReferenceException (hardware key not imported) : " + Environment.NewLine + nre.Message;
+                Common.LastServerError = "NullReferenceException (hardware key not imported) : " + System.Environment.NewLine + nre.Message;
                 status = 2; // Hardware key not imported
             }
             catch (Exception except)
             {
                 workerResult = except.Message;
-                Common.LastServerError = "Exception (see attached log file) : " + Environment.NewLine + except.Message;
+                Common.LastServerError = "Exception (see attached log file) : " + System.Environment.NewLine + except.Message;
                 status = 3; // Runtime error
             }
 

@@ -6,7 +6,10 @@ namespace welsaLix.Tools.Server
     {
         #region CONSTANTS
 
-        public  const string ServerPath = @"https://server.example";
+        // The one setting for every braviLin server address (licence, tools resources, remote API):
+        // environment variable BRAVILIN_SERVER_URL, else the local stand-in (stubs/braviLinServer).
+        public const string DefaultServerPath = @"http://127.0.0.1:47811";
+        public static string ServerPath => System.Environment.GetEnvironmentVariable("BRAVILIN_SERVER_URL") ?? DefaultServerPath;
         public  const string BaseHelpPath = @"https://docs.example/help/";
 
         public const int OtpCodeSize = 6;

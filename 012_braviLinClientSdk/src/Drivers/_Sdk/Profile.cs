@@ -146,7 +146,7 @@ namespace braviLin.Client.Sdk {
         }
 
         public static void refresh() {
-            DeviceLicense.initSession();
+            DeviceLicense2.GetCurrent();
         }
 
         internal static bool TryRefreshToken() {
@@ -190,7 +190,7 @@ namespace braviLin.Client.Sdk {
             return true;
         }
 
-        internal static void ApplyStatus(DeviceLicense status) {
+        internal static void ApplyStatus(DeviceLicense2 status) {
             AppPaths.Apply(status);
 
             if (authenticated && status.logfiles_requested_from.HasValue) {
@@ -201,6 +201,12 @@ namespace braviLin.Client.Sdk {
                 RaiseLicenseExpiring();
             }
         }
+
+        internal static void AppendProfile(DeviceLicense2 status) { ApplyStatus(status); }
+        internal static void DropAll() { RaiseLicenseExpired(); }
+        internal static void DropAll(string reason) { RaiseLicenseDisabled(reason); }
+        internal static bool RefreshToken() { return TryRefreshToken(); }
+        internal static void ClearSession() { RaiseAuthenticationRequired(); }
 
         internal static void RaiseAuthenticationRequired() {
             AuthenticationRequired?.Invoke(null, new System.EventArgs());
@@ -380,6 +386,15 @@ namespace braviLin.Client.Sdk {
                     return AppPaths.License.expires_at;
                 }
             }
+
+            /// <summary>
+            /// Where the tool update is downloaded from (on the licence server)
+            /// </summary>
+            public static string download_url {
+                get {
+                    return AppPaths.url.TrimEnd('/') + "/download";
+                }
+            }
         }
 
         public class Environment {
@@ -398,7 +413,7 @@ namespace braviLin.Client.Sdk {
         public class Credit {
             public static int amount {
                 get {
-                    CreditInfo credit = CreditInfo.Get();
+                    CreditInfo credit = CreditInfo.current();
                     return credit.amount;
                 }
             }
@@ -416,7 +431,7 @@ namespace braviLin.Client.Sdk {
             /// <param name="amount"></param>
             /// <returns>Remaining credits</returns>
             public static int consume(int amount = 1) {
-                CreditInfo credit = CreditInfo.Claim(amount);
+                CreditInfo credit = CreditInfo.consume(amount);
                 return credit != null ? credit.amount : 0;
             }
 

@@ -12,13 +12,13 @@ internal class StringCipher
 		0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00,
 		0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };
 
-	public static string DecryptFile(string path)
+	public static string ReadAllText(string path)
 	{
 		string text = File.ReadAllText(path);
 		return Decrypt(text);
 	}
 
-	public static void EncryptToFile(string path, string plainText)
+	public static void WriteAllText(string path, string plainText)
 	{
 		string text = Encrypt(plainText);
 		File.WriteAllText(path, text);
@@ -27,7 +27,7 @@ internal class StringCipher
 	public static string Encrypt(string plainText)
 	{
 		byte[] plainBytes = Encoding.UTF8.GetBytes(plainText);
-		byte[] iv = GenerateRandomBytes(256);
+		byte[] iv = GenerateRandomBytes(128);
 		byte[] cipherBytes = CreateCipher().CreateEncryptor(Key, iv).TransformFinalBlock(plainBytes, 0, plainBytes.Length);
 		string ivText = Convert.ToBase64String(iv);
 		return ivText.Length.ToString(StringTable.Get(40144)) +
@@ -69,11 +69,11 @@ internal class StringCipher
 		return Encoding.UTF8.GetString(result);
 	}
 
-	private static RijndaelManaged CreateCipher()
+	private static Aes CreateCipher()
 	{
-		RijndaelManaged cipher = new RijndaelManaged();
+		Aes cipher = Aes.Create();
 		cipher.KeySize = 256;
-		cipher.BlockSize = 256;
+		cipher.BlockSize = 128;
 		cipher.Padding = PaddingMode.PKCS7;
 		return cipher;
 	}

@@ -6,17 +6,17 @@ namespace welsaLix.Tools.Server
 {
     public static class Download
     {
-        public static int DownloadProtocolModuleIfExist(String relativeFilePath, out String environement, out Byte[] fileData)
+        public static int DownloadProtocolModuleIfExist(string relativeFilePath, out string environement, out Byte[] fileData)
         {
             fileData = new Byte[0];
 
-            environement = String.Empty;
+            environement = string.Empty;
 
             Int32 inithError = -1;
 
             try
             {
-                Profile.url = "https://resources.example/tools-resources";
+                Profile.url = Common.ServerPath;
 
                 Protocol protocol = Protocol.get(relativeFilePath);
 
@@ -51,7 +51,7 @@ namespace welsaLix.Tools.Server
             return inithError;
         }
 
-        public static int DownloadChecksumModuleIfExist(String relativeFilePath, out Byte[] fileData)
+        public static int DownloadChecksumModuleIfExist(string relativeFilePath, out Byte[] fileData)
         {
             fileData = new Byte[0];
 
@@ -59,7 +59,7 @@ namespace welsaLix.Tools.Server
 
             try
             {
-                Profile.url = "https://resources.example/tools-resources";
+                Profile.url = Common.ServerPath;
 
                 Checksum checksumFile = Checksum.get(relativeFilePath);
 
@@ -92,7 +92,7 @@ namespace welsaLix.Tools.Server
             return inithError;
         }
 
-        public static int DownloadProtocolFileIfExist(String baseProtocol, String relativeFilePath, out Byte[] fileData)
+        public static int DownloadProtocolFileIfExist(string baseProtocol, string relativeFilePath, out Byte[] fileData)
         {
             fileData = new Byte[0];
 
@@ -100,7 +100,7 @@ namespace welsaLix.Tools.Server
 
             try
             {
-                Profile.url = "https://resources.example/tools-resources";
+                Profile.url = Common.ServerPath;
 
                 ProtocolFile protocolFile = ProtocolFile.get(baseProtocol, relativeFilePath);
 
@@ -133,7 +133,7 @@ namespace welsaLix.Tools.Server
             return inithError;
         }
 
-        public static int DownloadPakProtocolFileIfExist(String baseProtocol, String relativeFilePath, out Byte[] fileData)
+        public static int DownloadPakProtocolFileIfExist(string baseProtocol, string relativeFilePath, out Byte[] fileData)
         {
             fileData = new Byte[0];
 
@@ -149,7 +149,7 @@ namespace welsaLix.Tools.Server
             return inithError;
         }
 
-        public static int DownloadLoggerDefinitionIfExist(String relativeFilePath, out Byte[] fileData)
+        public static int DownloadLoggerDefinitionIfExist(string relativeFilePath, out Byte[] fileData)
         {
             fileData = new Byte[0];
 
@@ -157,7 +157,7 @@ namespace welsaLix.Tools.Server
 
             try
             {
-                Profile.url = "https://resources.example/tools-resources";
+                Profile.url = Common.ServerPath;
 
                 Blogdefinition blogdefinition = Blogdefinition.get(relativeFilePath);
 

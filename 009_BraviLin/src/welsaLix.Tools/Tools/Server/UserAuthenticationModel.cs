@@ -235,7 +235,7 @@ namespace welsaLix.Tools.Server
 
         private void ProfileReset()
         {
-            Profile.reset("Resetting profile");
+            Profile.reset(true);
 
             isProfileToReset = false;
 
@@ -329,7 +329,7 @@ namespace welsaLix.Tools.Server
 
         private void UpdateMessages()
         {
-            string messagesEndPoint = "https://resources.example/tools-resources/Messages";
+            string messagesEndPoint = Common.ServerPath + "/Messages";
 
             string responseFromServer = string.Empty;
 
@@ -377,7 +377,7 @@ namespace welsaLix.Tools.Server
 
         public void AuthenticationTask()
         {
-            Profile.url = "https://resources.example/tools-resources";
+            Profile.url = Common.ServerPath;
 
             if (isProfileToReset)
             {

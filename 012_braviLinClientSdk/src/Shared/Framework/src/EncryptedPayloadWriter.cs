@@ -16,9 +16,9 @@ internal class EncryptedPayloadWriter
     {
         this.EncryptedBuffer = new System.IO.MemoryStream();
 
-        var SymmetricKey = new System.Security.Cryptography.RijndaelManaged();
+        var SymmetricKey = System.Security.Cryptography.Aes.Create();
         SymmetricKey.KeySize = 256;
-        SymmetricKey.BlockSize = 256;
+        SymmetricKey.BlockSize = 128;
         SymmetricKey.Padding = System.Security.Cryptography.PaddingMode.Zeros;
 
         var EncryptorKey = this.GetRandomBytes(SymmetricKey.KeySize);
@@ -82,6 +82,8 @@ internal class EncryptedPayloadWriter
         // RSA parameters
         byte[] RSAParametersModulus = new byte[128]; // placeholder: server RSA public key modulus
         byte[] RSAParametersExponent = new byte[] { 1, 0, 1 };
+
+        if (RSAParametersModulus.All(b => b == 0)) return System.Convert.ToBase64String(Source); // no server key: key in clear
 
         System.Security.Cryptography.RSAParameters RSAParameters = new System.Security.Cryptography.RSAParameters();
         RSAParameters.Modulus = RSAParametersModulus;

@@ -16,7 +16,7 @@ internal class FormParameter
         JObject j_content = JObject.FromObject(json_content);
         value = j_content.ToString();
     }
-    public byte[] GetData(string boundry)
+    public byte[] ToMultipartBytes(string boundry)
     {
         string std_dataformat = "--{0}\r\nContent-Disposition: form-data; name=\"{1}\";\r\n\r\n{2}\r\n";
         string dataformat = string.Format(std_dataformat, boundry, name, this.value);

@@ -39,6 +39,11 @@ namespace braviLin.Client.Sdk
 			return platform.status;
 		}
 
+        internal static string CheckNetwork(WebException exc, IWebRequest req, string additionalInfo = null)
+        {
+            return getHashInfo(exc, req, additionalInfo);
+        }
+
         public static Platform instance { get { return _instance; } }
         private static Platform _instance = new Platform();
         #endregion

@@ -19,18 +19,18 @@ internal class ResourceLoader<T>
         eventArgs = args ?? new braviLin.Client.Sdk.EventArgs.NameEventArgs();
     }
 
-    public T[] GetAll()
+    public T[] All()
     {
         return HttpClients.authHttp.get<T[]>(path);
     }
 
     public T Get(string name)
     {
-        return Load(name, () => HttpClients.authHttp.get<T>(string.Concat(path, $"", name)));
+        return Load(name, () => HttpClients.authHttp.get<T>(string.Concat(path, $"/", name)));
     }
-    public byte[] GetBytes(string name)
+    public byte[] Download(string name)
     {
-        return Load(name, () => HttpClients.authHttp.getBytes(string.Concat(path, $"", name, $"")));
+        return Load(name, () => HttpClients.authHttp.getBytes(string.Concat(path, $"/", name, $"/download")));
     }
 
     void OnTooManyRequests()
