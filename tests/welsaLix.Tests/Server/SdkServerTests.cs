@@ -1,0 +1,124 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
+using braviLin.Client.Sdk;
+using welsaLix.Files;
+using welsaLix.Tools.Server;
+using Xunit;
+
+namespace welsaLix.Tests.Server
+{
+    [Collection("braviLin server")]
+    public class SdkServerTests
+    {
+        private readonly ServerFixture fixture;
+
+        public SdkServerTests(ServerFixture fixture)
+        {
+            this.fixture = fixture;
+            fixture.SignOut();
+        }
+
+        [Fact]
+        public void SignInByOtpIsRefused()
+        {
+            Assert.False(Profile.sendOtp("0A1B2C3D"));
+            Assert.False(Profile.authenticate("123456"));
+            Assert.False(Profile.authenticated);
+        }
+
+        [Fact]
+        public void EncodingKeysNeedTheLicence()
+        {
+            string status = Helper.GetEncodingKey("Permanent", new[] { "0A1B2C3D" }, out byte[] headerKey, out byte[] key);
+
+            Assert.Equal("Invalid Error, cannot compute encoding", status);
+            Assert.Null(key);
+        }
+
+        [Fact]
+        public void EncodingKeyPairRoundTrips()
+        {
+            fixture.SignIn();
+
+            Assert.Null(Helper.GetEncodingKey("Permanent", new[] { "0A1B2C3D" }, out byte[] headerKey, out byte[] key));
+            Assert.Null(Helper.GetDecodingKeyFromHeaderKey(headerKey, out byte[] decoded));
+            Assert.Equal(32, key.Length);
+            Assert.Equal(key, decoded);
+
+            Assert.Equal("Unknown encryption", Helper.GetDecodingKeyFromHeaderKey(new byte[16], out decoded));
+        }
+
+        [Fact]
+        public void ListedProtocolFileDownloadsWithItsMd5()
+        {
+            fixture.SignIn();
+            ProtocolFile listed = ProtocolFile.all("EDC17").Single();
+
+            Assert.Equal(0, Download.DownloadProtocolFileIfExist("EDC17", listed.name, out byte[] data));
+            Assert.Equal(listed.md5, Convert.ToHexString(MD5.HashData(data)).ToLowerInvariant());
+            Assert.Equal(new byte[] { 9, 8, 7, 6, 5 }, data);
+        }
+
+        [Theory]
+        [InlineData("vag/edc17.bin", 0, "default")]
+        [InlineData("vag/missing.bin", 10, "")]
+        public void ProtocolModuleDownloads(string path, int expected, string environment)
+        {
+            fixture.SignIn();
+
+            Assert.Equal(expected, Download.DownloadProtocolModuleIfExist(path, out string env, out byte[] data));
+            Assert.Equal(environment, env);
+            Assert.Equal(expected == 0 ? 4 : 0, data.Length);
+        }
+
+        [Theory]
+        [InlineData("read", new[] { "0x1000", "64" }, 0, "read(0x1000,64)")]
+        [InlineData("", new string[0], 3, "EMPTY_COMMAND\nNo command name")]
+        public void DistantJobReturnsTheServerAnswer(string name, string[] args, int expected, string result)
+        {
+            fixture.SignIn();
+
+            Assert.Equal(expected, DistantJobs.ExecuteCommand(name, args, out string answer));
+            Assert.Equal(result, answer);
+        }
+
+        [Fact]
+        public void TransactionIsOpenedAndClosedOnTheServer()
+        {
+            fixture.SignIn();
+            var transaction = new Transactions(Transactions.ReadFlashTransactionName, "VAG", "EDC17");
+
+            Assert.Equal(0, transaction.BeginTransaction(Transactions.ReadFlashTransactionName));
+            transaction.AppendToTransaction("read 2 MB");
+            Assert.Equal(0, transaction.EndTransaction(1));
+            Assert.Equal(1, transaction.EndTransaction(1));
+        }
+
+        [Theory]
+        [InlineData(-1, null)]
+        [InlineData(-20, "Error downloading file")]
+        [InlineData(6, "Unknown encryption")]
+        [InlineData(0, "Error downloading file")]
+        public void FileEncodedForSlavesDecodesBackOrIsRefused(int damageAt, string error)
+        {
+            fixture.SignIn();
+            byte[] original = Enumerable.Range(0, 1000).Select(i => (byte)(i * 7)).ToArray();
+            string path = Path.Combine(fixture.Data, Guid.NewGuid().ToString("N") + ".sbdc");
+
+            Assert.True(WelsaLixDataContainer.ExportFileForSlaves(path, original, new[] { "0A1B2C3D" }, "Permanent"));
+            if (damageAt != -1)
+            {
+                byte[] file = File.ReadAllBytes(path);
+                file[damageAt < 0 ? file.Length + damageAt : damageAt] ^= 0x5A;
+                File.WriteAllBytes(path, file);
+            }
+
+            Assert.Equal(error == null, WelsaLixDataContainer.ImportFileFromSlave(path, out byte[] decoded));
+            Assert.Equal(error == null ? original : null, decoded);
+            if (error != null)
+                Assert.Equal(error, WelsaLixDataContainer.GetImportErrorDescription());
+        }
+    }
+}
