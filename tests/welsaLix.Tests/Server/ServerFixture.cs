@@ -26,8 +26,10 @@ namespace welsaLix.Tests.Server
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
 
+            System.Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Data, "home")); // the SDK's profile folder
             System.Environment.SetEnvironmentVariable("WELSALIX_ENV", env);
             System.Environment.SetEnvironmentVariable("BRAVILIN_SERVER_URL", "http://127.0.0.1:" + port);
+            System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(SdkClass).TypeHandle);
             Server = new BraviLinServer(port, Data);
             Server.Start();
             Server.AcceptToken(Token);
@@ -57,9 +59,9 @@ namespace welsaLix.Tests.Server
 
         public void Dispose()
         {
+            AppConfig.ClearIniStorage();
             Server.Dispose();
             Directory.Delete(Data, true);
-            Directory.Delete(AppConfig.welsaLixFolder, true);
         }
     }
 
