@@ -61,6 +61,37 @@ namespace welsaLix.Tests.Server
             Assert.Equal(new byte[] { 9, 8, 7, 6, 5 }, data);
         }
 
+        [Fact]
+        public void PakProtocolFileIsUnpacked()
+        {
+            fixture.SignIn();
+            byte[] original = System.Text.Encoding.ASCII.GetBytes(string.Concat(Enumerable.Repeat("EDC17 flash layout ", 50)));
+            fixture.Write("protocol-files/EDC17/layout.pak", Lzma(original));
+
+            Assert.Equal(0, Download.DownloadPakProtocolFileIfExist("EDC17", "layout.pak", out byte[] data));
+            Assert.Equal(original, data);
+        }
+
+        private static byte[] Lzma(byte[] data)
+        {
+            using (var packed = new MemoryStream())
+            {
+                var encoder = new SharpCompress.Compressors.LZMA.LzmaStream(new SharpCompress.Compressors.LZMA.LzmaEncoderProperties(), false, packed);
+                encoder.Write(data, 0, data.Length);
+                encoder.Dispose();
+                return encoder.Properties.Concat(BitConverter.GetBytes((long)data.Length)).Concat(packed.ToArray()).ToArray();
+            }
+        }
+
+        [Fact]
+        public void HelpLinkCarriesAServerToken()
+        {
+            fixture.SignIn();
+
+            Assert.Equal(0, welsaLix.Tools.Server.Help.GetHelpToken("VAG", "Bosch", "EDC17C46", "TC1796", "OBD", out string link));
+            Assert.Matches("^" + Common.BaseHelpPath + "\\?token=[0-9a-f]{32}&bg=VAG&s=Bosch&cu=EDC17C46&p=TC1796&m=OBD$", link);
+        }
+
         [Theory]
         [InlineData("vag/edc17.bin", 0, "default")]
         [InlineData("vag/missing.bin", 10, "")]
