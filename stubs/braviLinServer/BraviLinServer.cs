@@ -92,15 +92,23 @@ namespace braviLinServer
                 response.ContentLength64 = reply.Body.Length;
                 response.OutputStream.Write(reply.Body, 0, reply.Body.Length);
             }
+            catch (ObjectDisposedException)
+            {
+                // answered by HttpListener itself (411 and the like)
+            }
             catch (Exception ex)
             {
-                response.StatusCode = 500;
-                byte[] body = Encoding.UTF8.GetBytes(Error("server_error", ex.Message).ToJsonString());
-                response.OutputStream.Write(body, 0, body.Length);
+                try
+                {
+                    response.StatusCode = 500;
+                    byte[] body = Encoding.UTF8.GetBytes(Error("server_error", ex.Message).ToJsonString());
+                    response.OutputStream.Write(body, 0, body.Length);
+                }
+                catch (Exception) { }
             }
             finally
             {
-                response.Close();
+                try { response.Close(); } catch (ObjectDisposedException) { }
             }
         }
 
