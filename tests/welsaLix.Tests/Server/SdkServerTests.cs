@@ -29,6 +29,28 @@ namespace welsaLix.Tests.Server
         }
 
         [Fact]
+        public void LicenceIsSyncedToTheProfile()
+        {
+            fixture.SignIn();
+            fixture.Write("license.json", System.Text.Encoding.UTF8.GetBytes(@"{""data"": {""welsalix_type"": ""Master"",
+                ""serial_number"": ""0A1B2C3D"", ""device_hash"": ""ab12"", ""name"": ""Garage Nord"", ""email"": ""nord@example.org"",
+                ""expires_at"": ""2030-01-31T00:00:00"", ""created_at"": ""2024-01-01T00:00:00"", ""first_contact_at"": ""2024-01-02T00:00:00"",
+                ""master"": {""serial_number"": ""0A1B2C3D"", ""device_hash"": ""ab12"", ""welsalix_type"": ""Master""},
+                ""slaves"": [{""serial_number"": ""11223344"", ""welsalix_type"": ""Meditag"", ""name"": ""Garage Sud""}],
+                ""environments"": [{""name"": ""Beta"", ""default"": false}]}}"));
+
+            Profile.refresh();
+
+            Assert.Equal("Master", Helper.GetDeviceType());
+            Assert.Equal("Garage Nord", Helper.GetDeviceOwnerName());
+            Assert.Equal("0A1B2C3D", Helper.GetMasterSerialNumber());
+            Assert.Equal(new[] { "11223344" }, Helper.GetSlaves().Select(d => d.serial_number));
+            Assert.Equal("Garage Sud", Helper.GetSlaves()[0].name);
+            Assert.Equal(new DateTime(2030, 1, 31), Profile.License.expires_at);
+            Assert.NotNull(Profile.Environment.get("Beta"));
+        }
+
+        [Fact]
         public void EncodingKeysNeedTheLicence()
         {
             string status = Helper.GetEncodingKey("Permanent", new[] { "0A1B2C3D" }, out byte[] headerKey, out byte[] key);

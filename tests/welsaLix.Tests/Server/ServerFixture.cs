@@ -51,9 +51,11 @@ namespace welsaLix.Tests.Server
             AppConfig.Save();
         }
 
+        /// <summary>A fresh profile: no token, no licence.</summary>
         public void SignOut()
         {
-            AppConfig.OAuthSession.Reset();
+            AppConfig.ClearIniStorage();
+            AppConfig.ApiUrl = welsaLix.Tools.Server.Common.ServerPath;
             AppConfig.Save();
         }
 
