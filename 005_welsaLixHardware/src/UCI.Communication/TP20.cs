@@ -38,6 +38,8 @@ namespace welsaLix.Hardware.UCI.Communication
             T3 = (uint)0x804D,//Read/Write
             IDENTIFIER = (uint)0x804E,
             RXIDPASSIVE = (uint)0x804F,
+            // names of Initialization (General.SoftwareReset)
+            Baudrate = (uint)0x8046, CalibratedNumberOfMiliseconds = (uint)0x8048, T4 = (uint)0x804A,
         }
 
         private enum TP20_Disconnect_Reason : int

@@ -98,13 +98,21 @@ namespace welsaLix.Hardware.UCI.Communication
             ISO15765_CFG_MF_TX_BUF_SIZE = 0x32,
 
             CALC_ST_TIME = 0x33,
+
+            // names of Initialization (General.SoftwareReset)
+            STmin = SEPARATION_TIME_RX, BlockSize = BLOCK_SIZE_RX,
+            RemainingBytesTimeout = 0x3C, BcTimeout = 0x3D, BsTimeout = 0x3E, FlowControlSendMode = 0x3F,
         }
 
         public enum TargetStack : byte
         {
             IsoTpStackA,
-            IsoTpStackB
+            IsoTpStackB,
+            Stack1 = IsoTpStackA,
+            Stack2 = IsoTpStackB,
         }
+
+        public const uint ERR_OK = 0;
 
         #endregion
 
@@ -256,6 +264,7 @@ namespace welsaLix.Hardware.UCI.Communication
                 case 23:
                 case 26:
                 case 29:
+                case 30: case 31: case 32: case 33:
                     break;
 
                 case 4:

@@ -53,7 +53,7 @@ namespace welsaLix.Hardware.UCI.Base
 
         public static UInt32 HardwareReset()
         {
-            if (FtdiInterface.ResetInterfaceMpsseMode(500) != 0)
+            if (FtdiInterface.ResetInterfaceMpsseMode(1) != 0)
             {
                 UCIErrorDescription = "Ftdi_ResetDevice failed" + Environment.NewLine;
                 return 4;
@@ -79,7 +79,7 @@ namespace welsaLix.Hardware.UCI.Base
                 return 4;
             }
 
-            if (FtdiInterface.ResetInterfaceMpsseMode(500) != 0)
+            if (FtdiInterface.ResetInterfaceMpsseMode(1) != 0)
             {
                 UCIErrorDescription = "Ftdi_ResetDevice failed" + Environment.NewLine;
                 return 4;

@@ -2,7 +2,6 @@ using System;
 using System.ComponentModel;
 using welsaLix.Hardware.Global;
 using welsaLix.Hardware.Legacy;
-using welsaLix.Hardware.UCI.ECU;
 
 namespace welsaLix.Hardware.UCI.Communication
 {

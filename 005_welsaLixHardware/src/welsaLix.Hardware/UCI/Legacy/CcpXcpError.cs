@@ -15,7 +15,10 @@ namespace welsaLix.Hardware.Legacy
             CcpXcpNegativeResponse,
             CcpXcpInvalidPayload,
             CcpXcpInvalidResponseId,
-            Exception = 0xFF
+            Exception = 0xFF,
+            // names of the 005 CanCalibrationProtocol
+            NO_ERROR = NoError, LOST_CONNECT = ToolError, INVALID_CMD_PARAMETER = ToolError, INVALID_CTR = CcpXcpCounterMismatch,
+            INVALID_RESPONSE = CcpXcpServiceMismatch, SERVER_ERR_INFO = CcpXcpNegativeResponse, INVALID_LENGTH = CcpXcpInvalidPayload
         }
 
         private ErrorCategory m_errorType = ErrorCategory.NoError;

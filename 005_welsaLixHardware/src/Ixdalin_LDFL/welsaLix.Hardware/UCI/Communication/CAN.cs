@@ -141,6 +141,7 @@ namespace welsaLix.Hardware.UCI.Communication
             /// Match equals MATCH_IS_NOK.
             /// </summary>
             MATCH_IS_NOK = 0x01,
+            ZeroDontCare = MATCH_IS_OK, // CcpProtocol: a match of the (masked) pattern is OK
         };
 
         /// <summary>
