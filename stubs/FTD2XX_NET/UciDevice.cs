@@ -9,8 +9,9 @@ namespace FTD2XX_NET
     /// <summary>
     /// The UCI device. Plug() makes it present as "uci module A"/"uci module B". Each command frame the host writes is
     /// checked, recorded in Received and answered in the UCI reply format. A reply queued with QueueReply for that command
-    /// is sent as is; a read command (ReadCommandsA/B) with nothing queued stays unanswered, as on a quiet bus; any other
-    /// command is acknowledged with status 0 and no data (channel A: the command byte), ping echoes its data.
+    /// is sent as is. A receive command with nothing queued answers "nothing received" (NothingReceived), so the host's own
+    /// wait loop times out as on a quiet bus; another read command (ReadCommandsA/B) with nothing queued stays unanswered;
+    /// any other command is acknowledged with status 0 and no data (channel A: the command byte), ping echoes its data.
     /// </summary>
     public static class UciDevice
     {
@@ -21,14 +22,20 @@ namespace FTD2XX_NET
         /// <summary>Bootloader commands that read something: identification, firmware hash.</summary>
         public static readonly HashSet<byte> ReadCommandsA = new HashSet<byte> { 0xF0, 0xF2 };
 
-        /// <summary>Application commands that read something: receive, get-configuration, unit information, warnings, ADC.</summary>
+        /// <summary>Application commands that read something: get-configuration, unit information, warnings, DAP receive, ADC.</summary>
         public static readonly HashSet<ushort> ReadCommandsB = new HashSet<ushort>
         {
             0x0200, 0x0201, 0x0203, 0x0206,
-            0x1001, 0x1005, 0x100A, 0x1101, 0x1105, 0x110A, 0x1201, 0x1205, 0x1301, 0x1305,
-            0x1401, 0x1405, 0x1408, 0x1409, 0x1501,
-            0x2002, 0x2006, 0x2102, 0x2106, 0x2202, 0x2206, 0x3002, 0x3006, 0x3102, 0x3106,
-            0x5102, 0x5800,
+            0x1005, 0x100A, 0x1105, 0x110A, 0x1205, 0x1305, 0x1405, 0x1408, 0x1409,
+            0x2006, 0x2106, 0x2206, 0x3002, 0x3006, 0x3106, 0x5102, 0x5800,
+        };
+
+        /// <summary>The answer of a receive command when nothing was received: CAN [frame type, count 0], ISO-TP and K-line/UART
+        /// no data, TP2.0 and J1850 [length 0].</summary>
+        public static readonly Dictionary<ushort, byte[]> NothingReceived = new Dictionary<ushort, byte[]>
+        {
+            { 0x1001, new byte[4] }, { 0x1101, new byte[4] }, { 0x1201, new byte[0] }, { 0x1301, new byte[0] }, { 0x1501, new byte[0] },
+            { 0x1401, new byte[2] }, { 0x2002, new byte[0] }, { 0x2102, new byte[0] }, { 0x2202, new byte[0] }, { 0x3102, new byte[2] },
         };
 
         /// <summary>A command frame the host sent.</summary>
@@ -289,6 +296,11 @@ namespace FTD2XX_NET
             if (reply != null) return reply;
             if (code == Ping) return new Reply { Data = payload };
             if (code == MultiCommand) return new Reply { Data = MultiCommandAnswer(payload) };
+            if (NothingReceived.TryGetValue(code, out byte[] nothing))
+            {
+                Thread.Sleep(1);                                // a USB round trip, so that a polling host does not spin
+                return new Reply { Data = nothing };
+            }
             if (ReadCommandsB.Contains(code)) return null;
             return new Reply { Data = new byte[0] };
         }

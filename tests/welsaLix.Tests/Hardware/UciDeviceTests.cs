@@ -81,8 +81,8 @@ namespace welsaLix.Tests.Hardware
             Assert.Equal(0x7E8u, received.Identifier);
             Assert.Equal(new byte[] { 0x02, 0x50, 0x03 }, received.Payload);
 
-            // nothing queued: the read waits and fails as on a quiet bus
-            Assert.NotEqual(0u, CAN.ReadMessage(out _, 200, 0));
+            // nothing received: the read polls until its timeout, as on a quiet bus
+            Assert.Equal((uint)ErrorType.J2534_Status.ERR_BUFFER_EMPTY, CAN.ReadMessage(out _, 100, 0));
         }
 
         [Fact]
@@ -105,6 +105,9 @@ namespace welsaLix.Tests.Hardware
             Assert.Equal(0u, IsoTp.ReadMessage(out IsoTpMessage received));
             Assert.Equal(0x7E8u, received.Identifier);
             Assert.Equal(reply, received.Payload);
+
+            // nothing received: 16 (J2534 ERR_BUFFER_EMPTY), the "no response" code of CustomOverCAN
+            Assert.Equal(16u, IsoTp.ReadMessage(out _, 100));
         }
 
         [Fact]
