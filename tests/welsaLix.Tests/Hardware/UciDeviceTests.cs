@@ -62,6 +62,27 @@ namespace welsaLix.Tests.Hardware
         }
 
         [Fact]
+        public void StatusLoopStartsTheApplicationAndReadsTheVoltages()
+        {
+            PlugWithIdentification("UC0002");
+            InterfaceStatus status = new InterfaceStatus();
+            byte[] adc = new byte[30];
+            adc[2 * 6] = 0x30; adc[2 * 6 + 1] = 0xD4;                         // VJACK 12500 mV
+            UciDevice.QueueReply(1, (ushort)FtdiInterface.CommandResponseByte.GPIO_GET_ADC, adc);
+
+            status.Update(false);                                            // open, identify
+            status.Update(false);                                            // jump, software reset, ping
+            Assert.True(General.ApplicationStarted, General.ErrorDescription);
+            status.Update(false);                                            // voltages
+
+            Assert.False(General.CloseRequested);
+            Assert.Equal(12.5, status.ControlUnitVoltage);
+            Assert.Contains(UciDevice.Received(), c => c.Channel == 0 && c.Code == UciDevice.JumpToApplication);
+            Assert.Contains(UciDevice.Received(), c => c.Code == (ushort)FtdiInterface.CommandResponseByte.ISOTP_A_SET_CONFIG
+                && Helper.GetUInt32(c.Payload, 0) == (uint)IsoTp.Parameter.RemainingBytesTimeout && Helper.GetUInt32(c.Payload, 4) == 75);
+        }
+
+        [Fact]
         public void CanFramesReachTheDeviceAndComeBack()
         {
             Open();
