@@ -46,9 +46,4 @@ internal static partial class StringTable
         { 39912, "Downloaded data does not match its MD5" },
         { 39367, "No service for " }, { 38981, "No identity for " },
     };
-
-    internal static string Get(int id)
-    {
-        return sdkStrings.TryGetValue(id, out string value) ? value : "";
-    }
 }
