@@ -111,7 +111,7 @@ internal sealed class AxisCanvasY : ChartCanvasBase
 
                 foreach (var serie in group.Series)
                 {
-                    if (!serie.Collection.Bounds.Equals(ViewRect.Empty))
+                    if (!serie.Collection.Viewport.Equals(ViewRect.Empty))
                     {
                         if (!(serie.Viewport.BottomRight.Y < dataLimits.Min))
                         {

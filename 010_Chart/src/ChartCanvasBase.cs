@@ -67,4 +67,18 @@ internal abstract class ChartCanvasBase : FrameworkElement
     //Getter for child elements
     protected sealed override Visual GetVisualChild(int index) => _visualCollection[index];
 
+
+    /// <summary>
+    /// Computes how many scale steps fit into a length
+    /// </summary>
+    /// <param name="length">Axis length in pixels</param>
+    /// <param name="minPx">Minimum distance between two steps in pixels</param>
+    /// <param name="max">Maximum count of steps</param>
+    /// <returns>Count of steps, at least one</returns>
+    internal static uint GetCountScaleSteps(double length, int minPx, uint max)
+    {
+        if (double.IsNaN(length) || length <= minPx)
+            return 1;
+        return (uint)System.Math.Max(1, System.Math.Min(max, System.Math.Floor(length / minPx)));
+    }
 }

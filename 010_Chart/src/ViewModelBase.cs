@@ -31,4 +31,18 @@ public abstract class ViewModelBase : INotifyPropertyChanged
     {
         PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(property));
     }
+
+    /// <summary>
+    /// Sets a backing field and raises PropertyChanged when the value changes
+    /// </summary>
+    /// <returns>True if the value has changed</returns>
+    protected bool SetValue<T>(string property, ref T field, T value, bool notify = true)
+    {
+        if (System.Collections.Generic.EqualityComparer<T>.Default.Equals(field, value))
+            return false;
+        field = value;
+        if (notify)
+            OnPropertyChanged(property);
+        return true;
+    }
 }

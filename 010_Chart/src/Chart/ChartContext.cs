@@ -1,10 +1,10 @@
 using System;
 using System.Collections.Generic;
 using Xceed.Wpf.Toolkit.Primitives;
-using System.Windows.Media;
+using Color = welsaLix.Chart.ChartColor;
 using welsaLix.Chart;
 
-using SgColor = System.Tuple<System.Windows.Media.Color, bool>;
+using SgColor = System.Tuple<welsaLix.Chart.ChartColor, bool>;
 
 //
 // Summary:

@@ -1,4 +1,4 @@
-using System.Windows;
+using Point = welsaLix.Chart.ChartPoint;
 
 internal struct ViewRect
 {

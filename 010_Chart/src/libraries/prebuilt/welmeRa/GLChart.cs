@@ -12,6 +12,7 @@ using System.Windows.Input;
 using System.Windows.Media.Imaging;
 using System.Windows.Media;
 using Xceed.Wpf.Toolkit;
+using welsaLix.Chart.Properties;
 
 namespace welsaLix.Chart
 {
@@ -449,7 +450,7 @@ namespace welsaLix.Chart
                 var showCrosshair = ShowCrosshair;
                 var screenshotName = CreateScreenShot(darkMode, showCrosshair);
 
-                var file = PrintTitle + " printed on " + DateTime.Now.ToString("f") + ".pdf";
+                var file = PrintTitle + " printed on " + DateTime.Now.ToString("f").Replace(':', '.') + ".pdf";
                 if (string.IsNullOrEmpty(fileName))
                     fileName = Path.Combine(Path.GetTempPath(), file);
                 ChartData.GeneratePdfReport(fileName, showCrosshair, screenshotName, darkMode,
@@ -458,7 +459,7 @@ namespace welsaLix.Chart
                     File.Delete(screenshotName);
 
                 // open and show the pdf file 
-                Process.Start(new ProcessStartInfo(fileName));
+                Process.Start(new ProcessStartInfo(fileName) { UseShellExecute = true });
             }
             catch (Exception ex)
             {
@@ -596,7 +597,7 @@ namespace welsaLix.Chart
             OnClearSelection();
 
             // open/close selected series
-            ChartData.SelectAllSeries((string)mi.Header == GdiHelper.GetResourceString(this, "PrintContextMenuCloseAll", null, null, null, null), null);
+            ChartData.SelectAllSeries((string)mi.Header == GdiHelper.GetResourceString(this, "PrintContextMenuOpenAll", null, null, null, null), null);
             GLControl.ReDraw();
 
             Chart_Resized(true);
@@ -1070,6 +1071,13 @@ namespace welsaLix.Chart
         private void OnAutoScaleChecked(object sender, RoutedEventArgs e) => AutoScale = ((MenuItem)e.Source).IsChecked;
 
         /// <summary>
+        /// Dark mode context menu checked event handler
+        /// </summary>
+        /// <param name="sender">This object</param>
+        /// <param name="e">Event params</param>
+        private void OnDarkModeChecked(object sender, RoutedEventArgs e) => DarkMode = ((MenuItem)e.Source).IsChecked;
+
+        /// <summary>
         /// Print context menu event handler
         /// </summary>
         /// <param name="sender">This object</param>
@@ -1359,7 +1367,7 @@ namespace welsaLix.Chart
                 var printCanvas = new GLChart
                 {
                     FontSize = PrintFontSize,
-                    Name = nameof(GLChart),
+                    Name = PrintChartInstance,
                     BorderThickness = new Thickness(0),
                     BorderBrush = Brushes.White,
                     Background = Brushes.White,
