@@ -8,24 +8,33 @@ namespace Xceed.Wpf.Toolkit
     public class WatermarkTextBox : TextBox
     {
         public static readonly DependencyProperty WatermarkProperty = DependencyProperty.Register(nameof(Watermark), typeof(object), typeof(WatermarkTextBox),
-            new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.AffectsRender));
+            new PropertyMetadata(null, (d, e) => ((WatermarkTextBox)d).UpdateWatermark()));
+
+        private Brush _background;
 
         public object Watermark { get => GetValue(WatermarkProperty); set => SetValue(WatermarkProperty, value); }
 
         protected override void OnTextChanged(TextChangedEventArgs e)
         {
             base.OnTextChanged(e);
-            InvalidateVisual();
+            UpdateWatermark();
         }
 
-        protected override void OnRender(DrawingContext drawingContext)
+        // the watermark is painted as the background while the box is empty
+        private void UpdateWatermark()
         {
-            base.OnRender(drawingContext);
-            if (!string.IsNullOrEmpty(Text) || Watermark == null)
-                return;
-            var text = new FormattedText(Watermark.ToString(), System.Globalization.CultureInfo.CurrentUICulture, FlowDirection,
-                new Typeface(FontFamily, FontStyle, FontWeight, FontStretch), FontSize, Brushes.Gray, VisualTreeHelper.GetDpi(this).PixelsPerDip);
-            drawingContext.DrawText(text, new Point(Padding.Left + BorderThickness.Left + 2, Padding.Top + BorderThickness.Top));
+            bool show = string.IsNullOrEmpty(Text) && Watermark != null;
+            if (show && _background == null)
+            {
+                _background = Background ?? Brushes.White;
+                var label = new TextBlock { Text = Watermark.ToString(), Foreground = Brushes.Gray, Background = _background, Margin = new Thickness(2, 0, 0, 0) };
+                Background = new VisualBrush(label) { AlignmentX = AlignmentX.Left, AlignmentY = AlignmentY.Center, Stretch = Stretch.None };
+            }
+            else if (!show && _background != null)
+            {
+                Background = _background;
+                _background = null;
+            }
         }
     }
 }
