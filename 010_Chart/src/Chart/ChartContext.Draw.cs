@@ -156,14 +156,24 @@ internal sealed partial class ChartContext
     //     True if the crosshair moved.
     internal bool SetCrosshairPos(System.Windows.Point point, double plotHeight, GLChart chart)
     {
-        if (!this.dataLoaded || plotHeight <= 0)
+        if (plotHeight <= 0)
         {
             return false;
         }
-        double width = chart.GLControl.ActualWidth;
-        double height = chart.GLControl.ActualHeight;
         bool stacked = chart.Stacked;
-        double bandHeight = chart.ComputePlotHeight(stacked, true);
+        return this.SetCrosshairPos(point, chart.GLControl.ActualWidth, chart.GLControl.ActualHeight, chart.ComputePlotHeight(stacked, true),
+            stacked ? chart.GroupSpacing : double.NaN, chart.AutoScale, chart.ViewExtension);
+    }
+
+    //
+    // Summary:
+    //     Places the crosshair in a plot of the given size; spacing is the gap between stacked bands (NaN: not stacked).
+    internal bool SetCrosshairPos(ChartPoint point, double width, double height, double bandHeight, double spacing, bool autoScale, double viewExtension)
+    {
+        if (!this.dataLoaded || width <= 0)
+        {
+            return false;
+        }
         bool moved = false;
         foreach (SeriesCollection collection in this.seriesList)
         {
@@ -174,8 +184,8 @@ internal sealed partial class ChartContext
         }
         for (int g = 0; g < this.groups.Count; g++)
         {
-            double yOrigin = height - (stacked ? g : 0) * (bandHeight + chart.GroupSpacing);
-            DataLimits limits = this.groups[g].GetLimits(chart.AutoScale, chart.ViewExtension);
+            double yOrigin = height - (double.IsNaN(spacing) ? 0 : g * (bandHeight + spacing));
+            DataLimits limits = this.groups[g].GetLimits(autoScale, viewExtension);
             foreach (LineSeries serie in this.groups[g].Series)
             {
                 if (serie.DisplayedPoints == 0)
@@ -187,7 +197,7 @@ internal sealed partial class ChartContext
                 int index = serie.FindNearestIndex(serie.Collection.Viewport.BottomRight.X);
                 SamplePoint sample = GetSample(serie, index);
                 serie.Scale = bandHeight / limits.Diff;
-                System.Windows.Point screen = serie.ToScreenPoint(xLimits.Min, width / xLimits.Diff, yOrigin, limits.Min, sample);
+                ChartPoint screen = new ChartPoint((sample.X - xLimits.Min) * width / xLimits.Diff, yOrigin - (sample.Y - limits.Min) * serie.Scale);
                 serie.Viewport = new ViewRect(screen, new ChartPoint(sample.X, sample.Y), index);
             }
         }

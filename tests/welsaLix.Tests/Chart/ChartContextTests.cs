@@ -106,6 +106,26 @@ namespace welsaLix.Tests.Chart
             Assert.Equal(20.0, ChartContext.GetSample(file[0], 1).X);
         }
 
+        [Fact]
+        public void CrosshairReadsTheSampleAtOrBeforeItsTimeInEachStackedBand()
+        {
+            using var context = new ChartContext();
+            var file = File("a.mf4");
+            context.AddSeriesToEnd(file);
+
+            Assert.True(context.SetCrosshairPos(new ChartPoint(350, 10), 900, 500, 200, 50, false, 26));
+            Assert.False(context.SetCrosshairPos(new ChartPoint(350, 10), 900, 500, 200, 50, false, 26));
+
+            Assert.Equal(3.5, file.Viewport.BottomRight.X);
+            LineSeries u1 = file[0], i1 = file[2];
+            Assert.Equal((3.0, 4.0), (u1.Viewport.BottomRight.X, u1.Viewport.BottomRight.Y));
+            Assert.Equal(3, u1.Viewport.Depth);
+            Assert.Equal(300.0, u1.Viewport.TopLeft.X, 9);
+            // band 1 (V, -2..5) lies 250 px above band 0 (A, 10..20)
+            Assert.Equal(250 - 6 * 200 / 7.0, u1.Viewport.TopLeft.Y, 9);
+            Assert.Equal(500 - 5 * 200 / 10.0, i1.Viewport.TopLeft.Y, 9);
+        }
+
         private static (double, double) Pair(DataLimits limits) => (limits.Min, limits.Max);
     }
 }
