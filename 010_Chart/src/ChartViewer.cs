@@ -45,7 +45,7 @@ namespace welsaLix.Chart
             foreach (RecordedChannel channel in ReadChannels(path))
             {
                 collection.Add(new LineSeries(collection, channel.Name, channel.Description, channel.Unit, channel.Times, channel.Values,
-                    DrawMode.Continuous, channel.Min, channel.Max, channel.DecimalCount));
+                    DrawMode.Continuous, channel.Min, channel.Max, channel.DecimalCount) { Active = true });
                 if (channel.Times.Length > 0)
                     collection.LengthInSecs = Math.Max(collection.LengthInSecs, channel.Times[channel.Times.Length - 1]);
             }

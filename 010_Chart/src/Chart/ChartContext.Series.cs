@@ -79,7 +79,6 @@ internal sealed partial class ChartContext
         foreach (LineSeries serie in series)
         {
             serie.Context = this;
-            serie.Active = true;
             if (serie.CountPoints > 0)
             {
                 series.LengthInSecs = Math.Max(series.LengthInSecs, serie.XValues[serie.CountPoints - 1]);

@@ -14,6 +14,7 @@ namespace welsaLix.Tests.Chart
             file.Add(new LineSeries(file, "u1", "Voltage 1", "V", Time, new double[] { 1, 2, 3, 4, 5, 4, 3, 2, 1, 1 }));
             file.Add(new LineSeries(file, "u2", "Voltage 2", "V", Time, new double[] { -2, 0, 0, 3, 0, 0, 0, 0, 0, 0 }));
             file.Add(new LineSeries(file, "i1", "Current", "A", Time, new double[] { 10, 20, 15, 15, 15, 15, 15, 15, 15, 15 }));
+            file.ForEach(s => s.Active = true);
             return file;
         }
 

@@ -23,6 +23,7 @@ namespace welsaLix.Tests.Chart
                 Assert.Equal(Path.GetFileName(path), file.Name);
                 Assert.Equal(new[] { "nmot", "tmot" }, file.Select(s => s.Name));
                 Assert.Equal(new[] { "1/min", "degC" }, file.Select(s => s.Unit));
+                Assert.All(file, s => Assert.True(s.Active));
                 Assert.Equal("engine speed", file[0].Desc);
                 Assert.Equal(new[] { 100.0, 150.0, 200.0 }, file[0].YValues);
                 Assert.Equal(new[] { -1.0, 0.0, 5.0 }, file[1].YValues);
