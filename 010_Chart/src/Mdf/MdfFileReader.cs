@@ -291,7 +291,7 @@ namespace welsaLixChartLib
                     raw &= (1UL << BitCount) - 1;
                 double value;
                 if (DataType >= 4)
-                    value = BitCount == 32 ? BitConverter.Int32BitsToSingle((int)raw) : BitConverter.Int64BitsToDouble((long)raw);
+                    value = BitCount == 16 ? (double)BitConverter.UInt16BitsToHalf((ushort)raw) : BitCount == 32 ? BitConverter.Int32BitsToSingle((int)raw) : BitConverter.Int64BitsToDouble((long)raw);
                 else if (DataType >= 2 && BitCount < 64 && (raw & (1UL << (BitCount - 1))) != 0)
                     value = (long)(raw | ~((1UL << BitCount) - 1));
                 else
