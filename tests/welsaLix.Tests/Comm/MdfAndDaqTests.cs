@@ -123,6 +123,40 @@ namespace welsaLix.Tests.Comm
             }
         }
 
+        [Fact]
+        public void DaqListRecordedAsMdf4_LoadsIntoTheChart()
+        {
+            var path = Path.Combine(Path.GetTempPath(), $"welsaLix_rec_{Guid.NewGuid():N}.mf4");
+            try
+            {
+                using (var master = new TestMaster())
+                using (var writer = new MDFWriter())
+                {
+                    master.configureMeasurements(new List<DAQMeasurement> { new DAQMeasurement(Meas("Temp"), 0), new DAQMeasurement(Meas("Knock"), 1) });
+                    Assert.True(master.startMeasurements(false));
+                    // as Recording does for XCP / CCP masters: one channel group per DAQ list, then each DAQ list's data
+                    foreach (var daq in master.DAQs)
+                        writer.addMeasurements(daq.DAQNo, daq.ODTs.Values.SelectMany(o => o).Where(e => e.DataOffset <= 0).Select(e => new DAQMeasurement(e.Measurement, e.Index)).ToList());
+                    master.OnValuesReceived += (s, e) => writer.addDataEntry(e.DAQListNo, e.Seconds, e.Data);
+                    master.Receive(0, 0.0, new byte[] { 0x00, 0xA0, 0xFB });
+                    master.Receive(0, 0.5, new byte[] { 0x02, 0x30, 0x05 });
+                    Assert.True(writer.save(path));
+                }
+
+                var file = welsaLix.Chart.ChartViewer.ReadFile(path);
+                Assert.Equal(new[] { "Temp", "Knock[1]" }, file.Select(c => c.Name));
+                Assert.Equal(new[] { "degC", "" }, file.Select(c => c.Unit));
+                Assert.Equal(new[] { 0.0, 100.0 }, file[0].YValues);
+                Assert.Equal(new[] { -5.0, 5.0 }, file[1].YValues);
+                Assert.Equal(new[] { 0.0, 0.5 }, file[1].XValues);
+                Assert.Equal((-40.0, 200.0), (file[0].Bounds.Preset.Min, file[0].Bounds.Preset.Max));
+            }
+            finally
+            {
+                File.Delete(path);
+            }
+        }
+
         /// <summary>A small reader of the ASAM MDF 3.x / 4.x layout: first data group, its channels (unsigned /
         /// signed / float, Intel or Motorola), 1:1 or linear conversion, unit from CC (3.x) or CN (4.x).</summary>
         private static class MdfReader
