@@ -348,7 +348,7 @@ namespace welsaLix.Hardware.UCI.Communication
 
             value |= (uint)(activated ? 1<<7 : 0x000);
 
-            return SetConfiguration(Parameter.last_error, value);
+            return SetConfiguration(Parameter.OVERRIDE_T1, value);
         }
         public static uint SetT3Override(bool activated, uint time_ms)
         {
@@ -356,7 +356,7 @@ namespace welsaLix.Hardware.UCI.Communication
 
             value |= (uint)(activated ? 1 << 7 : 0x000);
 
-            return SetConfiguration(Parameter.OVERRIDE_T1, value);
+            return SetConfiguration(Parameter.OVERRIDE_T3, value);
         }
 
         public static uint SetTiming100MicroSec(Parameter targetTiming, uint value)

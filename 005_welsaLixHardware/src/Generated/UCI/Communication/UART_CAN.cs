@@ -47,7 +47,7 @@ namespace welsaLix.Hardware.UCI.Communication
         {
             byte[] initMessageBuf = new byte[0];
             uint ioffset = 0;
-            FtdiInterface.CommandResponseByte exec = (FtdiInterface.CommandResponseByte)(ushort)((current_signal_mode == SIGNAL_MODE.OverCan) ? 224 : 95);
+            FtdiInterface.CommandResponseByte exec = (current_signal_mode == SIGNAL_MODE.OverCan) ? FtdiInterface.CommandResponseByte.UART_CAN_INIT : FtdiInterface.CommandResponseByte.UART_GPIO_INIT;
             FrameBuilder toi = new FrameBuilder();
             byte[] tx;
 
@@ -114,13 +114,13 @@ namespace welsaLix.Hardware.UCI.Communication
 
         public static uint ClearTxBuffer()
         {
-            FtdiInterface.CommandResponseByte exec = (FtdiInterface.CommandResponseByte)(ushort)((current_signal_mode == SIGNAL_MODE.OverCan) ? 225 : 97);
+            FtdiInterface.CommandResponseByte exec = (current_signal_mode == SIGNAL_MODE.OverCan) ? FtdiInterface.CommandResponseByte.UART_CAN_CLEAR_TX_BUFFER : FtdiInterface.CommandResponseByte.UART_GPIO_CLEAR_TX_BUFFER;
             return FtdiInterface.SendAndWaitResponse((uint)FtdiInterface.Exec.EXEC_WRITE, exec, new byte[1], out byte[]rx, (uint)FtdiInterface.Timeout.SerialDefault);
 
         }
         public static uint ClearRxBuffer()
         {
-            FtdiInterface.CommandResponseByte exec = (FtdiInterface.CommandResponseByte)(ushort)((current_signal_mode == SIGNAL_MODE.OverCan) ? 226 : 100);
+            FtdiInterface.CommandResponseByte exec = (current_signal_mode == SIGNAL_MODE.OverCan) ? FtdiInterface.CommandResponseByte.UART_CAN_CLEAR_RX_BUFFER : FtdiInterface.CommandResponseByte.UART_GPIO_CLEAR_RX_BUFFER;
             return FtdiInterface.SendAndWaitResponse((uint)FtdiInterface.Exec.EXEC_WRITE, exec, new byte[1], out byte[]rx, (uint)FtdiInterface.Timeout.SerialDefault);
 
         }
@@ -128,7 +128,7 @@ namespace welsaLix.Hardware.UCI.Communication
         {
             byte[] tx = new byte[8];
             uint  v_uint = (uint)parameter;
-            FtdiInterface.CommandResponseByte exec = (FtdiInterface.CommandResponseByte)(ushort)((current_signal_mode == SIGNAL_MODE.OverCan) ? 227 : 102);
+            FtdiInterface.CommandResponseByte exec = (current_signal_mode == SIGNAL_MODE.OverCan) ? FtdiInterface.CommandResponseByte.UART_CAN_SET_CONFIG : FtdiInterface.CommandResponseByte.UART_GPIO_SET_CONFIG;
             Helper.AppendUint32ToByteArray(ref tx, 0, v_uint);
             Helper.AppendUint32ToByteArray(ref tx, 4, (uint)new_value);
 
@@ -140,7 +140,7 @@ namespace welsaLix.Hardware.UCI.Communication
             uint iStatus = (uint)Global.ErrorCode.NO_ERROR;
             byte[] tx_buf = new byte[4];
             uint v_uint = (uint)parameter;
-            FtdiInterface.CommandResponseByte exec = (FtdiInterface.CommandResponseByte)(ushort)((current_signal_mode == SIGNAL_MODE.OverCan) ? 228 : 104);
+            FtdiInterface.CommandResponseByte exec = (current_signal_mode == SIGNAL_MODE.OverCan) ? FtdiInterface.CommandResponseByte.UART_CAN_GET_CONFIG : FtdiInterface.CommandResponseByte.UART_GPIO_GET_CONFIG;
 
             value = (uint)Global.ErrorCode.NO_ERROR;
             Helper.AppendUint32ToByteArray(ref tx_buf, 0, v_uint);
@@ -177,7 +177,7 @@ namespace welsaLix.Hardware.UCI.Communication
         public static uint SendMessage(UartMessage uartMessage, uint TxTimeout)
         {
             uint iStatus = (uint)ErrorCode.NO_ERROR;
-            FtdiInterface.CommandResponseByte exec = (FtdiInterface.CommandResponseByte)(ushort)((current_signal_mode == SIGNAL_MODE.OverCan) ? 229 : 106);
+            FtdiInterface.CommandResponseByte exec = (current_signal_mode == SIGNAL_MODE.OverCan) ? FtdiInterface.CommandResponseByte.UART_CAN_TX : FtdiInterface.CommandResponseByte.UART_GPIO_TX;
             FrameBuilder toi = new FrameBuilder();
 
             switch (uartMessage.Specification)
@@ -388,7 +388,7 @@ namespace welsaLix.Hardware.UCI.Communication
             uint iStatus = (uint)ErrorCode.NO_ERROR;
             Stopwatch stopwatch = new Stopwatch();
             stopwatch.Restart();
-            FtdiInterface.CommandResponseByte exec = (FtdiInterface.CommandResponseByte)(ushort)((current_signal_mode == SIGNAL_MODE.OverCan) ? 230 : 110); ;
+            FtdiInterface.CommandResponseByte exec = (current_signal_mode == SIGNAL_MODE.OverCan) ? FtdiInterface.CommandResponseByte.UART_CAN_RX : FtdiInterface.CommandResponseByte.UART_GPIO_RX; ;
             do
             {
                 iStatus = FtdiInterface.SendAndWaitResponse((uint)FtdiInterface.Exec.EXEC_WRITE, exec, new byte[1], out byte[] rx, timeout);
@@ -430,7 +430,7 @@ namespace welsaLix.Hardware.UCI.Communication
         public  static uint ReadRawBytes(out UartMessage uartMessage, uint timeout)
         {
             uint iStatus = (uint)ErrorCode.NO_ERROR;
-            FtdiInterface.CommandResponseByte exec = (FtdiInterface.CommandResponseByte)(ushort)((current_signal_mode == SIGNAL_MODE.OverCan) ? 230 : 110); ;
+            FtdiInterface.CommandResponseByte exec = (current_signal_mode == SIGNAL_MODE.OverCan) ? FtdiInterface.CommandResponseByte.UART_CAN_RX : FtdiInterface.CommandResponseByte.UART_GPIO_RX; ;
             uartMessage = new UartMessage(UartMessage.FormatSpecification.RawMessage);
             iStatus = FtdiInterface.SendAndWaitResponse((uint)FtdiInterface.Exec.EXEC_WRITE, exec, new byte[1], out byte[] rx, timeout);
             if (iStatus != (uint)ErrorCode.NO_ERROR)

@@ -32,6 +32,7 @@ namespace welsaLix.Hardware.UCI.Base
         public static List<InitObject> initList = new List<InitObject>();
         public static void buildInitConfig()
         {
+            initList.Clear();
             // ISO TP
             initList.Add(new InitObject(FeatureType.ISOTP, IsoTp.Parameter.RemainingBytesTimeout, 75)); // in ms
             initList.Add(new InitObject(FeatureType.ISOTP, IsoTp.Parameter.BcTimeout, 0));

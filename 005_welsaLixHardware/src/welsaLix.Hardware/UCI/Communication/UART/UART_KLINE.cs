@@ -623,7 +623,7 @@ namespace welsaLix.Hardware.UCI.Communication
             uint pattern_item_uintP = 0;
             pattern_item_uintP = 1000000 / baudrate; // 1 bit time in microseconds for requested baudrate
             pattern_uartP[0] = pattern_item_uintP;
-            for (int i = 1; i < 18; i++)
+            for (int i = 1; i < 8 + 1; i++)
             {
                 if ((address_word & 0x1) == 0)
                 {
@@ -631,11 +631,11 @@ namespace welsaLix.Hardware.UCI.Communication
                 }
                 else
                 {
-                    pattern_uartP[i] = 100 + pattern_item_uintP;
+                    pattern_uartP[i] = (uint)KLINE_level.UART_KLINE_LOGIC_HIGH + pattern_item_uintP;
                 }
-                address_word = (byte)(address_word << 0x1);
+                address_word = (byte)(address_word >> 0x1);
             }
-            pattern_uartP[18] = 100 + pattern_item_uintP; // stop bit
+            pattern_uartP[8 + 1] = (uint)KLINE_level.UART_KLINE_LOGIC_HIGH + pattern_item_uintP; // stop bit
             return pattern_uartP;
         }
     }
