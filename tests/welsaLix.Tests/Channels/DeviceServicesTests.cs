@@ -61,6 +61,7 @@ namespace welsaLix.Tests.Channels
             {
                 Assert.Equal(2, Sent(clear).Length);
             }
+            Assert.Equal(2, Sent(Cmd.BCAN_STOP_PERIOD_MSG).Length);                       // periodic messages of bus B stopped on bus B
         }
     }
 }

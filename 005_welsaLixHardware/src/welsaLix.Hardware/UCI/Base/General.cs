@@ -84,7 +84,7 @@ namespace welsaLix.Hardware.UCI.Base
             return CAN.SetFiltersBlockAll(CAN.DEFAULT_CAN_CHANNEL) | CAN.SetFiltersBlockAll(CAN.SECONDARY_CAN_CHANNEL)
                 | CAN.ClearRxBuffer(CAN.DEFAULT_CAN_CHANNEL) | CAN.ClearRxBuffer(CAN.SECONDARY_CAN_CHANNEL)
                 | CAN.ClearTxBuffer(CAN.DEFAULT_CAN_CHANNEL) | CAN.ClearTxBuffer(CAN.SECONDARY_CAN_CHANNEL)
-                | CAN.StopPeriodicMessage(CAN.DEFAULT_CAN_CHANNEL) | CAN.StopPeriodicMessage(CAN.SECONDARY_CAN_CHANNEL)
+                | CAN.StopPeriodicMessage(0, CAN.DEFAULT_CAN_CHANNEL) | CAN.StopPeriodicMessage(0, CAN.SECONDARY_CAN_CHANNEL)
                 | IsoTp.ResetFilter(IsoTp.TargetStack.Stack1) | IsoTp.ClearRxBuffer(IsoTp.TargetStack.Stack1) | IsoTp.ClearTxBuffer(IsoTp.TargetStack.Stack1)
                 | IsoTp.ResetFilter(IsoTp.TargetStack.Stack2) | IsoTp.ClearRxBuffer(IsoTp.TargetStack.Stack2) | IsoTp.ClearTxBuffer(IsoTp.TargetStack.Stack2)
                 | TP20.ClearRxBuffer() | TP20.ClearTxBuffer()
