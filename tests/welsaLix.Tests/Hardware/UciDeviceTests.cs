@@ -62,6 +62,27 @@ namespace welsaLix.Tests.Hardware
         }
 
         [Fact]
+        public void StatusLoopStartsTheApplicationAndReadsTheVoltages()
+        {
+            PlugWithIdentification("UC0002");
+            InterfaceStatus status = new InterfaceStatus();
+            byte[] adc = new byte[30];
+            adc[2 * 6] = 0x30; adc[2 * 6 + 1] = 0xD4;                         // VJACK 12500 mV
+            UciDevice.QueueReply(1, (ushort)FtdiInterface.CommandResponseByte.GPIO_GET_ADC, adc);
+
+            status.Update(false);                                            // open, identify
+            status.Update(false);                                            // jump, software reset, ping
+            Assert.True(General.ApplicationStarted, General.ErrorDescription);
+            status.Update(false);                                            // voltages
+
+            Assert.False(General.CloseRequested);
+            Assert.Equal(12.5, status.ControlUnitVoltage);
+            Assert.Contains(UciDevice.Received(), c => c.Channel == 0 && c.Code == UciDevice.JumpToApplication);
+            Assert.Contains(UciDevice.Received(), c => c.Code == (ushort)FtdiInterface.CommandResponseByte.ISOTP_A_SET_CONFIG
+                && Helper.GetUInt32(c.Payload, 0) == (uint)IsoTp.Parameter.RemainingBytesTimeout && Helper.GetUInt32(c.Payload, 4) == 75);
+        }
+
+        [Fact]
         public void CanFramesReachTheDeviceAndComeBack()
         {
             Open();
@@ -81,8 +102,8 @@ namespace welsaLix.Tests.Hardware
             Assert.Equal(0x7E8u, received.Identifier);
             Assert.Equal(new byte[] { 0x02, 0x50, 0x03 }, received.Payload);
 
-            // nothing queued: the read waits and fails as on a quiet bus
-            Assert.NotEqual(0u, CAN.ReadMessage(out _, 200, 0));
+            // nothing received: the read polls until its timeout, as on a quiet bus
+            Assert.Equal((uint)ErrorType.J2534_Status.ERR_BUFFER_EMPTY, CAN.ReadMessage(out _, 100, 0));
         }
 
         [Fact]
@@ -105,6 +126,9 @@ namespace welsaLix.Tests.Hardware
             Assert.Equal(0u, IsoTp.ReadMessage(out IsoTpMessage received));
             Assert.Equal(0x7E8u, received.Identifier);
             Assert.Equal(reply, received.Payload);
+
+            // nothing received: 16 (J2534 ERR_BUFFER_EMPTY), the "no response" code of CustomOverCAN
+            Assert.Equal(16u, IsoTp.ReadMessage(out _, 100));
         }
 
         [Fact]
