@@ -53,11 +53,7 @@ namespace welsaLix.Tests.Channels
             Assert.Equal(0u, UART_KLINE.SendMessage(request));
             Assert.Equal(new byte[] { 0x82, 0x10, 0xF1, 0x21, 0x01, 0xA5 }, Assert.Single(Sent(Cmd.UART_KLINE_SEND_MSG_cmd)));
 
-            // the reply comes in as the bytes arrive on the line
-            Queue(Cmd.UART_KLINE_READ_MSG_cmd, 0x83);
-            Queue(Cmd.UART_KLINE_READ_MSG_cmd, 0xF1, 0x10);
-            Queue(Cmd.UART_KLINE_READ_MSG_cmd, 0x61, 0x01, 0x55);
-            Queue(Cmd.UART_KLINE_READ_MSG_cmd, checksum);
+            Queue(Cmd.UART_KLINE_READ_MSG_cmd, 0x83, 0xF1, 0x10, 0x61, 0x01, 0x55, checksum);   // format, target, source, payload, sum
             Assert.Equal(expected, UART_KLINE.ReadMessage(out UartMessage reply, Spec.Iso14230_LenAddress, 500));
             Assert.Equal(new byte[] { 0x61, 0x01, 0x55 }, reply.Payload);
             Assert.Equal(0xF1, reply.Target);
@@ -77,9 +73,7 @@ namespace welsaLix.Tests.Channels
             Assert.Equal(0u, UART_CAN.SendMessage(new UartMessage(Spec.Iso14230) { Payload = new byte[] { 0x3E } }));
             Assert.Equal(new byte[] { 0x01, 0x3E, 0x3F }, Assert.Single(Sent(Cmd.UART_CAN_TX)));
 
-            Queue(Cmd.UART_CAN_RX, 0x01);
-            Queue(Cmd.UART_CAN_RX, 0x7E);
-            Queue(Cmd.UART_CAN_RX, checksum);
+            Queue(Cmd.UART_CAN_RX, 0x01, 0x7E, checksum);
             Assert.Equal(expected, UART_CAN.ReadMessage(out UartMessage reply, Spec.Iso14230, 500));
             Assert.Equal(new byte[] { 0x7E }, reply.Payload);
         }
@@ -95,10 +89,7 @@ namespace welsaLix.Tests.Channels
             Assert.Equal(0u, UART_GPIO.SendMessage(new UartMessage(Spec.Iso14230_NoLenNoAddress) { Payload = new byte[] { 0x3E } }));
             Assert.Equal(new byte[] { 0x00, 0x01, 0x3E, 0x3F }, Assert.Single(Sent(Cmd.UART_GPIO_TX)));
 
-            Queue(Cmd.UART_GPIO_RX, 0x00);                 // format byte: no address, length byte follows
-            Queue(Cmd.UART_GPIO_RX, 0x01);
-            Queue(Cmd.UART_GPIO_RX, 0x7E);
-            Queue(Cmd.UART_GPIO_RX, 0x7F);
+            Queue(Cmd.UART_GPIO_RX, 0x00, 0x01, 0x7E, 0x7F);       // format (no address, length byte follows), length, payload, sum
             Assert.Equal(0u, UART_GPIO.ReadMessage(out UartMessage reply, Spec.Iso14230_NoLenNoAddress, 500));
             Assert.Equal(new byte[] { 0x7E }, reply.Payload);
         }
