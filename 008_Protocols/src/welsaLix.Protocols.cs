@@ -348,54 +348,53 @@ namespace welsaLix.Protocols
 		{
 			ErrorCodes = new Dictionary<byte, string>
 			{
-				{ 10, "Service not supported" },
-				{ 14, "Incorrect message length or invalid format" },
-				{ 15, "Response too long" },
-				{ 16, "General reject" },
-				{ 17, "(Sub) Function not supported" },
-				{ 8, "Incorrect message length or invalid format" },
-				{ 18, "Busy repeat request" },
-				{ 19, "Conditions not correct" },
-				{ 20, "Request sequence error" },
-				{ 21, "No response from sub-net component" },
-				{ 22, "Failure prevents execution of requested action" },
-				{ 23, "Request out of range" },
-				{ 11, "Security access denied" },
-				{ 24, "Invalid key" },
-				{ 25, "Exceeded number of attempts" },
-				{ 26, "Required time delay not expired" },
-				{ 27, "Upload/download not accepted" },
-				{ 28, "Transfer data suspended" },
-				{ 29, "General programming failure" },
-				{ 30, "Wrong block sequence counter" },
-				{ 31, "Request correctly received-response(s) pending" },
-				{ 32, "Sub-function not supported in active session" },
-				{ 33, "Service not supported in active session" },
-				{ 34, "RPM too high" },
-				{ 35, "RPM too low" },
-				{ 36, "Engine is running" },
-				{ 37, "Engine is not running" },
-				{ 38, "Engine run time too low" },
-				{ 39, "Temperature too high" },
-				{ 40, "Temperature too low" },
-				{ 41, "Vehicle speed too high" },
-				{ 42, "Vehicle speed too low" },
-				{ 43, "Throttle/Pedal too high" },
-				{ 44, "Throttle/Pedal too low" },
-				{ 45, "Transmission range not in neutral" },
-				{ 46, "Transmission range not in gear" },
-				{ 47, "Brake switch(es) not closed (brake pedal not pressed or not applied)" },
-				{ 48, "Shifter lever not in park" },
-				{ 49, "Torque converter clutch locked" },
-				{ 50, "Voltage too high" },
-				{ 51, "Voltage too low" },
-				{ 52, "Resource temporarily not available" },
-				{ 53, StringTable.nf(7589) },
-				{ 54, StringTable.nf(7620) },
-				{ 55, StringTable.nf(7661) },
-				{ 56, StringTable.nf(7691) },
-				{ 57, StringTable.nf(7722) },
-				{ 58, StringTable.nf(7771) }
+				{ 0x11, "Service not supported" },
+				{ 0x13, "Incorrect message length or invalid format" },
+				{ 0x14, "Response too long" },
+				{ 0x10, "General reject" },
+				{ 0x12, "(Sub) Function not supported" },
+				{ 0x21, "Busy repeat request" },
+				{ 0x22, "Conditions not correct" },
+				{ 0x24, "Request sequence error" },
+				{ 0x25, "No response from sub-net component" },
+				{ 0x26, "Failure prevents execution of requested action" },
+				{ 0x31, "Request out of range" },
+				{ 0x33, "Security access denied" },
+				{ 0x35, "Invalid key" },
+				{ 0x36, "Exceeded number of attempts" },
+				{ 0x37, "Required time delay not expired" },
+				{ 0x70, "Upload/download not accepted" },
+				{ 0x71, "Transfer data suspended" },
+				{ 0x72, "General programming failure" },
+				{ 0x73, "Wrong block sequence counter" },
+				{ 0x78, "Request correctly received-response(s) pending" },
+				{ 0x7E, "Sub-function not supported in active session" },
+				{ 0x7F, "Service not supported in active session" },
+				{ 0x81, "RPM too high" },
+				{ 0x82, "RPM too low" },
+				{ 0x83, "Engine is running" },
+				{ 0x84, "Engine is not running" },
+				{ 0x85, "Engine run time too low" },
+				{ 0x86, "Temperature too high" },
+				{ 0x87, "Temperature too low" },
+				{ 0x88, "Vehicle speed too high" },
+				{ 0x89, "Vehicle speed too low" },
+				{ 0x8A, "Throttle/Pedal too high" },
+				{ 0x8B, "Throttle/Pedal too low" },
+				{ 0x8C, "Transmission range not in neutral" },
+				{ 0x8D, "Transmission range not in gear" },
+				{ 0x8F, "Brake switch(es) not closed (brake pedal not pressed or not applied)" },
+				{ 0x90, "Shifter lever not in park" },
+				{ 0x91, "Torque converter clutch locked" },
+				{ 0x92, "Voltage too high" },
+				{ 0x93, "Voltage too low" },
+				{ 0x94, "Resource temporarily not available" },
+				{ 0xF0, StringTable.nf(7589) },
+				{ 0xF1, StringTable.nf(7620) },
+				{ 0xF2, StringTable.nf(7661) },
+				{ 0xF3, StringTable.nf(7691) },
+				{ 0xF4, StringTable.nf(7722) },
+				{ 0xF5, StringTable.nf(7771) }
 			};
 		}
 
@@ -545,6 +544,7 @@ namespace welsaLix.Protocols
 			}
 			if (isoTpMessage.Payload[1] != pid)
 			{
+				ObdError.ErrorType = IsoTpError.ErrorCategory.IsotpInvalidResponseFormat;
 				ObdError.Description = $"Expected response PID ({isoTpMessage.Payload[1]}) equal Request PID ({pid}).";
 				return false;
 			}
@@ -582,6 +582,7 @@ namespace welsaLix.Protocols
 			int num = (isoTpMessage.Payload.Length - 2) / 2;
 			if (isoTpMessage.Payload[1] != num)
 			{
+				ObdError.ErrorType = IsoTpError.ErrorCategory.IsotpInvalidResponseFormat;
 				ObdError.Description = $"Expected DTC count ({num}) equal PayloadLength ({isoTpMessage.Payload[1]})";
 				return false;
 			}
@@ -628,6 +629,7 @@ namespace welsaLix.Protocols
 			int num = (isoTpMessage.Payload.Length - 2) / 2;
 			if (isoTpMessage.Payload[1] != num)
 			{
+				ObdError.ErrorType = IsoTpError.ErrorCategory.IsotpInvalidResponseFormat;
 				ObdError.Description = $"Expected DTC count ({num}) equal PayloadLength ({isoTpMessage.Payload[1]})";
 				return false;
 			}
@@ -691,7 +693,7 @@ namespace welsaLix.Protocols
 			ServiceResponse serviceResponse;
 			do
 			{
-				error = IsoTp.ReadMessage(ref rxMessage, (uint)Timeout);
+				error = IsoTp.ReadMessage(out rxMessage, (uint)Timeout);
 				if (error != 0)
 				{
 					ObdError.ErrorType = IsoTpError.ErrorCategory.Isotp;

@@ -44,7 +44,7 @@ internal class ServiceResponse {
         IsValidFormat = true;
 
         if ( message[byte.MinValue] == 0x7F ) {
-            if ( message.Length != 4 ) {
+            if ( message.Length < 3 ) {
                 IsValidFormat = false;
                 return;
             }

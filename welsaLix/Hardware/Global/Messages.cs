@@ -54,7 +54,7 @@ namespace welsaLix.Hardware.Global
             FormatByteOnly = Iso14230_NoLenNoAddress,
             Raw = RawMessage,
             PayloadOnly = RawMessage,
-            None = 100,
+            None = Iso14230,           // unset (KwpOverKline before FastInit): reads any ISO 14230 header
         }
 
         public FormatSpecification Specification { get; set; }

@@ -30,6 +30,15 @@ namespace welsaLix.Protocols
 
             [Description("A .NET exception was raised.")]
             Exception = 255,
+
+            // the names each protocol class uses, by role (ObdOverCan / KwpOverCAN / CustomOverCAN / KwpOverKline)
+            None = NoError,
+            Isotp = ToolError, IsotpLayerUnknowError = ToolError, CAN = ToolError, Hardware = ToolError,
+            IsotpUnknownMessage = KwpUdsInvalidFormat, WrongResponseFormat = KwpUdsInvalidFormat, PartialResponseIsotp = KwpUdsInvalidFormat, Timeout = KwpUdsInvalidFormat,
+            IsotpUnknownService = KwpUdsServiceMismatch, UnexpectedServiceResponse = KwpUdsServiceMismatch, WrongService = KwpUdsServiceMismatch, Format = KwpUdsServiceMismatch,
+            IsotpNegativeResponse = KwpUdsNegativeResponse, KwpErrorMessage = KwpUdsNegativeResponse, NegativeResponseIsotp = KwpUdsNegativeResponse, Negative = KwpUdsNegativeResponse,
+            IsotpInvalidResponseFormat = KwpUdsInvalidPayload, WrongResponseLength = KwpUdsInvalidPayload, PositiveResponseEmpty = KwpUdsInvalidPayload, NotRequested = KwpUdsInvalidPayload,
+            IsotpResponseParsing = Exception, LibraryError = Exception, BadFormatIsossageTpM = Exception, Internal = Exception,
         }
         // MEMBERS--------------------------------------------------------------------------------
         private string _function = string.Empty;

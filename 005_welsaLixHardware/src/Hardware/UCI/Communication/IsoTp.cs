@@ -102,6 +102,13 @@ namespace welsaLix.Hardware.UCI.Communication
             // names of Initialization (General.SoftwareReset)
             STmin = SEPARATION_TIME_RX, BlockSize = BLOCK_SIZE_RX,
             RemainingBytesTimeout = 0x3C, BcTimeout = 0x3D, BsTimeout = 0x3E, FlowControlSendMode = 0x3F,
+
+            // names of the 008 protocol stacks: ObdOverCan, KwpOverCAN, CustomOverCAN; IsoTpSoftware (by what its switch sets)
+            Baudrate = BAUDRATE, BaudRate = BAUDRATE, BaudrateValue = BAUDRATE, EnableFlowControlFilter = FlowControlSendMode,
+            StMinValue = SEPARATION_TIME_RX, SeparationTime = SEPARATION_TIME_RX, StMinForceValue = TX_STmax_user, TimeoutAss = TX_STmax_user,
+            CAN_BS = PAD_ENABLE, CAN_RX_ID_STMIN_TIME = SEPARATION_TIME_RX, CAN_RX_ID = BAUDRATE, RX_FLOW_CONTROL_TIME = SEPARATION_TIME_TX,
+            RX_BLOCK_SIZE = BLOCK_SIZE_RX, CAN_STMIN = TX_STmax_user, CAN_STMIN_TX = TX_STmin_user_100us, CAN_BS_TX = ISO15765_BLOCK_SIZE_TX,
+            CAN_WFT_MAX = ISO15765_WFT_MAX,
         }
 
         public enum TargetStack : byte
@@ -113,6 +120,15 @@ namespace welsaLix.Hardware.UCI.Communication
         }
 
         public const uint ERR_OK = 0;
+
+        /// <summary>STmin (ms) the 008 stacks configure by default (CustomOverCAN sets 3).</summary>
+        public const uint DefaultStMin = 3;
+
+        /// <summary>Return codes of the ISO-TP reads: nothing received in time = J2534 ERR_BUFFER_EMPTY.</summary>
+        public enum EIsoTpReturn : uint
+        {
+            StMinOrRxTimeout = 0x10,
+        }
 
         #endregion
 

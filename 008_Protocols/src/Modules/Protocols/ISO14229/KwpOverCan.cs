@@ -269,8 +269,8 @@ namespace welsaLix.Protocols
 
             if (cleanRxBuffer == true)
             {
-                Hardware.UCI.Communication.IsoTp.ClearRxBuffer(0);
-                Hardware.UCI.Communication.IsoTp.ClearTxBuffer(0);
+                Hardware.UCI.Communication.IsoTp.ClearRxBuffer((byte)0);
+                Hardware.UCI.Communication.IsoTp.ClearTxBuffer((byte)0);
             }
 
             Timeout = timeout;
@@ -589,11 +589,6 @@ namespace welsaLix.Protocols
             // Assign payload
             txMessage.Payload = payload.ToArray();
 
-            if (!SendRawCommand(messageTransmissionParameters, txMessage, out rxMessage))
-            {
-                return false;
-            }
-
             return SendRawCommand(messageTransmissionParameters, txMessage, out rxMessage);
         }
 
@@ -829,7 +824,7 @@ namespace welsaLix.Protocols
                 (byte)KwpDiagnosticService.ReadDataByCommonIdentifier,
             };
 
-            payload.AddRange(Helper.ValueToByte(recordCommonIdentifier, 2));
+            payload.AddRange(Hardware.Global.Helper.ValueToByte(recordCommonIdentifier, 2));
 
 
             // Assign payload
@@ -897,8 +892,8 @@ namespace welsaLix.Protocols
                 (byte)KwpDiagnosticService.ReadMemoryByAddress
             };
 
-            payload.AddRange(Helper.ValueToByte(memoryAddress, memoryAddressSize));
-            payload.AddRange(Helper.ValueToByte(memorySize, memorySizeSize));
+            payload.AddRange(Hardware.Global.Helper.ValueToByte(memoryAddress, memoryAddressSize));
+            payload.AddRange(Hardware.Global.Helper.ValueToByte(memorySize, memorySizeSize));
             txMessage.Payload = payload.ToArray();
 
             // --> Performs service 
@@ -1738,7 +1733,7 @@ namespace welsaLix.Protocols
             for (int retryCount = 0; ; retryCount++)
             {
                 // Attempt reception
-                errorCode = ExtendedMode ? Hardware.UCI.Communication.IsoTp.ReadExtMessage(ref rxMessage, (uint)(retryCount == 0 ? FirstTimeout : Timeout)) : Hardware.UCI.Communication.IsoTp.ReadMessage(ref rxMessage, (uint)(retryCount == 0 ? FirstTimeout : Timeout));
+                errorCode = ExtendedMode ? Hardware.UCI.Communication.IsoTp.ReadExtMessage(out rxMessage, (uint)(retryCount == 0 ? FirstTimeout : Timeout)) : Hardware.UCI.Communication.IsoTp.ReadMessage(out rxMessage, (uint)(retryCount == 0 ? FirstTimeout : Timeout));
 
                 if (errorCode != 0)
                 {

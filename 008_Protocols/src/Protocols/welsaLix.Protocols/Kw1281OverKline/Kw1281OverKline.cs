@@ -66,7 +66,7 @@ namespace welsaLix.Protocols
 
             do
             {
-                if (UART_KLINE.ReadRawBytes(ref uartMessage, toMS) == 0)
+                if (UART_KLINE.ReadRawBytes(out uartMessage, toMS) == 0)
                 {
                     rxRawByte = uartMessage.Payload[0];
                     Result = true;
@@ -93,7 +93,7 @@ namespace welsaLix.Protocols
             do
             {
                 //Check if Receive Bytes
-                if (UART_KLINE.ReadRawBytes(ref uartMessage, toMS) == 0)
+                if (UART_KLINE.ReadRawBytes(out uartMessage, toMS) == 0)
                 {
                     //Buffer received correctly
                     rxByteBuffer.AddRange(uartMessage.Payload);

@@ -1217,7 +1217,7 @@ namespace welsaLix.Protocols {
             ServiceResponse KwpResponse;
 
             do {
-                errorCode = UART.ReadMessage(ref isoTpMessage, Specification, (uint)Timeout);
+                errorCode = UART.ReadMessage(out isoTpMessage, Specification, (uint)Timeout);
                 
                 if (errorCode != 0) {
                     KwpError.ErrorType = IsoTpError.ErrorCategory.Hardware;

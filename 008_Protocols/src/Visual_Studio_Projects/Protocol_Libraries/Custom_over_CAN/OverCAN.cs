@@ -1,5 +1,6 @@
 using welsaLix.Hardware.Global;
 using welsaLix.Hardware.UCI;
+using Communication = welsaLix.Hardware.UCI.Communication;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -315,7 +316,7 @@ namespace welsaLix.Protocols
             ServiceResponse serviceResponse;
             do
             {
-                readError = this.ExtendedMode ? Communication.IsoTp.ReadExtMessage(ref response, (uint)(IsoTp_FirstTimeoutUsed == 0 ? this.FirstTimeout : this.Timeout)) : Communication.IsoTp.ReadMessage(ref response, (uint)(IsoTp_FirstTimeoutUsed == 0 ? this.FirstTimeout : this.Timeout));
+                readError = this.ExtendedMode ? Communication.IsoTp.ReadExtMessage(out response, (uint)(IsoTp_FirstTimeoutUsed == 0 ? this.FirstTimeout : this.Timeout)) : Communication.IsoTp.ReadMessage(out response, (uint)(IsoTp_FirstTimeoutUsed == 0 ? this.FirstTimeout : this.Timeout));
                 if (readError != 0U)
                 {
                     this.CustomError.ErrorType = IsoTpError.ErrorCategory.CAN;

@@ -214,7 +214,7 @@ public class IsoTpSoftware
                 }
             case IsoTp.Parameter.CAN_RX_ID:
                 {
-                    if (CAN.GetConfiguration(CAN.Parameter.BITRATE, ref value, RAW_CAN_BUS) != 0)
+                    if (CAN.GetConfiguration(CAN.Parameter.BITRATE, out value, RAW_CAN_BUS) != 0)
                     {
                         last_error = "GetConfiguration ERROR: Unable getting bitrate for CAN bus " + RAW_CAN_BUS + StringTable.nf(21150);
                         last_error += ErrorType.GetLastHardwareErrorDescription();
@@ -617,7 +617,7 @@ public class IsoTpSoftware
                 return;
             }
         }
-        while (CAN.ReadMessageNoTimeout(ref M, (uint)NumericConstants.nj(7), RAW_CAN_BUS) == 0)
+        while (CAN.ReadMessageNoTimeout(out M, (uint)NumericConstants.nj(7), RAW_CAN_BUS) == 0)
         {
             ProcessRxMessage(M);
         }

@@ -188,7 +188,8 @@ namespace welsaLix.Hardware.UCI.Communication
             /// <summary>
             /// Represents TX_RETRY_DELAY_100us.
             /// </summary>
-            TX_RETRY_DELAY_100us = 0x09
+            TX_RETRY_DELAY_100us = 0x09,
+            BITRATE = BAUDRATE, // name of 008 IsoTpSoftware
         };
 
         /// <summary>

@@ -46,7 +46,9 @@ namespace welsaLix.Hardware.UCI.Communication
             Allow_tx = 3,
             Allow_tx_by_ISR = 3,
             interbyte_us = 4,
-            us_interbyte = 4
+            us_interbyte = 4,
+            // names of the 008 K-line stacks (KwpOverKline, Kw1281OverKline)
+            Baudrate = BAUDRATE, BAUD = BAUDRATE, InterBytesTimeout = interbyte_us, FastInitTime = 5
         }
 
         /// <summary>
