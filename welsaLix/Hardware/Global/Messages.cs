@@ -26,6 +26,15 @@ namespace welsaLix.Hardware.Global
         public bool Padding;
         public byte[] Payload;
 
+        /// <summary>An empty message (a read that got nothing leaves this, 008 CustomOverCAN reads its length).</summary>
+        public IsoTpMessage()
+        {
+            Identifier = 0;
+            ExtendedIdentifier = 0;
+            Padding = false;
+            Payload = new byte[0];
+        }
+
         public IsoTpMessage(uint identifier, byte[] payload, bool padding)
         {
             Identifier = identifier;
@@ -47,11 +56,11 @@ namespace welsaLix.Hardware.Global
             Iso14230_NoLenNoAddress,
             TurbanSpec,
             RawMessage,
-            // names of the 008 protocol stacks (KwpOverKline.SetSpecification 1139-1146)
-            SrcTgtBytes = Iso14230_LenAddress,
-            LengthByte = Iso14230_LenNoAddress,
-            DefaultKWP = Iso14230_NoLenAddress,
-            FormatByteOnly = Iso14230_NoLenNoAddress,
+            // names of the 008 protocol stacks (KwpOverKline.SetSpecification 1139-1146; "Len" of the 005 names = length in the format byte)
+            SrcTgtBytes = Iso14230_NoLenAddress,
+            LengthByte = Iso14230_NoLenNoAddress,
+            DefaultKWP = Iso14230_LenAddress,
+            FormatByteOnly = Iso14230_LenNoAddress,
             Raw = RawMessage,
             PayloadOnly = RawMessage,
             None = Iso14230,           // unset (KwpOverKline before FastInit): reads any ISO 14230 header

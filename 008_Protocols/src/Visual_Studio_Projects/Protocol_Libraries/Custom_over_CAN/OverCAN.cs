@@ -336,7 +336,7 @@ namespace welsaLix.Protocols
                 else if ((int)service != (int)serviceResponse.Service)
                 {
                     this.CustomError.ErrorType = IsoTpError.ErrorCategory.WrongService;
-                    this.CustomError.Description = "(Expected " + serviceResponse.Service.ToString("X2") + ", receive " + service.ToString("X2");
+                    this.CustomError.Description = "(Expected " + service.ToString("X2") + ", receive " + serviceResponse.Service.ToString("X2");
                     this.CustomStopwatch.Stop();
                     return false;
                 }

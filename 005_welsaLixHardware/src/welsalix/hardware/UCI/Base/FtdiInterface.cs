@@ -1306,6 +1306,11 @@ namespace welsaLix.Hardware.UCI.Base
             {
                 return ret;
             }
+            if (TimeoutValue == 0)
+            {
+                thisResponseData.Data = new byte[0]; // timeout 0: sent without waiting for the answer (008 CustomOverCAN)
+                return ret;
+            }
 
             //Extract UCI response
             ret = ItoHardwareUci_ExtractUciResponseFromRawMessage(lastReceivedPayload, out thisResponseData);
