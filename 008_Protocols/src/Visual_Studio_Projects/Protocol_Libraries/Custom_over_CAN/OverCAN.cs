@@ -1,5 +1,6 @@
 using welsaLix.Hardware.Global;
 using welsaLix.Hardware.UCI;
+using Communication = welsaLix.Hardware.UCI.Communication;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -315,7 +316,7 @@ namespace welsaLix.Protocols
             ServiceResponse serviceResponse;
             do
             {
-                readError = this.ExtendedMode ? Communication.IsoTp.ReadExtMessage(ref response, (uint)(IsoTp_FirstTimeoutUsed == 0 ? this.FirstTimeout : this.Timeout)) : Communication.IsoTp.ReadMessage(ref response, (uint)(IsoTp_FirstTimeoutUsed == 0 ? this.FirstTimeout : this.Timeout));
+                readError = this.ExtendedMode ? Communication.IsoTp.ReadExtMessage(out response, (uint)(IsoTp_FirstTimeoutUsed == 0 ? this.FirstTimeout : this.Timeout)) : Communication.IsoTp.ReadMessage(out response, (uint)(IsoTp_FirstTimeoutUsed == 0 ? this.FirstTimeout : this.Timeout));
                 if (readError != 0U)
                 {
                     this.CustomError.ErrorType = IsoTpError.ErrorCategory.CAN;
@@ -335,7 +336,7 @@ namespace welsaLix.Protocols
                 else if ((int)service != (int)serviceResponse.Service)
                 {
                     this.CustomError.ErrorType = IsoTpError.ErrorCategory.WrongService;
-                    this.CustomError.Description = "(Expected " + serviceResponse.Service.ToString("X2") + ", receive " + service.ToString("X2");
+                    this.CustomError.Description = "(Expected " + service.ToString("X2") + ", receive " + serviceResponse.Service.ToString("X2");
                     this.CustomStopwatch.Stop();
                     return false;
                 }
