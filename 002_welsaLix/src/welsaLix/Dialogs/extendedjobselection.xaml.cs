@@ -5,7 +5,6 @@ namespace welsaLix
     using System.Windows.Controls;
     using System.Windows.Input;
     using welsaLix.Tools;
-    using welsaLix.CommonFrontend.Helpers;
     using welsaLix.ViewModels;
     using Microsoft.Win32;
 

@@ -160,7 +160,7 @@ namespace welsaLix.ViewModels
                 return false;
             }
 
-            if (CAN.SetConfiguration(CAN.Parameter.Baudrate, baudrate) != 0)
+            if (CAN.SetConfiguration(CAN.Parameter.BAUDRATE, baudrate) != 0)
             {
                 this.StrLoggerError = "SetConfigurationError";
                 return false;

@@ -1,5 +1,4 @@
 using System.ComponentModel;
-using welsaLix.Database.Models;
 
 namespace welsaLix.ViewModels
 {
@@ -21,7 +20,9 @@ namespace welsaLix.ViewModels
       Datalogging,      // 5
       Emulator,
       Viewer,
-      FirmwareUpdate
+      FirmwareUpdate,
+      ActiveAuthentication,   // waiting for the licence and the database (App's first page)
+      Logger = Datalogging
     }
 
     #endregion
@@ -63,6 +64,7 @@ namespace welsaLix.ViewModels
       switch (_pageMode)
       {
         case PageMode.Idle:   // Index is zero to be the default state
+        case PageMode.ActiveAuthentication:
           IsLoggerButtonVisible = false;
           IsOpenFileButtonVisible = false;
           IsHelpButtonVisible = false;

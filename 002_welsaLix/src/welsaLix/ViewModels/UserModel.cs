@@ -4,11 +4,8 @@ using System.IO;
 using System.Windows;
 using System.Windows.Forms;
 using welsaLix.Database;
-using welsaLix.Database.Models;
-using welsaLix.Session;
 using welsaLix.Tools;
 using welsaLixChartLib;
-using welsaLixEmulator.ViewModels;
 
 namespace welsaLix.ViewModels
 {

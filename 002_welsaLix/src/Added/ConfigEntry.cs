@@ -1,0 +1,4 @@
+/// <summary>An entry of the CCP configuration (ConfigHolder); the first commit names the type only.</summary>
+internal class ConfigEntry
+{
+}
