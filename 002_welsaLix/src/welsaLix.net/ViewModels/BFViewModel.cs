@@ -6,7 +6,6 @@ using welsaLix.Hardware.UCI.Base;
 using welsaLix.Logger;
 using welsaLix.Protocols.Helper;
 using welsaLix.Tools.Ini;
-using welsaLix.Tools.Operations;
 using welsaLix.Tools.Parameters;
 using welsaLix.Tools.Server;
 using welsaLix.Worker;
@@ -143,7 +142,7 @@ namespace welsaLix.ViewModels
 
             if (messageBoxResult == MessageBoxResult.Yes)
             {
-                Process.Start(Profile.License.download_url);
+                Process.Start(new ProcessStartInfo(Profile.License.download_url) { UseShellExecute = true });
             }
         }
 
