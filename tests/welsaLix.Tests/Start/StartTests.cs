@@ -80,19 +80,18 @@ namespace welsaLix.Tests.Start
             var worker = new BackgroundProtocolWork();
             worker.Init();
             var busy = new List<bool>();
-            var changed = new List<string>();
-            worker.PropertyChanged += (s, e) => { lock (changed) { changed.Add(e.PropertyName); if (e.PropertyName == "IsWorkerBusy") busy.Add(worker.IsWorkerBusy); } };
+            worker.PropertyChanged += (s, e) => { if (e.PropertyName == "IsWorkerBusy") lock (busy) busy.Add(worker.IsWorkerBusy); };
             var go = new ManualResetEventSlim();
             var done = new ManualResetEventSlim();
             worker.PropertyChanged += (s, e) => { if (e.PropertyName == "IsWorkerBusy" && !worker.IsWorkerBusy) done.Set(); };
 
-            Assert.True(worker.RunOperation(w => { w.ReportProgress(-1, "erasing"); w.ReportProgress(40, "writing"); go.Wait(); return 3; }));
+            var step = new ManualResetEventSlim();
+            Assert.True(worker.RunOperation(w => { w.ReportProgress(-1, "erasing"); step.Wait(); w.ReportProgress(40, "writing"); go.Wait(); return 3; }));
             Assert.True(worker.IsWorkerBusy);
             Assert.False(worker.RunOperation(w => 0));
-            SpinWait.SpinUntil(() => worker.OperationProgressPercentage == 40, 5000);
-            Assert.Equal(40, worker.OperationProgressPercentage);
-            Assert.False(worker.IsOperationProgressIntermediate);
-            lock (changed) { Assert.Contains("IsOperationProgressIntermediate", changed); }
+            Assert.True(SpinWait.SpinUntil(() => worker.IsOperationProgressIntermediate, 5000));
+            step.Set();
+            Assert.True(SpinWait.SpinUntil(() => worker.OperationProgressPercentage == 40 && !worker.IsOperationProgressIntermediate, 5000));
 
             go.Set();
             Assert.True(done.Wait(5000));
