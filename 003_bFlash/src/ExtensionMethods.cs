@@ -1,4 +1,3 @@
-using ASAP2;
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
@@ -26,7 +25,7 @@ namespace welsaLix.Common {
 		/// Returns the URI path for a resource.
 		/// USE this.GetType().Assembly;
 		/// </summary>
-		public static string GetResourceUri(Assembly assembly, string resource) => "pack://application:,,,/" + assembly.GetName().Name + ";component/" + resource;
+		public static string GetResourceUri(this Assembly assembly, string resource) => "pack://application:,,,/" + assembly.GetName().Name + ";component/" + resource;
 
 		#endregion
 
@@ -203,7 +202,7 @@ namespace welsaLix.Common {
 		/// </summary>
 		/// <param name="hBitmap"></param>
 		/// <returns></returns>
-		public static FormatConvertedBitmap GetFormatedBitmapSource(IntPtr hBitmap) {
+		public static FormatConvertedBitmap GetFormatedBitmapSource(this IntPtr hBitmap) {
 			var formattedBitmapSource = new FormatConvertedBitmap();
 			formattedBitmapSource.BeginInit();
 			formattedBitmapSource.Source = GetBitmapSource(hBitmap);
@@ -270,7 +269,7 @@ namespace welsaLix.Common {
 			return colorInt;
 		}
 
-		public static Color ColorFromInt(int value) {
+		public static Color ColorFromInt(this int value) {
 			var bytes = BitConverter.GetBytes(value);
 			return Color.FromArgb(bytes[0], bytes[1], bytes[2], bytes[3]);
 		}

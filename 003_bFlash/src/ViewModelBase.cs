@@ -11,6 +11,16 @@ namespace welsaLix.Common {
 		public event PropertyChangedEventHandler PropertyChanged;
 		public void OnPropertyChanged(string property) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(property));
 
+		/// <summary>Sets the field to the value; true (and PropertyChanged if notify) when it changed.</summary>
+		protected internal bool SetValue<T>(string property, ref T field, T value, bool notify = true) {
+			if (System.Collections.Generic.EqualityComparer<T>.Default.Equals(field, value))
+				return false;
+			field = value;
+			if (notify)
+				OnPropertyChanged(property);
+			return true;
+		}
+
 		#endregion
 
 		/// <summary>

@@ -18,7 +18,7 @@ namespace welsaLix.Tools.Interaction
         /// <summary>Remote API address; unless set, the one server setting (Common.ServerPath).</summary>
         public static string RemoteApiUrl
         {
-            get { return remoteApiUrl ?? Common.ServerPath; }
+            get { return remoteApiUrl ?? Server.Common.ServerPath; }
             set { remoteApiUrl = value; }
         }
 

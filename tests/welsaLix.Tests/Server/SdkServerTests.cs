@@ -111,7 +111,7 @@ namespace welsaLix.Tests.Server
             fixture.SignIn();
 
             Assert.Equal(0, welsaLix.Tools.Server.Help.GetHelpToken("VAG", "Bosch", "EDC17C46", "TC1796", "OBD", out string link));
-            Assert.Matches("^" + Common.BaseHelpPath + "\\?token=[0-9a-f]{32}&bg=VAG&s=Bosch&cu=EDC17C46&p=TC1796&m=OBD$", link);
+            Assert.Matches("^" + welsaLix.Tools.Server.Common.BaseHelpPath + "\\?token=[0-9a-f]{32}&bg=VAG&s=Bosch&cu=EDC17C46&p=TC1796&m=OBD$", link);
         }
 
         [Theory]

@@ -155,7 +155,7 @@ namespace welsaLix.Common.LoggerCtrls
             {
                 foreach (int index in pair.Value)
                 {
-                    ProjectStore.MGauge gauge = Group.Gauges.FirstOrDefault(g => g.A2LRef == pair.Key && g.Index == index);
+                    ProjectStore.MGauge gauge = Group.Gauges.FirstOrDefault(g => g.A2LRef == pair.Key.Name && g.Index == index);
                     if (gauge == null)
                     {
                         gauge = new ProjectStore.MGauge(GaugeType.Text, pair.Key, index, 0);

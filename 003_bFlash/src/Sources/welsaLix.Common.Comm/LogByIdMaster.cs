@@ -1,4 +1,5 @@
 using welsaLix.Hardware;
+using ProgressEventArgs = bravelia.Helpers.ProgressArgs;
 using bravelia.ASAP2;
 using bravelia.ASAP2.WELSALIX;
 using bravelia.Comm.CAN;

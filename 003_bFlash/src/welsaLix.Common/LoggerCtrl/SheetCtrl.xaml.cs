@@ -140,8 +140,8 @@ namespace welsaLix.Common.LoggerCtrls
         {
             foreach (GroupCtrl groupCtrl in pnlGroups.Children)
             {
-                groupCtrl.RaisePropertyChanged("IDC_COMMAND_MOVEUP");
-                groupCtrl.RaisePropertyChanged("IDC_COMMAND_MOVEDOWN");
+                groupCtrl.RaisePropertyChanged(nameof(GroupCtrl.VisibilityMoveUp));
+                groupCtrl.RaisePropertyChanged(nameof(GroupCtrl.VisibilityMoveDown));
             }
         }
 

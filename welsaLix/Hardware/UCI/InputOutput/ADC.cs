@@ -53,6 +53,27 @@ namespace welsaLix.Hardware.UCI.InputOutput
             GlobalPropertyChanged?.Invoke(null, new PropertyChangedEventArgs(nameof(VoltageArray)));
             return 0;
         }
+
+        /// <summary>A single measuring point (welsaLixCAN): the channel it is read from.</summary>
+        public enum Position
+        {
+            /// <summary>Supply at the diagnostic jack (bench or vehicle battery).</summary>
+            VJACK = ChannelGroup.CIRCUIT_ADC1_VOLTAGE__VJACK,
+            /// <summary>Supply at the control unit.</summary>
+            VCU = ChannelGroup.CIRCUIT_ADC1_VOLTAGE__VCU,
+        }
+
+        /// <summary>Reads all channels and gives the one at the position, in mV.</summary>
+        public static uint GetAdcVoltage(Position position, out uint voltage)
+        {
+            voltage = 0;
+            uint ret = UpdateAllVoltage();
+            if (ret == 0)
+            {
+                voltage = (uint)VoltageArray[(int)position];
+            }
+            return ret;
+        }
     }
 
     public class GPIO
@@ -82,6 +103,18 @@ namespace welsaLix.Hardware.UCI.InputOutput
         public static uint SetVoltage(Position position, Voltage voltage)
         {
             return FtdiInterface.SendAndWaitResponse(1, FtdiInterface.CommandResponseByte.GPIO_RAW_SET_LEVEL, new byte[] { (byte)position, (byte)voltage }, out _, 500);
+        }
+
+        /// <summary>Powers the target up through the supply PWM, ramping over rampLength ms (POWER_SUPPLY_PWM).</summary>
+        public static uint PowerTargetPwm(uint rampLength)
+        {
+            return FtdiInterface.SendAndWaitResponse(1, FtdiInterface.CommandResponseByte.POWER_SUPPLY_PWM, Helper.ValueToByte(rampLength, 4), out _, 500);
+        }
+
+        /// <summary>Switches the target supply relay (POWER_SUPPLY_SET).</summary>
+        public static uint SetRelay(bool on)
+        {
+            return FtdiInterface.SendAndWaitResponse(1, FtdiInterface.CommandResponseByte.POWER_SUPPLY_SET, new byte[] { (byte)(on ? 1 : 0) }, out _, 500);
         }
     }
 }
