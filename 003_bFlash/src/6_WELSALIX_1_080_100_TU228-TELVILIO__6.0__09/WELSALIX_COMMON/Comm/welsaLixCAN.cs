@@ -19,13 +19,13 @@ namespace welsaLix.Common.Comm
         private string channelName;
         private bool useCanFd;
         private volatile bool isOpen;
-        private readonly Control control;
+        private readonly object control;
         private bool useBenchMode;
         private DebugLog log;
         private readonly IList<DAQMeasurement> failedMeasurements = new List<DAQMeasurement>();
         private double currentRate = ResourceRegistry.rp(0);
 
-        public welsaLixCAN(Control ctrl)
+        public welsaLixCAN(object ctrl)
         {
             this.control = ctrl;
         }
