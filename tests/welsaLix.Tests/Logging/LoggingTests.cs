@@ -81,6 +81,8 @@ namespace welsaLix.Tests.Logging
                 new byte[] { 0, 0, 0x07, 0xE8, 1, 0, 0, (byte)payload.Length }.Concat(payload).ToArray());
         }
 
+        private static byte[] Bytes(string hex) => hex.Split('-').Select(h => System.Convert.ToByte(h, 16)).ToArray();
+
         private static List<string> Requests() => UciDevice.Received()
             .Where(c => c.Code == (ushort)FtdiInterface.CommandResponseByte.ISOTP_A_TX)
             .Select(c => BitConverter.ToString(c.Payload.Skip(8).ToArray())).ToList();
@@ -96,7 +98,7 @@ namespace welsaLix.Tests.Logging
             var config = project.getNode<WELSALIX_LOG_BY_ADDRESS>(true);
             adrMaster = new LogByAdrMaster(Open(config), config);
             Reply(0x7E, 0x00);
-            Assert.True(adrMaster.Connect(), adrMaster.LastUDSError + " | " + string.Join(" ", UciDevice.Received().Select(c => c.Code.ToString("X4") + ":" + BitConverter.ToString(c.Payload))));
+            Assert.True(adrMaster.Connect());
             return adrMaster;
         }
 
@@ -147,31 +149,26 @@ namespace welsaLix.Tests.Logging
             Assert.Equal(1000.0, Phys(idMaster, Meas(project, "Speed")));
         }
 
-        public static IEnumerable<object[]> SeedCases => new[]
-        {
-            new object[] { new byte[] { 0x67, 0x01, 0x12, 0x00 }, new byte[] { 0x67, 0x02 }, UnlockResult.No, "27-02-24-34" },
-            new object[] { new byte[] { 0x67, 0x03, 0x12, 0x00 }, null, UnlockResult.SeedError, null },       // seed of another level
-            new object[] { new byte[] { 0x67, 0x01, 0x00, 0x00 }, null, UnlockResult.No, null },              // already unlocked
-            new object[] { new byte[] { 0x67, 0x01, 0x12, 0x00, 0x00 }, null, UnlockResult.CalcFailed, null }, // 3-byte seed
-            new object[] { new byte[] { 0x67, 0x01, 0x12, 0x00 }, new byte[] { 0x7F, 0x27, 0x35 }, UnlockResult.KeyError, "27-02-24-34" },
-        };
-
         [Theory]
-        [MemberData(nameof(SeedCases))]
-        public void SecurityAccess_SendsSeedPlusInputAsKey(byte[] seedReply, byte[] keyReply, UnlockResult expected, string key)
+        [InlineData("67-01-12-00", "67-02", "No", "27-02-24-34")]
+        [InlineData("67-03-12-00", null, "SeedError", null)]                   // seed of another level
+        [InlineData("67-01-00-00", null, "No", null)]                          // already unlocked
+        [InlineData("67-01-12-00-00", null, "CalcFailed", null)]               // 3-byte seed
+        [InlineData("67-01-12-00", "7F-27-35", "KeyError", "27-02-24-34")]     // key refused
+        public void SecurityAccess_SendsSeedPlusInputAsKey(string seedReply, string keyReply, string expected, string key)
         {
             var project = Project("/begin WELSALIX_LOG_BY_ADDRESS " + Ecu +
                 " /begin BF_UNLOCK /begin BF_SECURITY_ACCESS Session 3 Level 1 Algorithm 1 InputValues 0x1234 /end BF_SECURITY_ACCESS /end BF_UNLOCK" +
                 " /end WELSALIX_LOG_BY_ADDRESS");
             var master = ConnectByAddress(project);
             Reply(0x50, 0x03);
-            Reply(seedReply);
+            Reply(Bytes(seedReply));
             if (keyReply != null)
-                Reply(keyReply);
+                Reply(Bytes(keyReply));
 
             master.configureMeasurements(new List<DAQMeasurement> { Meas(project, "Gear") });
 
-            Assert.Equal(expected, master.UnlockResult);
+            Assert.Equal(expected, master.UnlockResult.ToString());
             var sent = Requests();
             Assert.Equal(new[] { "3E-00", "10-03", "27-01" }, sent.Take(3));
             Assert.Equal(key, sent.Skip(3).FirstOrDefault(r => r.StartsWith("27-02")));
