@@ -66,8 +66,8 @@ namespace welsaLix.Common {
 				nudValue.Visibility	=	Visibility.Hidden;
 				//---
 				List<string>	values	=	new List<string>();
-				foreach (List<sRange> r in rtaba.Verbs.Values)
-					values.Add(r.ToString());
+				foreach (string r in rtaba.Verbs.Keys)
+					values.Add(r);
 				verbalItems			=	values.ToArray();
 				break;
 				}
