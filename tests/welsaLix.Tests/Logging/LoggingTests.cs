@@ -149,6 +149,31 @@ namespace welsaLix.Tests.Logging
             Assert.Equal(1000.0, Phys(idMaster, Meas(project, "Speed")));
         }
 
+        [Fact]
+        public void LogByIdentifier_DefinesOneDynamicDidForTheMeasurements()
+        {
+            var project = Project("/begin WELSALIX_LOG_BY_IDENTIFIER " + Ecu + " Service 0x22 DIDSize 2" +
+                " /begin BF_DYNAMIC_DID DefineDIDFmt CLEAR_PATCH DIDBase 0xF300 DIDCount 1 /end BF_DYNAMIC_DID /end WELSALIX_LOG_BY_IDENTIFIER");
+            var config = project.getNode<WELSALIX_LOG_BY_IDENTIFIER>(true);
+            idMaster = new LogByIdMaster(Open(config), config);
+            Reply(0x7E, 0x00);
+            Assert.True(idMaster.Connect());
+            Reply(0x62, 0xF4, 0x02, 0);                                    // each DID alone
+            Reply(0x62, 0xF4, 0x01, 0, 0);
+            Reply(0x6C, 0x03);                                             // clear the defined DIDs
+            Reply(0x6C, 0x01, 0xF3, 0x00);                                 // F300 = F401 (2 bytes) + F402 (1 byte)
+            Reply(0x6C, 0x01, 0xF3, 0x00);
+            idMaster.configureMeasurements(new[] { "Volt", "Gear" }.Select(n => Meas(project, n)).ToList());
+            Reply(0x62, 0xF3, 0x00, 0x01, 0xF4, 0x05);
+
+            Assert.True(idMaster.startMeasurements(false));
+
+            Assert.Equal(new[] { "22-F4-02", "22-F4-01", "2C-03", "2C-01-F3-00-F4-01-01-02", "2C-01-F3-00-F4-02-01-01", "22-F3-00" },
+                Requests().Skip(1).Take(6));
+            Assert.Equal(50.0, Phys(idMaster, Meas(project, "Volt")), 6);
+            Assert.Equal(5.0, Phys(idMaster, Meas(project, "Gear")));
+        }
+
         [Theory]
         [InlineData("67-01-12-00", "67-02", "No", "27-02-24-34")]
         [InlineData("67-03-12-00", null, "SeedError", null)]                   // seed of another level
