@@ -1,5 +1,4 @@
 using welsaLix.Common;
-using welsaLix.Common.A2LData;
 using welsaLix.Emulator.Properties;
 using bravelia.ASAP2;
 using bravelia.ASAP2.Values;

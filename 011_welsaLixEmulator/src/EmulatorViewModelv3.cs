@@ -1,5 +1,4 @@
 using welsaLix.Common;
-using welsaLix.Common.A2LData;
 using welsaLix.Emulator.Properties;
 using bravelia.ASAP2;
 using bravelia.ASAP2.Values;
@@ -128,8 +127,8 @@ namespace welsaLix.Emulator
 	        }
 		    else if (ctab is A2LCOMPU_TAB tab)
 		    {
-			    var range = tab.Values.FirstOrDefault(e => e.Value.Equals(txt));
-			    return range.Key;
+			    var range = tab.Values.FirstOrDefault(e => e.Value == double.Parse(txt, System.Globalization.CultureInfo.InvariantCulture));
+			    return range.Value;
 		    }
 		    else if (ctab is A2LCOMPU_VTAB_RANGE rg)
 		    {

@@ -1,5 +1,4 @@
 using welsaLix.Common;
-using welsaLix.Common.A2LData;
 using welsaLix.Emulator;
 using welsaLix.Emulator.Properties;
 using bravelia.ASAP2;
@@ -67,6 +66,10 @@ internal abstract class CharacteristicPaneViewModel : PaneViewModel
 	}
 
 	public abstract void RefreshValues(bool force = false);
+
+	public virtual void ResetOperatingPoint()
+	{
+	}
 
 	public override string ToString()
 	{

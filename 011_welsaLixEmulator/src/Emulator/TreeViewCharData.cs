@@ -99,7 +99,7 @@ namespace welsaLix.Emulator
                     }
                 }
 
-                if (_preselect.Contains(ch))
+                if (_preselect.Contains((A2LCHARACTERISTIC)ch))
                     checkedCharacteristics.Add(c);
             }
 

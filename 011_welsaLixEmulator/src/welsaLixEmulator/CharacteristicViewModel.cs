@@ -19,6 +19,8 @@ internal sealed class TabValueViewModel : CharacteristicPaneViewModel
             return this.value;
         }
     }
+
+    public override void RefreshValues(bool force = false) => this.value.ReloadValues(force);
 }
 
 internal sealed class SingleValueViewModel : CharacteristicPaneViewModel
@@ -37,6 +39,8 @@ internal sealed class SingleValueViewModel : CharacteristicPaneViewModel
             return this.value;
         }
     }
+
+    public override void RefreshValues(bool force = false) => this.value.ReloadValues(force);
 }
 
 internal sealed class DocumentChangeEventArgs : EventArgs

@@ -1,6 +1,7 @@
 using System.Collections.ObjectModel;
 using System.Windows.Media.Imaging;
 using System;
+using welsaLix.Common;
 using System.ComponentModel;
 using bravelia.ASAP2;
 

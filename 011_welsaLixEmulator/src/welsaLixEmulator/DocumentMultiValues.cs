@@ -133,6 +133,8 @@ namespace welsaLix.Emulator
             }
         }
 
+        public Visibility Visibility => this.View.Is3DViewHidden ? Visibility.Collapsed : Visibility.Visible;
+
         public bool AreValuesReadonly
         {
             get

@@ -68,10 +68,20 @@ namespace welsaLix.Emulator
             }
         }
 
+        /// <summary>Selects the next entry of the table; false at the last one.</summary>
+        internal bool OnUnitIncrement()
+        {
+            int i = System.Array.IndexOf(this.items, this.text);
+            if (i + 1 >= this.items.Length)
+                return false;
+            this.Text = this.items[i + 1];
+            return true;
+        }
+
         internal override void ReloadValues(bool bForce = false)
         {
             base.ReloadValues(bForce);
-            this.Text = this.workValue.toSingleValue();
+            base.SetValue<string>("Text", ref this.text, this.workValue.toSingleValue(), true);
         }
     }
 }

@@ -44,4 +44,14 @@ internal sealed class ViewModelValue : CharacteristicViewModel
             base.SetValue<string>("ValueStr", ref this.text, value, true);
         }
     }
+
+    /// <summary>Adds one unit (1.0) to the value; refused (false) when the result leaves the limits.</summary>
+    internal bool OnUnitIncrement()
+    {
+        double next = this.val + 1.0;
+        if (next < this.Minimum || next > this.Maximum)
+            return false;
+        this.Value = next;
+        return true;
+    }
 }

@@ -611,8 +611,11 @@ namespace welsaLix.Emulator
         }
 
         internal void ModifyValuesByValue(double modifyValue, bool percent, ModifyFuncByValue modifyFunc, IList<DataGridCellInfo> cells)
+            => this.ModifyCellValues(modifyValue, percent, modifyFunc, this.ToCellIndices(cells));
+
+        internal void ModifyCellValues(double modifyValue, bool percent, ModifyFuncByValue modifyFunc, List<int[]> idxs)
         {
-            this.workValue.modifyValue(modifyValue, percent, modifyFunc, this.ToCellIndices(cells));
+            this.workValue.modifyValue(modifyValue, percent, modifyFunc, idxs);
             CharacteristicValue.setValue(this.projectTag.WorkData, this.workValue);
             this.host.SetDataIsModified();
             this.ReloadValues();
@@ -773,13 +776,15 @@ namespace welsaLix.Emulator
             return changedValues;
         }
 
-        public bool RevertCells(IEnumerable<DataGridCellInfo> cells)
+        public bool RevertCells(IEnumerable<DataGridCellInfo> cells) => this.RevertCellValues(this.ToCellIndices(cells));
+
+        public bool RevertCellValues(List<int[]> idxs)
         {
             bool isModified = false;
 
-            foreach (DataGridCellInfo cell in cells)
+            foreach (int[] idx in idxs)
             {
-                cell.GetColRow(out int col, out int row);
+                int col = idx[0], row = idx[1];
                 if (((CellData)this.Table.Rows[row].ItemArray[col]).State == ChangedState.NoChange)
                 {
                     continue;

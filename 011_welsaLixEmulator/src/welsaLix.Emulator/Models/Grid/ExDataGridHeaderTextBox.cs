@@ -201,7 +201,7 @@ namespace welsaLix.Emulator
                     return;
                 if (!exDataGrid.TryGetHeaderInfo(this, out HeaderType headerType, out int index))
                     return;
-                changedState = documentMultiValues.Value.GetState((int)headerType - 1, index);
+                changedState = documentMultiValues.Value.GetChangedState((int)headerType - 1, index);
             }
             finally
             {

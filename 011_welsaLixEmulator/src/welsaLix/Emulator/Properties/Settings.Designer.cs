@@ -9,7 +9,7 @@ using bravelia.ASAP2;
 namespace welsaLix.Emulator.Properties
 {
 	[global::System.CodeDom.Compiler.GeneratedCode("Microsoft.VisualStudio.Editors.SettingsDesigner.SettingsSingleFileGenerator", "16.10.0.0")]
-	internal sealed class Settings : global::System.Configuration.ApplicationSettingsBase
+	internal sealed partial class Settings : global::System.Configuration.ApplicationSettingsBase
 	{
 		public static Settings Default
 		{
