@@ -55,6 +55,8 @@ namespace bravelia.ASAP2
     public enum CHAR_TYPE
     {
         NONE = 0,
+        /// <summary>Spelling of NONE in the emulator settings (FilterType default).</summary>
+        NotSet = NONE,
         VALUE = 1,
         ASCII = 2,
         VAL_BLK = 4,
