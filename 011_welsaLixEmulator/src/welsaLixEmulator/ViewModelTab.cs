@@ -27,7 +27,7 @@ namespace welsaLix.Emulator
                 List<string> list = new List<string>();
                 foreach (double num in values.Values)
                 {
-                    list.Add(num.ToString(CultureInfo.InvariantCulture));
+                    list.Add(num.ToString("F" + this.workValue.DecimalCount, CultureInfo.InvariantCulture));
                 }
                 this.items = list.ToArray();
                 return;

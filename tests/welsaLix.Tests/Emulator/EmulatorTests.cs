@@ -59,13 +59,14 @@ namespace welsaLix.Tests.Emulator
 
         [Theory]
         [InlineData("State", 2, "Error", "On", "On", 1)]           // verbal table: the verb's key
-        [InlineData("Gain", 10, "100.0", "400", "400.0", 20)]      // TAB_NOINTP: the table value's key, not key 0
+        [InlineData("Gain", 10, "100.0", "400.0", "400.0", 20)]      // TAB_NOINTP: the table value's key, not key 0
         public void TableValue_OpensWithoutWriting_AndWritesTheChosenEntry(string name, byte raw, string text, string choice, string shown, byte newRaw)
         {
             var ecu = Load(out var p);
             var address = Char(p, name).Address;
             var vm = new ViewModelTab(ecu, Char(p, name));
             Assert.Equal((text, raw, false), (vm.Text, Work(ecu, address, 1)[0], ecu.IsModified));
+            Assert.Contains(vm.Text, vm.Items);
 
             vm.Text = choice;
             Assert.Equal((newRaw, shown, true), (Work(ecu, address, 1)[0], vm.Text, ecu.IsModified));
