@@ -67,7 +67,8 @@ namespace welsaLix.Emulator
             }
         }
 
-        public bool IsConnectEnabled => memory != null && master != null && !isConnected;
+        /// <summary>Data loaded and not connected (the host then keeps the A2L fixed).</summary>
+        public bool IsConnectEnabled => memory != null && !isConnected;
 
         public bool IsDisconnectEnabled => isConnected;
 
@@ -148,7 +149,7 @@ namespace welsaLix.Emulator
         /// <summary>Connects the master; the editors then show live operating points.</summary>
         public bool Connect()
         {
-            if (!IsConnectEnabled)
+            if (!IsConnectEnabled || master == null)
                 return false;
             TransferProgressMax = 1;
             TransferProgressVal = 0;
@@ -234,7 +235,11 @@ namespace welsaLix.Emulator
             new DlgOptions(Window.GetWindow(this), Enumerable.Empty<SheetCtrl>(), data.Documents).ShowDialog();
         }
 
-        private void Connect_Click(object sender, RoutedEventArgs e) => Try(() => Connect());
+        private void Connect_Click(object sender, RoutedEventArgs e) => Try(() =>
+        {
+            if (!Connect())
+                this.ShowMessageBox(MessageBoxImage.Warning, master == null ? "No connection to the ECU is set up." : master.LastErrorText);
+        });
 
         private void Disconnect_Click(object sender, RoutedEventArgs e) => Try(Disconnect);
 
