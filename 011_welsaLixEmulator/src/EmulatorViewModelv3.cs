@@ -127,7 +127,7 @@ namespace welsaLix.Emulator
 	        }
 		    else if (ctab is A2LCOMPU_TAB tab)
 		    {
-			    var range = tab.Values.FirstOrDefault(e => e.Value == double.Parse(txt, System.Globalization.CultureInfo.InvariantCulture));
+			    var range = tab.Values.OrderBy(e => Math.Abs(e.Value - double.Parse(txt, System.Globalization.CultureInfo.InvariantCulture))).FirstOrDefault();
 			    return range.Value;
 		    }
 		    else if (ctab is A2LCOMPU_VTAB_RANGE rg)
