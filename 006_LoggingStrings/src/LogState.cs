@@ -22,7 +22,7 @@ internal class LogState
 		{
 			return publicLog;
 		}
-		private set
+		set
 		{
 			publicLog = value;
 		}

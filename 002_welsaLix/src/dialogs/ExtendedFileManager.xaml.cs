@@ -223,7 +223,7 @@ namespace welsaLix
             bool hasRestriction = cbxRestrictToSpecificSlave.IsChecked == true;
             List<string> slaves = new List<string>();
             slaves.Add(Helper.GetDeviceSerialNumber());
-            if (hasRestriction)
+            if (hasRestriction && cbxSlaves.SelectedItem != null)
             {
                 braviLin.Client.Sdk.IDevice device = cbxSlaves.SelectedItem as braviLin.Client.Sdk.IDevice;
                 slaves.Add(device.serial_number);
@@ -231,7 +231,7 @@ namespace welsaLix
             }
             else
             {
-                foreach (braviLin.Client.Sdk.IDevice device in Helper.GetSlaves())
+                foreach (braviLin.Client.Sdk.IDevice device in Helper.GetSlaves() ?? new List<braviLin.Client.Sdk.IDevice>())
                 {
                     slaves.Add(device.serial_number);
                 }
