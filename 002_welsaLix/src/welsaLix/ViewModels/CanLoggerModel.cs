@@ -83,6 +83,9 @@ namespace welsaLix.ViewModels
         }
 
 
+        /// <summary>Runs an update of the lists the view shows: on the application's dispatcher (without a window, the caller's own).</summary>
+        public Action<Action> Dispatch { get; set; } = action => Application.Current.Dispatcher.Invoke(action, DispatcherPriority.DataBind);
+
         private bool isLoggerRunning;
         private readonly Stopwatch stopwatchSortedFrames = new Stopwatch();
 
@@ -190,8 +193,8 @@ namespace welsaLix.ViewModels
                 this.IsLoggerRunning = true;
                 if (this.StartCommunication(baudrate))
                 {
-                    Application.Current.Dispatcher.Invoke(this.Items.Clear);
-                    Application.Current.Dispatcher.Invoke(this.SortedItems.Clear);
+                    this.Dispatch(this.Items.Clear);
+                    this.Dispatch(this.SortedItems.Clear);
                     this.index = 0;
                     CanMessage msg;
                     var stopwatch = new Stopwatch();
@@ -206,8 +209,8 @@ namespace welsaLix.ViewModels
                         }
 
                         if (stopwatch.Elapsed.TotalSeconds - stopwatchValue < 0.1) continue;
-                        Application.Current.Dispatcher.Invoke(this.UpdateSortedFramesTest,
-                            DispatcherPriority.DataBind);
+                        this.Dispatch(this.UpdateSortedFramesTest);
+                        stopwatchValue = stopwatch.Elapsed.TotalSeconds;
                     }
 
                     this.StopCommunication();
@@ -259,6 +262,7 @@ namespace welsaLix.ViewModels
 
                         this.SortedItems.Add(item);
                     }
+                    this.index = index + 1;
                 }  
             }
 
