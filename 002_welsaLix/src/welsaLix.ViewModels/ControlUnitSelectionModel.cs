@@ -11,7 +11,7 @@ namespace welsaLix.ViewModels
     /// <summary>
     /// ViewModel class for the control unit selection window.
     /// </summary>
-    public class ControlUnitSelectionModel: INotifyPropertyChanged
+    public partial class ControlUnitSelectionModel: INotifyPropertyChanged
     {
         #region PropertyChanged Event
         //- Events ---------------------------------------------------------------------
