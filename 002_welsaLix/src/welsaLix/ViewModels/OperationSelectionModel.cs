@@ -126,14 +126,14 @@ namespace welsaLix.ViewModels
                 {
                     Title = Application.Current.FindResource("JobTitleIdentifyMaster").ToString(),
                     Description = Application.Current.FindResource("JobDescriptionIdentifyMaster").ToString(),
-                    Parameters = new List<BFParameter>() { new BFParameter("Operation", "Identification"), new BFParameter("SlaveControlUnit", false) }
+                    Parameters = new List<BFParameter>() { new BFParameter("OPERATION_NAME", "Identification"), new BFParameter("IS_POST_PROCESSOR", false) }
                 });
 
                 OperationList.Add(new SingleOperation()
                 {
                     Title = Application.Current.FindResource("JobTitleIdentifySlave").ToString(),
                     Description = Application.Current.FindResource("JobDescriptionIdentifySlave").ToString(),
-                    Parameters = new List<BFParameter>() { new BFParameter("Operation", "Identification"), new BFParameter("SlaveControlUnit", true) }
+                    Parameters = new List<BFParameter>() { new BFParameter("OPERATION_NAME", "Identification"), new BFParameter("IS_POST_PROCESSOR", true) }
                 });
             }
             else
@@ -142,7 +142,7 @@ namespace welsaLix.ViewModels
                 {
                     Title = Application.Current.FindResource("JobTitleIdentify").ToString(),
                     Description = Application.Current.FindResource("JobDescriptionIdentify").ToString(),
-                    Parameters = new List<BFParameter>() { new BFParameter("Operation", "Identification"), new BFParameter("SlaveControlUnit", false) }
+                    Parameters = new List<BFParameter>() { new BFParameter("OPERATION_NAME", "Identification"), new BFParameter("IS_POST_PROCESSOR", false) }
                 });
             }
 
@@ -161,14 +161,14 @@ namespace welsaLix.ViewModels
                 {
                     Title = Application.Current.FindResource("JobTitleReadMaster").ToString(),
                     Description = Application.Current.FindResource("JobDescriptionReadMaster").ToString(),
-                    Parameters = new List<BFParameter>() { new BFParameter("SlaveControlUnit", false), new BFParameter("Operation", "Read"), new BFParameter("FilePathRequired", true) }
+                    Parameters = new List<BFParameter>() { new BFParameter("IS_POST_PROCESSOR", false), new BFParameter("OPERATION_NAME", "Read"), new BFParameter("IS_USER_PROVIDED_FILE_PATH_REQUIRED", true) }
                 });
 
                 OperationList.Add(new SingleOperation()
                 {
                     Title = Application.Current.FindResource("JobTitleReadSlave").ToString(),
                     Description = Application.Current.FindResource("JobDescriptionReadSlave").ToString(),
-                    Parameters = new List<BFParameter>() { new BFParameter("SlaveControlUnit", true), new BFParameter("Operation", "Read"), new BFParameter("FilePathRequired", true) }
+                    Parameters = new List<BFParameter>() { new BFParameter("IS_POST_PROCESSOR", true), new BFParameter("OPERATION_NAME", "Read"), new BFParameter("IS_USER_PROVIDED_FILE_PATH_REQUIRED", true) }
                 });
             }
             else
@@ -177,7 +177,7 @@ namespace welsaLix.ViewModels
                 {
                     Title = Application.Current.FindResource("JobTitleRead").ToString(),
                     Description = Application.Current.FindResource("JobDescriptionRead").ToString(),
-                    Parameters = new List<BFParameter>() { new BFParameter("SlaveControlUnit", false), new BFParameter("Operation", "Read"), new BFParameter("FilePathRequired", true) }
+                    Parameters = new List<BFParameter>() { new BFParameter("IS_POST_PROCESSOR", false), new BFParameter("OPERATION_NAME", "Read"), new BFParameter("IS_USER_PROVIDED_FILE_PATH_REQUIRED", true) }
                 });
             }
 
@@ -198,14 +198,14 @@ namespace welsaLix.ViewModels
                 {
                     Title = Application.Current.FindResource("JobTitleWriteMaster").ToString(),
                     Description = Application.Current.FindResource("JobDescriptionWriteMaster").ToString(),
-                    Parameters = new List<BFParameter>() { new BFParameter("SlaveControlUnit", false), new BFParameter("Operation", "Write"), new BFParameter("FilePathRequired", true) }
+                    Parameters = new List<BFParameter>() { new BFParameter("IS_POST_PROCESSOR", false), new BFParameter("OPERATION_NAME", "Write"), new BFParameter("IS_USER_PROVIDED_FILE_PATH_REQUIRED", true) }
                 });
 
                 OperationList.Add(new SingleOperation()
                 {
                     Title = Application.Current.FindResource("JobTitleWriteSlave").ToString(),
                     Description = Application.Current.FindResource("JobDescriptionWriteSlave").ToString(),
-                    Parameters = new List<BFParameter>() { new BFParameter("SlaveControlUnit", true), new BFParameter("Operation", "Write"), new BFParameter("FilePathRequired", true) }
+                    Parameters = new List<BFParameter>() { new BFParameter("IS_POST_PROCESSOR", true), new BFParameter("OPERATION_NAME", "Write"), new BFParameter("IS_USER_PROVIDED_FILE_PATH_REQUIRED", true) }
                 });
 
                 if (fViewModel.DatabaseModel.UserSelectedProtocol.FlashProtocol.CanBeFlashedToOriginal)
@@ -214,14 +214,14 @@ namespace welsaLix.ViewModels
                     {
                         Title = Application.Current.FindResource("JobTitleWriteOriginalMaster").ToString(),
                         Description = Application.Current.FindResource("JobDescriptionWriteOriginalMaster").ToString(),
-                        Parameters = new List<BFParameter>() { new BFParameter("SlaveControlUnit", false), new BFParameter("Operation", "WriteOriginal"), new BFParameter("FilePathRequired", false) }
+                        Parameters = new List<BFParameter>() { new BFParameter("IS_POST_PROCESSOR", false), new BFParameter("OPERATION_NAME", "WriteOriginal"), new BFParameter("IS_USER_PROVIDED_FILE_PATH_REQUIRED", false) }
                     });
 
                     OperationList.Add(new SingleOperation()
                     {
                         Title = Application.Current.FindResource("JobTitleWriteOriginalSlave").ToString(),
                         Description = Application.Current.FindResource("JobDescriptionWriteOriginalSlave").ToString(),
-                        Parameters = new List<BFParameter>() { new BFParameter("SlaveControlUnit", true), new BFParameter("Operation", "WriteOriginal"), new BFParameter("FilePathRequired", false) }
+                        Parameters = new List<BFParameter>() { new BFParameter("IS_POST_PROCESSOR", true), new BFParameter("OPERATION_NAME", "WriteOriginal"), new BFParameter("IS_USER_PROVIDED_FILE_PATH_REQUIRED", false) }
                     });
                 }
 
@@ -231,14 +231,14 @@ namespace welsaLix.ViewModels
                     {
                         Title = Application.Current.FindResource("JobTitleWriteCodingMaster").ToString(),
                         Description = Application.Current.FindResource("JobDescriptionWriteCodingMaster").ToString(),
-                        Parameters = new List<BFParameter>() { new BFParameter("SlaveControlUnit", false), new BFParameter("Operation", "Coding"), new BFParameter("FilePathRequired", false) }
+                        Parameters = new List<BFParameter>() { new BFParameter("IS_POST_PROCESSOR", false), new BFParameter("OPERATION_NAME", "Coding"), new BFParameter("IS_USER_PROVIDED_FILE_PATH_REQUIRED", false) }
                     });
 
                     OperationList.Add(new SingleOperation()
                     {
                         Title = Application.Current.FindResource("JobTitleWriteCodingSlave").ToString(),
                         Description = Application.Current.FindResource("JobDescriptionWriteCodingSlave").ToString(),
-                        Parameters = new List<BFParameter>() { new BFParameter("SlaveControlUnit", true), new BFParameter("Operation", "Coding"), new BFParameter("FilePathRequired", false) }
+                        Parameters = new List<BFParameter>() { new BFParameter("IS_POST_PROCESSOR", true), new BFParameter("OPERATION_NAME", "Coding"), new BFParameter("IS_USER_PROVIDED_FILE_PATH_REQUIRED", false) }
                     });
                 }
 
@@ -248,14 +248,14 @@ namespace welsaLix.ViewModels
                     {
                         Title = Application.Current.FindResource("JobTitleWriteEepromMaster").ToString(),
                         Description = Application.Current.FindResource("JobDescriptionWriteEepromMaster").ToString(),
-                        Parameters = new List<BFParameter>() { new BFParameter("SlaveControlUnit", false), new BFParameter("Operation", "WriteEeprom"), new BFParameter("FilePathRequired", true) }
+                        Parameters = new List<BFParameter>() { new BFParameter("IS_POST_PROCESSOR", false), new BFParameter("OPERATION_NAME", "WriteEeprom"), new BFParameter("IS_USER_PROVIDED_FILE_PATH_REQUIRED", true) }
                     });
 
                     OperationList.Add(new SingleOperation()
                     {
                         Title = Application.Current.FindResource("JobTitleWriteEepromSlave").ToString(),
                         Description = Application.Current.FindResource("JobDescriptionWriteEepromSlave").ToString(),
-                        Parameters = new List<BFParameter>() { new BFParameter("SlaveControlUnit", true), new BFParameter("Operation", "WriteEeprom"), new BFParameter("FilePathRequired", true) }
+                        Parameters = new List<BFParameter>() { new BFParameter("IS_POST_PROCESSOR", true), new BFParameter("OPERATION_NAME", "WriteEeprom"), new BFParameter("IS_USER_PROVIDED_FILE_PATH_REQUIRED", true) }
                     });
                 }
             }
@@ -265,7 +265,7 @@ namespace welsaLix.ViewModels
                 {
                     Title = Application.Current.FindResource("JobTitleWrite").ToString(),
                     Description = Application.Current.FindResource("JobDescriptionWrite").ToString(),
-                    Parameters = new List<BFParameter>() { new BFParameter("SlaveControlUnit", false), new BFParameter("Operation", "Write"), new BFParameter("FilePathRequired", true) }
+                    Parameters = new List<BFParameter>() { new BFParameter("IS_POST_PROCESSOR", false), new BFParameter("OPERATION_NAME", "Write"), new BFParameter("IS_USER_PROVIDED_FILE_PATH_REQUIRED", true) }
                 });
 
                 if (fViewModel.DatabaseModel.UserSelectedProtocol.FlashProtocol.CanBeFlashedToOriginal)
@@ -274,7 +274,7 @@ namespace welsaLix.ViewModels
                     {
                         Title = Application.Current.FindResource("JobTitleWriteOriginal").ToString(),
                         Description = Application.Current.FindResource("JobDescriptionWriteOriginal").ToString(),
-                        Parameters = new List<BFParameter>() { new BFParameter("SlaveControlUnit", false), new BFParameter("Operation", "WriteOriginal"), new BFParameter("FilePathRequired", false) }
+                        Parameters = new List<BFParameter>() { new BFParameter("IS_POST_PROCESSOR", false), new BFParameter("OPERATION_NAME", "WriteOriginal"), new BFParameter("IS_USER_PROVIDED_FILE_PATH_REQUIRED", false) }
                     });
                 }
 
@@ -284,7 +284,7 @@ namespace welsaLix.ViewModels
                     {
                         Title = Application.Current.FindResource("JobTitleWriteCoding").ToString(),
                         Description = Application.Current.FindResource("JobDescriptionWriteCoding").ToString(),
-                        Parameters = new List<BFParameter>() { new BFParameter("SlaveControlUnit", false), new BFParameter("Operation", "Coding"), new BFParameter("FilePathRequired", false) }
+                        Parameters = new List<BFParameter>() { new BFParameter("IS_POST_PROCESSOR", false), new BFParameter("OPERATION_NAME", "Coding"), new BFParameter("IS_USER_PROVIDED_FILE_PATH_REQUIRED", false) }
                     });
                 }
 
@@ -294,7 +294,7 @@ namespace welsaLix.ViewModels
                     {
                         Title = Application.Current.FindResource("JobTitleWriteEeprom").ToString(),
                         Description = Application.Current.FindResource("JobDescriptionWriteEeprom").ToString(),
-                        Parameters = new List<BFParameter>() { new BFParameter("SlaveControlUnit", false), new BFParameter("Operation", "WriteEeprom"), new BFParameter("FilePathRequired", true) }
+                        Parameters = new List<BFParameter>() { new BFParameter("IS_POST_PROCESSOR", false), new BFParameter("OPERATION_NAME", "WriteEeprom"), new BFParameter("IS_USER_PROVIDED_FILE_PATH_REQUIRED", true) }
                     });
                 }
             }
@@ -319,7 +319,7 @@ namespace welsaLix.ViewModels
             {
                 Title = Application.Current.FindResource("JobTitlePassword").ToString(),
                 Description = Application.Current.FindResource("JobDescriptionPassword").ToString(),
-                Parameters = new List<BFParameter>() { new BFParameter("SlaveControlUnit", false) }
+                Parameters = new List<BFParameter>() { new BFParameter("IS_POST_PROCESSOR", false) }
             });
 
             this.SelectedOperation = OperationList[0];
@@ -344,14 +344,14 @@ namespace welsaLix.ViewModels
                 {
                     Title = Application.Current.FindResource("JobTitleReadTroubleCodesMaster").ToString(),
                     Description = Application.Current.FindResource("JobDescriptionReadTroubleCodesMaster").ToString(),
-                    Parameters = new List<BFParameter>() { new BFParameter("SlaveControlUnit", false) }
+                    Parameters = new List<BFParameter>() { new BFParameter("IS_POST_PROCESSOR", false) }
                 });
 
                 OperationList.Add(new SingleOperation()
                 {
                     Title = Application.Current.FindResource("JobTitleReadTroubleCodesSlave").ToString(),
                     Description = Application.Current.FindResource("JobDescriptionReadTroubleCodesSlave").ToString(),
-                    Parameters = new List<BFParameter>() { new BFParameter("SlaveControlUnit", true) }
+                    Parameters = new List<BFParameter>() { new BFParameter("IS_POST_PROCESSOR", true) }
                 });
             }
             else
@@ -360,7 +360,7 @@ namespace welsaLix.ViewModels
                 {
                     Title = Application.Current.FindResource("JobTitleReadTroubleCodes").ToString(),
                     Description = Application.Current.FindResource("JobDescriptionReadTroubleCodes").ToString(),
-                    Parameters = new List<BFParameter>() { new BFParameter("SlaveControlUnit", false) }
+                    Parameters = new List<BFParameter>() { new BFParameter("IS_POST_PROCESSOR", false) }
                 });
             }
 
@@ -380,14 +380,14 @@ namespace welsaLix.ViewModels
                 {
                     Title = Application.Current.FindResource("JobTitleClearTroubleCodesMaster").ToString(),
                     Description = Application.Current.FindResource("JobDescriptionClearTroubleCodesMaster").ToString(),
-                    Parameters = new List<BFParameter>() { new BFParameter("SlaveControlUnit", false) }
+                    Parameters = new List<BFParameter>() { new BFParameter("IS_POST_PROCESSOR", false) }
                 });
 
                 OperationList.Add(new SingleOperation()
                 {
                     Title = Application.Current.FindResource("JobTitleClearTroubleCodesSlave").ToString(),
                     Description = Application.Current.FindResource("JobDescriptionClearTroubleCodesSlave").ToString(),
-                    Parameters = new List<BFParameter>() { new BFParameter("SlaveControlUnit", true) }
+                    Parameters = new List<BFParameter>() { new BFParameter("IS_POST_PROCESSOR", true) }
                 });
             }
             else
@@ -396,7 +396,7 @@ namespace welsaLix.ViewModels
                 {
                     Title = Application.Current.FindResource("JobTitleClearTroubleCodes").ToString(),
                     Description = Application.Current.FindResource("JobDescriptionClearTroubleCodes").ToString(),
-                    Parameters = new List<BFParameter>() { new BFParameter("SlaveControlUnit", false) }
+                    Parameters = new List<BFParameter>() { new BFParameter("IS_POST_PROCESSOR", false) }
                 });
             }
 
@@ -416,14 +416,14 @@ namespace welsaLix.ViewModels
                 {
                     Title = Application.Current.FindResource("JobTitleAdaptationMaster").ToString(),
                     Description = Application.Current.FindResource("JobDescriptionAdaptationMaster").ToString(),
-                    Parameters = new List<BFParameter>() { new BFParameter("SlaveControlUnit", false) }
+                    Parameters = new List<BFParameter>() { new BFParameter("IS_POST_PROCESSOR", false) }
                 });
 
                 OperationList.Add(new SingleOperation()
                 {
                     Title = Application.Current.FindResource("JobTitleAdaptationSlave").ToString(),
                     Description = Application.Current.FindResource("JobDescriptionAdaptationSlave").ToString(),
-                    Parameters = new List<BFParameter>() { new BFParameter("SlaveControlUnit", true) }
+                    Parameters = new List<BFParameter>() { new BFParameter("IS_POST_PROCESSOR", true) }
                 });
             }
             else
@@ -432,7 +432,7 @@ namespace welsaLix.ViewModels
                 {
                     Title = Application.Current.FindResource("JobTitleAdaptation").ToString(),
                     Description = Application.Current.FindResource("JobDescriptionAdaptationSlave").ToString(),
-                    Parameters = new List<BFParameter>() { new BFParameter("SlaveControlUnit", false) }
+                    Parameters = new List<BFParameter>() { new BFParameter("IS_POST_PROCESSOR", false) }
                 });
             }
 
@@ -450,21 +450,21 @@ namespace welsaLix.ViewModels
             {
                 Title = Application.Current.FindResource("JobTitleGetDynoModeStatus").ToString(),
                 Description = Application.Current.FindResource("JobDescriptionGetDynoModeStatus").ToString(),
-                Parameters = new List<BFParameter>() { new BFParameter("Operation", "DynoModeRead") }
+                Parameters = new List<BFParameter>() { new BFParameter("OPERATION_NAME", "DynoModeRead") }
             });
 
             OperationList.Add(new SingleOperation()
             {
                 Title = Application.Current.FindResource("JobTitleSetDynoModeOn").ToString(),
                 Description = Application.Current.FindResource("JobDescriptionSetDynoModeOn").ToString(),
-                Parameters = new List<BFParameter>() { new BFParameter("Operation", "DynoModeOn") }
+                Parameters = new List<BFParameter>() { new BFParameter("OPERATION_NAME", "DynoModeOn") }
             });
 
             OperationList.Add(new SingleOperation()
             {
                 Title = Application.Current.FindResource("JobTitleSetDynoModeOff").ToString(),
                 Description = Application.Current.FindResource("JobDescriptionSetDynoModeOff").ToString(),
-                Parameters = new List<BFParameter>() { new BFParameter("Operation", "DynoModeOff") }
+                Parameters = new List<BFParameter>() { new BFParameter("OPERATION_NAME", "DynoModeOff") }
             });
 
             this.SelectedOperation = OperationList[0];
