@@ -1,0 +1,91 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using FTD2XX_NET;
+using welsaLix.Common;
+using welsaLix.Hardware.UCI.Base;
+using welsaLix.Hardware.UCI.Communication;
+using welsaLix.Logger;
+using Xunit;
+
+namespace welsaLix.Tests.Logger
+{
+    // What the logger's timer does with an open project: the master a group connected measures the gauged elements.
+    [Collection("UCI device")]
+    public class LoggerOnlineTests : IDisposable
+    {
+        private const string A2l = @"ASAP2_VERSION 1 71
+/begin PROJECT P """" /begin MODULE M """"
+    /begin IF_DATA WELSALIX /begin WELSALIX_LOG_BY_IDENTIFIER Baudrate 500000 TxId 0x7E0 RxId 0x7E8 Timeout 100
+      RetryCountIfNoResponse 1 TesterPresentCmd 0x3E 0x00 Service 0x22 DIDSize 2 /end WELSALIX_LOG_BY_IDENTIFIER /end IF_DATA
+    /begin MEASUREMENT Gear """" UBYTE NO_COMPU_METHOD 1 100 0 8 ECU_ADDRESS 0x1002
+      /begin IF_DATA WELSALIX /begin WELSALIX_BF_BLOB DIDs 0xF402 /end WELSALIX_BF_BLOB /end IF_DATA
+    /end MEASUREMENT
+/end MODULE /end PROJECT";
+
+        private readonly string a2l = Path.Combine(Directory.CreateTempSubdirectory("logger").FullName, "ecu.a2l");
+        private LoggerProject project;
+
+        public void Dispose()
+        {
+            project?.Disconnect();
+            Thread.Sleep(300);                                   // the measuring thread ends its last request
+            if (General.IsOpen)
+                General.CloseDevice();
+            UciDevice.Unplug();
+            Directory.Delete(Path.GetDirectoryName(a2l), true);
+        }
+
+        private static void Reply(params byte[] payload)
+        {
+            UciDevice.QueueReply(1, (ushort)FtdiInterface.CommandResponseByte.ISOTP_A_RX,
+                new byte[] { 0, 0, 0x07, 0xE8, 1, 0, 0, (byte)payload.Length }.Concat(payload).ToArray());
+        }
+
+        [Fact]
+        public void ConnectedMaster_MeasuresTheGaugedElementsUntilDisconnected()
+        {
+            File.WriteAllText(a2l, A2l);
+            project = LoggerProject.Open(new[] { a2l }, out string message);
+            var gear = project.A2L.Project.MeasDict["Gear"];
+            project.Store.Sheets[0].Groups.Add(new ProjectStore.MGroup { Gauges = { new ProjectStore.MGauge(GaugeType.Text, gear, 0, 0) } });
+            project.Save();
+            project = LoggerProject.Open(new[] { project.FileName }, out message);
+            Assert.Null(project.UpdateMeasurements());                 // offline
+
+            // the interface (12 V supply) and the ECU answer as a group's "+" connects
+            UciDevice.Plug("UC0300");
+            UciDevice.QueueReply(0, (ushort)FtdiInterface.CommandResponseByte.CommandId_Identification, new byte[134]);
+            var status = new InterfaceStatus();
+            status.Update(false);
+            status.Update(false);
+            byte[] adc = new byte[30];
+            adc[2 * 5] = adc[2 * 6] = 0x2E; adc[2 * 5 + 1] = adc[2 * 6 + 1] = 0xE0;
+            UciDevice.QueueReply(1, (ushort)FtdiInterface.CommandResponseByte.GPIO_GET_ADC, adc);
+            UciDevice.QueueReply(1, (ushort)FtdiInterface.CommandResponseByte.GPIO_GET_ADC, adc);
+            Reply(0x7E, 0x00);
+            Assert.NotNull(project.A2L.OnlineCtrl.EnsureConnected());
+
+            Reply(0x62, 0xF4, 0x02, 0);                                // record size of the DID
+            for (int i = 0; i < 10; i++)
+                Reply(0x62, 0xF4, 0x02, 5);                            // the values polled
+            var master = project.UpdateMeasurements();
+
+            Assert.True(project.IsConnected);
+            Assert.True(master.getDAQPhysValue(gear, 0, 0, out double value));
+            Assert.Equal(5.0, value);
+            Assert.Same(master, project.UpdateMeasurements());
+
+            var closed = new CancellationTokenSource();                // the status loop closes and reopens the interface
+            UciDevice.QueueReply(0, (ushort)FtdiInterface.CommandResponseByte.CommandId_Identification, new byte[134]);
+            var statusLoop = Task.Run(() => { while (!closed.IsCancellationRequested) { status.Update(false); Thread.Sleep(50); } });
+            project.Disconnect();
+            closed.Cancel();
+            statusLoop.Wait();
+            Assert.False(project.IsConnected);
+            Assert.Null(project.UpdateMeasurements());
+        }
+    }
+}
