@@ -11,6 +11,7 @@ namespace welsaLix
         public static void LoadLoggerFiles(Window owner, LoggerCtrl loggerCtrl, string[] files)
         {
             string message;
+            loggerCtrl.SaveProject();                            // a project dropped again reopens as the user left it
             LoggerProject project = LoggerProject.Open(files, out message);
             if (project != null)
                 loggerCtrl.Project = project;

@@ -102,32 +102,36 @@ namespace welsaLix.Logger
             Disconnect();
         }
 
+        /// <summary>Saves the open project where it was opened (a new one next to its .a2l).</summary>
+        public void SaveProject()
+        {
+            try
+            {
+                project?.Save();
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(Window.GetWindow(this), "The logger project cannot be saved:\n" + ex.Message, Window.GetWindow(this)?.Title, MessageBoxButton.OK, MessageBoxImage.Warning);
+            }
+        }
+
         private void CloseProject()
         {
             timer.Stop();
-            if (project != null)
-            {
-                project.Disconnect();
-                try
-                {
-                    project.Save();
-                }
-                catch (Exception ex)
-                {
-                    MessageBox.Show(Window.GetWindow(this), "The logger project cannot be saved:\n" + ex.Message, Window.GetWindow(this)?.Title, MessageBoxButton.OK, MessageBoxImage.Warning);
-                }
-            }
+            project?.Disconnect();
+            SaveProject();
             tabSheets.Items.Clear();
             txtProject.Text = null;
             IsDisconnectEnabled = false;
         }
 
-        /// <summary>The main window closes: the master is disconnected and the project saved as the user left it.</summary>
+        /// <summary>The main window closes: the master is disconnected, the project and the settings saved as the user left them.</summary>
         public void OnClosing(CancelEventArgs e)
         {
             if (e.Cancel)
                 return;
             Project = null;
+            Settings?.Save();
         }
     }
 }

@@ -43,8 +43,6 @@ namespace welsaLix.Logger
         /// <summary>The file the project was opened from or last saved to, null for a new project.</summary>
         public string FileName { get; private set; }
 
-        public string Name => Path.GetFileNameWithoutExtension(FileName ?? Store.A2LFile);
-
         /// <summary>A new project on the description: one empty sheet.</summary>
         public static LoggerProject New(string a2lPath)
         {
@@ -126,9 +124,6 @@ namespace welsaLix.Logger
             }
             return null;
         }
-
-        /// <summary>Whether the measurement master is connected.</summary>
-        public bool IsConnected => A2L.OnlineCtrl?.Master?.Connected == true;
 
         /// <summary>
         /// The connected master measuring the elements the gauges show (measuring again after the gauges changed),

@@ -73,7 +73,7 @@ namespace welsaLix.Tests.Logger
                 Reply(0x62, 0xF4, 0x02, 5);                            // the values polled
             var master = project.UpdateMeasurements();
 
-            Assert.True(project.IsConnected);
+            Assert.True(project.A2L.OnlineCtrl.Master.Connected);
             Assert.True(master.getDAQPhysValue(gear, 0, 0, out double value));
             Assert.Equal(5.0, value);
             Assert.Same(master, project.UpdateMeasurements());
@@ -84,7 +84,7 @@ namespace welsaLix.Tests.Logger
             project.Disconnect();
             closed.Cancel();
             statusLoop.Wait();
-            Assert.False(project.IsConnected);
+            Assert.False(project.A2L.OnlineCtrl.Master.Connected);
             Assert.Null(project.UpdateMeasurements());
         }
     }
