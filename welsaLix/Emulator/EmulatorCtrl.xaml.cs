@@ -1,5 +1,5 @@
 // The emulator's main screen (part 011), hosted by MainWindow: loads an A2L with its work and reference data,
-// opens the editors of the chosen characteristics and connects to the ECU through the host's master.
+// opens the editors of the chosen characteristics and connects to the ECU through the host's master, else the A2L's online connection.
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -12,6 +12,7 @@ using bravelia.ASAP2;
 using bravelia.ASAP2.Values;
 using bravelia.Comm;
 using welsaLix.Common;
+using welsaLix.Common.Comm;
 using welsaLix.Common.LoggerCtrls;
 
 namespace welsaLix.Emulator
@@ -56,7 +57,7 @@ namespace welsaLix.Emulator
 
         public bool HasData => memory != null;
 
-        /// <summary>The master the emulator connects through; handed over by the host.</summary>
+        /// <summary>The master the emulator connects through; handed over by the host, else the A2L's online connection.</summary>
         public CommMaster Master
         {
             get => master;
@@ -98,6 +99,7 @@ namespace welsaLix.Emulator
             Disconnect();
             data.CloseAllDocuments();
             a2lData = A2LData.Load(path);
+            a2lData.OnlineCtrl = new A2LData.OnlineControl(a2lData, new welsaLixCAN(null));
             memory = null;
             project = new EmulatorProject { A2LFile = path };
             OnPropertyChanged(nameof(Project));
@@ -149,7 +151,7 @@ namespace welsaLix.Emulator
         /// <summary>Connects the master; the editors then show live operating points.</summary>
         public bool Connect()
         {
-            if (!IsConnectEnabled || master == null)
+            if (!IsConnectEnabled || (master ??= a2lData.OnlineCtrl?.EnsureConnected()) == null)
                 return false;
             TransferProgressMax = 1;
             TransferProgressVal = 0;

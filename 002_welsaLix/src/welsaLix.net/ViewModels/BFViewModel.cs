@@ -58,6 +58,7 @@ namespace welsaLix.ViewModels
 
             ProtocolInteraction.interactionModel.IgnitionOnRequest += IgnitionOnRequest;
             ProtocolInteraction.interactionModel.IgnitionOffRequest += IgnitionOffRequest;
+            ControlUnitSelectionModel.DatabaseModel = DatabaseModel;
         }
 
         
