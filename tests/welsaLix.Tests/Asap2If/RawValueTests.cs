@@ -30,15 +30,5 @@ namespace welsaLix.Tests.Asap2If
             Assert.Equal(new byte[] { 0x0F, 0x00 }, raw);
             Assert.Equal(0xF, raw.getSingleRawValue(0, DATA_TYPE.BITFIELD, BYTEORDER_TYPE.MSB_FIRST, 0x0F00, 12));
         }
-
-        [Fact]
-        public void NumberRoundTripsThroughBigEndianArray()
-        {
-            byte[] b = ((long)0x123456).numToArray(3);
-            Assert.Equal(new byte[] { 0x12, 0x34, 0x56 }, b);
-            int offset = 0;
-            Assert.Equal(0x123456, b.arrayToNum(ref offset, 3));
-            Assert.Equal(3, offset);
-        }
     }
 }

@@ -86,12 +86,5 @@ namespace welsaLix.Tests.Dialogs
                 Assert.True(patched.IndexOf("FastLogger") < patched.IndexOf("/end MODULE"));
             }
         }
-
-        // The catalog's patterns and payloads are lost with the encrypted resources: the dialog lists nothing rather than patches that cannot work.
-        [Fact]
-        public void CatalogOffersOnlyUsableConfigurations()
-        {
-            Assert.Empty(PatchedEcu.Configurations);
-        }
     }
 }

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using bravelia.ASAP2;
 using welsaLix.Common;
@@ -51,37 +50,20 @@ namespace welsaLix.Tests.Logging
             Assert.Equal(hit, new ProjectStore.AlarmCondition { Operator = System.Enum.Parse<AlarmOperator>(op), Operand = operand }.IsHit(10.0));
         }
 
+        // (saved and reopened: LoggerProjectTests)
         [Fact]
-        public void ProjectIsKeptAsXml_AndTheMostSevereAlarmWins()
+        public void MostSevereAlarmHitWins_AndNameFilterMatchesByPattern()
         {
-            var gauge = new ProjectStore.MGauge { A2LRef = "NoDid", Index = 1, Label = "n", DecimalCount = 2 };
+            var gauge = new ProjectStore.MGauge();
             gauge.Alarms.Add(new ProjectStore.AlarmCondition { Operator = AlarmOperator.Greater, Operand = 50, Severity = AlarmSeverity.Medium });
             gauge.Alarms.Add(new ProjectStore.AlarmCondition { Operator = AlarmOperator.Greater, Operand = 90, Severity = AlarmSeverity.High });
-            var group = new ProjectStore.MGroup { Label = "Engine" };
-            group.Gauges.Add(gauge);
-            group.FilterSet.Add(new ProjectStore.NameFilter { Pattern = "^No" });
-            var project = new ProjectStore { A2LFile = "ecu.a2l" };
-            project.Sheets.Add(new ProjectStore.MSheet { Name = "Sheet 1", Groups = { group } });
-            string path = Path.GetTempFileName();
-            try
-            {
-                project.Save(path);
-                var loaded = ProjectStore.Load(path);
 
-                var g = loaded.Sheets.Single().Groups.Single();
-                Assert.Equal(("ecu.a2l", "Engine"), (loaded.A2LFile, g.Label));
-                var m = g.Gauges.Single();
-                Assert.Equal(("NoDid", 1, "n", 2), (m.A2LRef, m.Index, m.Label, m.DecimalCount));
-                Assert.Null(m.IsAlarmHit(40));
-                Assert.Equal(AlarmSeverity.Medium, m.IsAlarmHit(60).Severity);
-                Assert.Equal(AlarmSeverity.High, m.IsAlarmHit(95).Severity);
-                var p = Project("");
-                Assert.Equal(new[] { false, true }, new[] { "NoDid", "Other" }.Select(n => g.FilterSet.Single().IsFiltered(p.MeasDict[n])));
-            }
-            finally
-            {
-                File.Delete(path);
-            }
+            Assert.Null(gauge.IsAlarmHit(40));
+            Assert.Equal(AlarmSeverity.Medium, gauge.IsAlarmHit(60).Severity);
+            Assert.Equal(AlarmSeverity.High, gauge.IsAlarmHit(95).Severity);
+            var p = Project("");
+            var filter = new ProjectStore.NameFilter { Pattern = "^No" };
+            Assert.Equal(new[] { false, true }, new[] { "NoDid", "Other" }.Select(n => filter.IsFiltered(p.MeasDict[n])));
         }
     }
 }
