@@ -1,14 +1,13 @@
 using System;
 using System.IO;
-using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using FTD2XX_NET;
 using welsaLix.Common;
 using welsaLix.Hardware.UCI.Base;
-using welsaLix.Hardware.UCI.Communication;
 using welsaLix.Logger;
 using Xunit;
+using static welsaLix.Tests.Logging.LoggingTests;
 
 namespace welsaLix.Tests.Logger
 {
@@ -38,12 +37,6 @@ namespace welsaLix.Tests.Logger
             Directory.Delete(Path.GetDirectoryName(a2l), true);
         }
 
-        private static void Reply(params byte[] payload)
-        {
-            UciDevice.QueueReply(1, (ushort)FtdiInterface.CommandResponseByte.ISOTP_A_RX,
-                new byte[] { 0, 0, 0x07, 0xE8, 1, 0, 0, (byte)payload.Length }.Concat(payload).ToArray());
-        }
-
         [Fact]
         public void ConnectedMaster_MeasuresTheGaugedElementsUntilDisconnected()
         {
@@ -56,15 +49,7 @@ namespace welsaLix.Tests.Logger
             Assert.Null(project.UpdateMeasurements());                 // offline
 
             // the interface (12 V supply) and the ECU answer as a group's "+" connects
-            UciDevice.Plug("UC0300");
-            UciDevice.QueueReply(0, (ushort)FtdiInterface.CommandResponseByte.CommandId_Identification, new byte[134]);
-            var status = new InterfaceStatus();
-            status.Update(false);
-            status.Update(false);
-            byte[] adc = new byte[30];
-            adc[2 * 5] = adc[2 * 6] = 0x2E; adc[2 * 5 + 1] = adc[2 * 6 + 1] = 0xE0;
-            UciDevice.QueueReply(1, (ushort)FtdiInterface.CommandResponseByte.GPIO_GET_ADC, adc);
-            UciDevice.QueueReply(1, (ushort)FtdiInterface.CommandResponseByte.GPIO_GET_ADC, adc);
+            var status = StartInterface();
             Reply(0x7E, 0x00);
             Assert.NotNull(project.A2L.OnlineCtrl.EnsureConnected());
 

@@ -56,8 +56,8 @@ namespace welsaLix.Tests.Logging
 
         private static DAQMeasurement Meas(A2LPROJECT project, string name) => new DAQMeasurement(project.MeasDict[name], 0);
 
-        // Plugs the interface, starts its application (as the status loop does) and opens welsaLixCAN on the configuration.
-        private static welsaLixCAN Open(WELSALIX_BASE_CONFIG config)
+        // Plugs the interface and starts its application as the status loop does; the next two voltage reads give 12 V.
+        internal static InterfaceStatus StartInterface()
         {
             UciDevice.Plug("UC0300");
             byte[] identification = new byte[134];
@@ -69,13 +69,20 @@ namespace welsaLix.Tests.Logging
             adc[2 * 5] = adc[2 * 6] = 0x2E; adc[2 * 5 + 1] = adc[2 * 6 + 1] = 0xE0;      // VCU, VJACK 12 V
             UciDevice.QueueReply(1, (ushort)FtdiInterface.CommandResponseByte.GPIO_GET_ADC, adc);
             UciDevice.QueueReply(1, (ushort)FtdiInterface.CommandResponseByte.GPIO_GET_ADC, adc);
+            return status;
+        }
+
+        // Starts the interface and opens welsaLixCAN on the configuration.
+        private static welsaLixCAN Open(WELSALIX_BASE_CONFIG config)
+        {
+            StartInterface();
             var can = new welsaLixCAN(null);
             Assert.True(can.open(new CANConfiguration(0, CANBaudrate._500kBit) { Tag = config }));
             UciDevice.ClearReceived();
             return can;
         }
 
-        private static void Reply(params byte[] payload)
+        internal static void Reply(params byte[] payload)
         {
             UciDevice.QueueReply(1, (ushort)FtdiInterface.CommandResponseByte.ISOTP_A_RX,
                 new byte[] { 0, 0, 0x07, 0xE8, 1, 0, 0, (byte)payload.Length }.Concat(payload).ToArray());
