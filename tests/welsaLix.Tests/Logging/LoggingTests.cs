@@ -218,7 +218,7 @@ namespace welsaLix.Tests.Logging
             Reply(0x63, 0x00, 0x2A);
             Assert.True(master.startMeasurements(false));
             master.stopMeasurements(false);
-            string path = Path.Combine(Path.GetTempPath(), "p003-recording.mf4");
+            string path = Path.Combine(Path.GetTempPath(), "p003-recording-" + Guid.NewGuid().ToString("N") + ".mf4");
             try
             {
                 Assert.Null(recording.Save(path));
