@@ -9,20 +9,14 @@ namespace welsaLix.Tools.Interaction
     /// </summary>
     public static class Parent
     {
-        private static string remoteApiUrl;
-
         public static Window DialogOwner { get; set; }
 
-        public static string messageBoxTitle { get; set; } = "welsaLix";
+        public static string messageBoxTitle { get; } = "welsaLix";
 
-        /// <summary>Remote API address; unless set, the one server setting (Common.ServerPath).</summary>
-        public static string RemoteApiUrl
-        {
-            get { return remoteApiUrl ?? Server.Common.ServerPath; }
-            set { remoteApiUrl = value; }
-        }
+        /// <summary>Remote API address: the one server setting (Common.ServerPath).</summary>
+        public static string RemoteApiUrl => Server.Common.ServerPath;
 
         /// <summary>0: release; otherwise a profile reset keeps the server address.</summary>
-        public static int WELSALIX_DEBUG { get; set; }
+        public static int WELSALIX_DEBUG { get; }
     }
 }
