@@ -111,15 +111,6 @@ namespace welsaLix.Hardware.Global
         /// <summary>CAN bit rates; the value is the rate in bit/s.</summary>
         public enum CAN_BAUDRATE : uint
         {
-            BAUD_33K = 33333,
-            BAUD_50K = 50000,
-            BAUD_83K = 83333,
-            BAUD_100K = 100000,
-            BAUD_125K = 125000,
-            BAUD_250K = 250000,
-            BAUD_500K = 500000,
-            BAUD_800K = 800000,
-            BAUD_1M = 1000000,
         }
 
         /// <summary>CAN-FD slow/fast phase pairs.</summary>

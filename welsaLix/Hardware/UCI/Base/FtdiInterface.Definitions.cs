@@ -6,8 +6,6 @@ namespace welsaLix.Hardware.UCI.Base
         /// <summary>Baud rates of channel A (the bootloader UART).</summary>
         public enum Baudrate : uint
         {
-            mFT_BAUD_375000 = 375000,
-            mFT_BAUD_3000000 = 3000000,
             mFT_BAUD_12000000 = 12000000,
         }
 

@@ -10,7 +10,6 @@ namespace welsaLix.Hardware.UCI.Base
     /// <summary>Serial channels of the UCI (device index of FtdiInterface): unit commands go to channel B.</summary>
     public enum CommunicationSerialBus
     {
-        LegacyBootloaderSerialBus = 0,
         LegacyDefaultSerialBus = 1,
     }
 

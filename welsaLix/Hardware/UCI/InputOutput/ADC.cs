@@ -88,9 +88,6 @@ namespace welsaLix.Hardware.UCI.InputOutput
         public enum Voltage : byte
         {
             TRISTATE = 0,
-            GND = 1,
-            V5 = 2,
-            VBAT = 3,
         }
 
         /// <summary>Releases the S1/S2 lines (GPIO_RAW_RESET).</summary>
