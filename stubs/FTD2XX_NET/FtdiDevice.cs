@@ -7,22 +7,18 @@ namespace FTD2XX_NET
     public enum FT_STATUS
     {
         FT_OK = 0,
-        FT_INVALID_HANDLE,
-        FT_DEVICE_NOT_FOUND,
-        FT_DEVICE_NOT_OPENED,
-        FT_IO_ERROR,
-        FT_INSUFFICIENT_RESOURCES,
-        FT_INVALID_PARAMETER,
-        FT_INVALID_BAUD_RATE,
+        FT_DEVICE_NOT_FOUND = 2,
+        FT_DEVICE_NOT_OPENED = 3,
+        FT_INVALID_PARAMETER = 6,
         FT_OTHER_ERROR = 18,
     }
 
-    public enum FT_DATA_BITS { FT_BITS_7 = 7, FT_BITS_8 = 8 }
-    public enum FT_STOP_BITS { FT_STOP_BITS_1 = 0, FT_STOP_BITS_2 = 2 }
-    public enum FT_PARITY { FT_PARITY_NONE = 0, FT_PARITY_ODD, FT_PARITY_EVEN }
-    public enum FT_FLOW_CONTROL { FT_FLOW_NONE = 0, FT_FLOW_RTS_CTS = 0x100 }
+    public enum FT_DATA_BITS { FT_BITS_8 = 8 }
+    public enum FT_STOP_BITS { FT_STOP_BITS_1 = 0 }
+    public enum FT_PARITY { FT_PARITY_NONE = 0 }
+    public enum FT_FLOW_CONTROL { FT_FLOW_NONE = 0 }
     [Flags] public enum FT_PURGE { FT_PURGE_RX = 1, FT_PURGE_TX = 2 }
-    [Flags] public enum FT_EVENTS { FT_EVENT_RXCHAR = 1, FT_EVENT_MODEM_STATUS = 2 }
+    [Flags] public enum FT_EVENTS { FT_EVENT_RXCHAR = 1 }
     public enum FT_BIT_MODES { FT_BIT_MODE_RESET = 0x00, FT_BIT_MODE_MPSSE = 0x02 }
 
     /// <summary>One channel of an FTDI chip, opened by serial number.</summary>
@@ -89,12 +85,7 @@ namespace FTD2XX_NET
             return FT_STATUS.FT_OK;
         }
 
-        public FT_STATUS SetBaudRate(uint baudRate)
-        {
-            if (Check() != FT_STATUS.FT_OK) return Check();
-            channel.BaudRate = baudRate;
-            return FT_STATUS.FT_OK;
-        }
+        public FT_STATUS SetBaudRate(uint baudRate) { return Check(); }
 
         public FT_STATUS SetDataCharacteristics(FT_DATA_BITS dataBits, FT_STOP_BITS stopBits, FT_PARITY parity) { return Check(); }
 

@@ -60,7 +60,6 @@ namespace FTD2XX_NET
             public readonly string SerialNumber;
             internal FtdiDevice OpenedBy;
             internal FT_BIT_MODES BitMode;
-            internal uint BaudRate;
             internal EventWaitHandle DataReceived;
             private readonly List<byte> toHost = new List<byte>();
             private readonly List<byte> fromHost = new List<byte>();
@@ -163,14 +162,10 @@ namespace FTD2XX_NET
 
         public static bool Connected { get { return channels.Length > 0; } }
 
-        /// <summary>Serial number of the FTDI chip; its channels are listed as serialNumber + "A" / "B".</summary>
-        public static string SerialNumber { get; private set; } = "";
-
         public static void Plug(string serialNumber)
         {
             lock (sync)
             {
-                SerialNumber = serialNumber;
                 channels = new[] { new Channel(0, serialNumber + "A"), new Channel(1, serialNumber + "B") };
                 replies.Clear();
                 received.Clear();
@@ -182,7 +177,6 @@ namespace FTD2XX_NET
             lock (sync)
             {
                 channels = new Channel[0];
-                SerialNumber = "";
                 replies.Clear();
             }
         }

@@ -8,7 +8,7 @@ namespace SharpGL.Enumerations
     public enum MatrixMode : uint { Modelview = 0x1700, Projection = 0x1701 }
     public enum FaceMode : uint { FrontAndBack = 0x0408 }
     public enum PolygonMode : uint { Lines = 0x1B01, Filled = 0x1B02 }
-    public enum BeginMode : uint { Points = 0, Lines = 1, LineStrip = 3, Triangles = 4, Quads = 7, QuadStrip = 8, Polygon = 9 }
+    public enum BeginMode : uint { Lines = 1, LineStrip = 3, Triangles = 4, Quads = 7, QuadStrip = 8, Polygon = 9 }
 }
 
 namespace SharpGL.Version

@@ -48,7 +48,6 @@ namespace SharpGL
         public void Color(byte red, byte green, byte blue) { }
         public void Color(byte red, byte green, byte blue, byte alpha) { }
         public void LineWidth(float width) { }
-        public void PointSize(float size) { }
         public void Begin(BeginMode mode) { }
         public void End() { }
         public void Vertex(double x, double y) { }
