@@ -1,4 +1,4 @@
-// Stand-in for Extended.Wpf.Toolkit's IntegerUpDown (not served): a nullable int kept within Minimum..Maximum, stepped by Up/Down keys.
+// Stand-in for Extended.Wpf.Toolkit's IntegerUpDown (not served): a nullable int kept at or above Minimum, stepped by Up/Down keys.
 using System;
 using System.Globalization;
 using System.Windows;
@@ -9,10 +9,8 @@ namespace Xceed.Wpf.Toolkit
     public class IntegerUpDown : UpDownBase<int?>
     {
         public static readonly DependencyProperty MinimumProperty = DependencyProperty.Register(nameof(Minimum), typeof(int), typeof(IntegerUpDown), new PropertyMetadata(int.MinValue));
-        public static readonly DependencyProperty MaximumProperty = DependencyProperty.Register(nameof(Maximum), typeof(int), typeof(IntegerUpDown), new PropertyMetadata(int.MaxValue));
 
         public int Minimum { get => (int)GetValue(MinimumProperty); set => SetValue(MinimumProperty, value); }
-        public int Maximum { get => (int)GetValue(MaximumProperty); set => SetValue(MaximumProperty, value); }
 
         protected override bool TryParse(string text, out int? value)
         {
@@ -21,12 +19,12 @@ namespace Xceed.Wpf.Toolkit
                 return true;
             if (!int.TryParse(text, NumberStyles.Integer, CultureInfo.CurrentCulture, out var number))
                 return false;
-            value = Math.Max(Minimum, Math.Min(Maximum, number));
+            value = Math.Max(Minimum, number);
             return true;
         }
 
         protected override string Format(int? value) => value?.ToString(CultureInfo.CurrentCulture) ?? string.Empty;
 
-        protected override int? Step(int? value, int direction) => (int)Math.Max(Minimum, Math.Min(Maximum, (long)(value ?? 0) + direction));
+        protected override int? Step(int? value, int direction) => (int)Math.Min(int.MaxValue, Math.Max(Minimum, (long)(value ?? 0) + direction));
     }
 }

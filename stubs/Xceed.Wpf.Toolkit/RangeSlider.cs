@@ -6,7 +6,6 @@ namespace Xceed.Wpf.Toolkit
 {
     public class RangeSlider : UserControl
     {
-        public static readonly DependencyProperty MinimumProperty = DependencyProperty.Register(nameof(Minimum), typeof(double), typeof(RangeSlider), new PropertyMetadata(0.0));
         public static readonly DependencyProperty MaximumProperty = DependencyProperty.Register(nameof(Maximum), typeof(double), typeof(RangeSlider), new PropertyMetadata(100.0));
         public static readonly DependencyProperty LowerValueProperty = DependencyProperty.Register(nameof(LowerValue), typeof(double), typeof(RangeSlider),
             new FrameworkPropertyMetadata(0.0, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, (d, e) => ((RangeSlider)d).RaiseEvent(new RoutedEventArgs(LowerValueChangedEvent, d))));
@@ -26,13 +25,11 @@ namespace Xceed.Wpf.Toolkit
         private Slider CreateSlider(DependencyProperty valueProperty, VerticalAlignment alignment)
         {
             var slider = new Slider { VerticalAlignment = alignment };
-            slider.SetBinding(Slider.MinimumProperty, new System.Windows.Data.Binding(nameof(Minimum)) { Source = this });
             slider.SetBinding(Slider.MaximumProperty, new System.Windows.Data.Binding(nameof(Maximum)) { Source = this });
             slider.SetBinding(Slider.ValueProperty, new System.Windows.Data.Binding(valueProperty.Name) { Source = this, Mode = System.Windows.Data.BindingMode.TwoWay });
             return slider;
         }
 
-        public double Minimum { get => (double)GetValue(MinimumProperty); set => SetValue(MinimumProperty, value); }
         public double Maximum { get => (double)GetValue(MaximumProperty); set => SetValue(MaximumProperty, value); }
         public double LowerValue { get => (double)GetValue(LowerValueProperty); set => SetValue(LowerValueProperty, value); }
         public double HigherValue { get => (double)GetValue(HigherValueProperty); set => SetValue(HigherValueProperty, value); }
