@@ -17,7 +17,7 @@ namespace braviLinServer
     /// A licence server that never grants: client credentials (403) and OAuth tokens (401) are always refused.
     /// Routes behind the licence check take only a bearer token handed over by AcceptToken (a test's own call).
     /// Encodings keep key pairs per header key; protocols, checksums, logger definitions and protocol files are
-    /// served from the data folder; commands and transactions are recorded and answered from what was sent.
+    /// served from the data folder; commands and transactions are answered from what was sent.
     /// Data folder: environments/{env}/{protocols|checksums|blogdefinitions}/{path}, protocol-files/{base}/{name},
     /// Messages (text), license.json (answer of auth/me).
     /// </summary>
@@ -35,9 +35,6 @@ namespace braviLinServer
         public string Url { get; }
         public string DataFolder { get; }
 
-        /// <summary>Commands run, as sent: name and args.</summary>
-        public ConcurrentQueue<JsonObject> Commands { get; } = new ConcurrentQueue<JsonObject>();
-
         public BraviLinServer(int port, string dataFolder)
         {
             Url = "http://127.0.0.1:" + port;
@@ -49,11 +46,6 @@ namespace braviLinServer
         public void AcceptToken(string token)
         {
             tokens[token] = true;
-        }
-
-        public JsonObject Transaction(int id)
-        {
-            return transactions.TryGetValue(id, out JsonObject t) ? t : null;
         }
 
         public void Start()
@@ -173,7 +165,6 @@ namespace braviLinServer
         {
             string name = (string)body?["name"];
             string[] args = (body?["args"] as JsonArray)?.Select(a => (string)a).ToArray() ?? new string[0];
-            Commands.Enqueue(new JsonObject { ["name"] = name, ["args"] = new JsonArray(args.Select(a => (JsonNode)a).ToArray()) });
 
             bool known = !string.IsNullOrEmpty(name);
             return Json(new JsonObject
