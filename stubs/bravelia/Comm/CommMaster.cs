@@ -65,11 +65,9 @@ namespace bravelia.Comm
 
         protected CommMaster(ConnectBehaviourType connectBehaviour, object tag = null)
         {
-            ConnectBehaviour = connectBehaviour;
             Tag = tag;
         }
 
-        public ConnectBehaviourType ConnectBehaviour { get; }
         public object Tag { get; set; }
 
         /// <summary>Raised when the connection state changes.</summary>

@@ -46,18 +46,14 @@ namespace bravelia.ASAP2.Values
 
     public delegate double ModifyFuncByValue(double value, double modifyValue, bool percent);
 
-    public enum AxisValueType { Axis1, Axis2, Axis3 }
+    public enum AxisValueType { Axis1, Axis2 }
 
     /// <summary>An ECU memory image made of segments (address, bytes).</summary>
     public sealed class MemoryImage
     {
         private readonly SortedList<uint, byte[]> segments = new SortedList<uint, byte[]>();
 
-        public MemoryImage() { }
-
-        public MemoryImage(uint address, byte[] data) { AddSegment(address, data); }
-
-        public void AddSegment(uint address, byte[] data) => segments[address] = data;
+        public MemoryImage(uint address, byte[] data) { segments[address] = data; }
 
         /// <summary>The segment holding [address, address + length) and the offset in it.</summary>
         internal byte[] locate(uint address, int length, out int offset)
