@@ -9,9 +9,6 @@ namespace bravelia.ASAP2.XCP
     /// <summary>An XCP transport layer block (XCP_ON_CAN…) of IF_DATA XCP.</summary>
     public class A2LXCP_MEDIA : A2LNODE
     {
-        public uint Baudrate { get; set; }
-        public uint CanIdMaster { get; set; }
-        public uint CanIdSlave { get; set; }
     }
 
     /// <summary>The CAN_FD block of an XCP_ON_CAN block.</summary>
@@ -19,7 +16,6 @@ namespace bravelia.ASAP2.XCP
     {
         /// <summary>Data phase bit rate (CAN_FD_DATA_TRANSFER_BAUDRATE).</summary>
         public uint DataTransferBaudrate { get; set; }
-        public byte MaxDlc { get; set; }
     }
 }
 
@@ -28,9 +24,6 @@ namespace bravelia.ASAP2.CCP
     /// <summary>The TP_BLOB block of IF_DATA ASAP1B_CCP.</summary>
     public sealed class A2LCCP_TP_BLOB : A2LNODE
     {
-        public uint Baudrate { get; set; }
-        public uint CanIdMaster { get; set; }
-        public uint CanIdSlave { get; set; }
     }
 }
 

@@ -26,8 +26,6 @@ namespace bravelia.ASAP2
             public string Keyword;
             public readonly List<Token> Tokens = new List<Token>();
             public readonly List<Block> Blocks = new List<Block>();
-            /// <summary>Index into Tokens at which each sub-block starts.</summary>
-            public readonly List<int> BlockPos = new List<int>();
 
             public string Str(int i) => i < Tokens.Count ? Tokens[i].Text : null;
 
@@ -75,7 +73,6 @@ namespace bravelia.ASAP2
                     if (!tokens.MoveNext()) break;
                     var b = new Block { Keyword = tokens.Current.Text };
                     var parent = stack.Peek();
-                    parent.BlockPos.Add(parent.Tokens.Count);
                     parent.Blocks.Add(b);
                     stack.Push(b);
                 }
@@ -483,14 +480,11 @@ namespace bravelia.ASAP2
             { "TP_BLOB", typeof(CCP.A2LCCP_TP_BLOB) },
         };
 
-        /// <summary>Keywords of the XCP / CCP blocks that differ from the property names.</summary>
+        /// <summary>Keywords that differ from the property names.</summary>
         private static readonly Dictionary<string, string> ifDataKeywords = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
         {
             { "BAUDRATE", "Baudrate" },
             { "CAN_FD_DATA_TRANSFER_BAUDRATE", "DataTransferBaudrate" },
-            { "MAX_DLC", "MaxDlc" },
-            { "CAN_ID_MASTER", "CanIdMaster" },
-            { "CAN_ID_SLAVE", "CanIdSlave" },
         };
 
         /// <summary>IF_DATA WELSALIX / XCP / ASAP1B_CCP: each known block becomes a node under the owner;
