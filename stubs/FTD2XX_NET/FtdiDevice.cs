@@ -30,6 +30,9 @@ namespace FTD2XX_NET
             public string SerialNumber;
         }
 
+        /// <summary>The stand-in's own version (1.00.00, as 0x00MMmmpp), reported as driver and library version.</summary>
+        private const uint StandInVersion = 0x00010000;
+
         private UciDevice.Channel channel;
 
         public bool IsOpen { get { return channel != null && channel.OpenedBy == this && UciDevice.Connected; } }
@@ -97,13 +100,13 @@ namespace FTD2XX_NET
 
         public FT_STATUS GetDriverVersion(ref uint version)
         {
-            version = 0x00021216;
+            version = StandInVersion;
             return Check();
         }
 
         public FT_STATUS GetLibraryVersion(ref uint version)
         {
-            version = 0x00030215;
+            version = StandInVersion;
             return Check();
         }
 

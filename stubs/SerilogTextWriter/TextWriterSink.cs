@@ -9,10 +9,11 @@ namespace Serilog
 {
     public static class TextWriterSinkExtensions
     {
-        public static LoggerConfiguration TextWriter(this LoggerSinkConfiguration sinkConfiguration, TextWriter textWriter,
-            string outputTemplate = "{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} [{Level:u3}] {Message:lj}{NewLine}{Exception}")
+        private const string OutputTemplate = "{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} [{Level:u3}] {Message:lj}{NewLine}{Exception}";
+
+        public static LoggerConfiguration TextWriter(this LoggerSinkConfiguration sinkConfiguration, TextWriter textWriter)
         {
-            return sinkConfiguration.Sink(new TextWriterSink(textWriter, new MessageTemplateTextFormatter(outputTemplate)));
+            return sinkConfiguration.Sink(new TextWriterSink(textWriter, new MessageTemplateTextFormatter(OutputTemplate)));
         }
     }
 
