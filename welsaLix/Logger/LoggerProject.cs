@@ -8,6 +8,7 @@ using System.Xml;
 using System.Xml.Serialization;
 using bravelia.ASAP2;
 using bravelia.Comm;
+using bravelia.MDF;
 using welsaLix.Common;
 using welsaLix.Common.Comm;
 
@@ -22,6 +23,7 @@ namespace welsaLix.Logger
         public enum FileKind { Unknown, A2L, Project }
 
         private HashSet<DAQMeasurement> configured = new HashSet<DAQMeasurement>();
+        private Recording recording;
 
         private LoggerProject(A2LData a2l, ProjectStore store, string fileName)
         {
@@ -140,10 +142,15 @@ namespace welsaLix.Logger
             if (!configured.SetEquals(A2L.MeasureDict))
             {
                 master.stopMeasurements(false);
+                SaveRecording(master);
                 configured = new HashSet<DAQMeasurement>(A2L.MeasureDict);
                 master.configureMeasurements(configured.ToList());
                 if (configured.Count > 0)
+                {
+                    recording = new Recording(master, new MDFWriter());
+                    master.OnValuesReceived += recording.OnValuesReceived;
                     master.startMeasurements(false);
+                }
             }
             return master;
         }
@@ -151,8 +158,26 @@ namespace welsaLix.Logger
         public void Disconnect()
         {
             A2L.OnlineCtrl?.Master?.stopMeasurements(false);
+            SaveRecording(A2L.OnlineCtrl?.Master);
             A2L.OnlineCtrl?.Disconnect();
             configured.Clear();
+        }
+
+        /// <summary>The file the last measuring was recorded to (MDF 4, the Viewer opens it), null if none.</summary>
+        public string LastRecordingFile { get; private set; }
+
+        /// <summary>Saves what was recorded since the measuring started, next to the project, named by its time.</summary>
+        private void SaveRecording(CommMaster master)
+        {
+            if (recording == null)
+                return;
+            if (master != null)
+                master.OnValuesReceived -= recording.OnValuesReceived;
+            string path = Path.ChangeExtension(FileName ?? Store.A2LFile, null) + DateTime.Now.ToString("_yyyyMMdd_HHmmss") + ".mf4";
+            if (!double.IsNaN(recording.LastRecorded) && recording.Save(path) == null)
+                LastRecordingFile = path;
+            recording.Dispose();
+            recording = null;
         }
     }
 }

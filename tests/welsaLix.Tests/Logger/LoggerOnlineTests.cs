@@ -71,6 +71,8 @@ namespace welsaLix.Tests.Logger
             statusLoop.Wait();
             Assert.False(project.A2L.OnlineCtrl.Master.Connected);
             Assert.Null(project.UpdateMeasurements());
+            var recorded = welsaLixChartLib.MdfFileReader.Read(project.LastRecordingFile);   // what was measured, for the Viewer
+            Assert.Contains(recorded, c => c.Name == "Gear" && c.Values.Length > 0 && c.Values[0] == 5.0);
         }
     }
 }
