@@ -4,33 +4,14 @@ using System.Linq;
 using System.Threading;
 using FTD2XX_NET;
 using welsaLix.Hardware.UCI.Base;
+using welsaLix.Tests.Channels;
 
 namespace welsaLix.Tests.Protocols
 {
-    // Opens the UCI API on the device stand-in; the test queues what the ECU answers as the device's receive replies.
-    public abstract class EcuSession : IDisposable
+    // The UCI API opened on the device stand-in (UciChannelTest); the test queues what the ECU answers as the device's receive replies.
+    public abstract class EcuSession : UciChannelTest
     {
         protected const ushort IsoTpTx = 0x1200, IsoTpRx = 0x1201, CanTx = 0x1000, CanRx = 0x1001, KlineTx = 0x2001, KlineRx = 0x2002;
-
-        protected EcuSession()
-        {
-            UciDevice.Plug("UC0008");
-            UciDevice.QueueReply(0, (ushort)FtdiInterface.CommandResponseByte.CommandId_Identification, new byte[134]);
-            if (General.OpenDevice(out _) != 0)
-            {
-                throw new InvalidOperationException(General.ErrorDescription);
-            }
-            UciDevice.ClearReceived();
-        }
-
-        public void Dispose()
-        {
-            if (General.IsOpen)
-            {
-                General.CloseDevice();
-            }
-            UciDevice.Unplug();
-        }
 
         // ISO-TP stack A receive: [id(4), padding, ext, length(2), payload]
         protected static void EcuIsoTp(params byte[] payload)
@@ -51,7 +32,7 @@ namespace welsaLix.Tests.Protocols
 
         protected static byte[][] Sent(ushort code)
         {
-            return UciDevice.Received().Where(c => c.Code == code).Select(c => c.Payload).ToArray();
+            return Sent((FtdiInterface.CommandResponseByte)code);
         }
 
         // CAN frames sent: [?(2), count(2), id(4), length, data]
