@@ -107,12 +107,12 @@ namespace welsaLix.Logger
         public static LoggerProject Open(IEnumerable<string> files, out string message)
         {
             message = null;
-            var list = (files ?? Enumerable.Empty<string>()).ToList();
-            var refused = list.Where(f => GetFileKind(f) == FileKind.Unknown).ToList();
+            var byKind = (files ?? Enumerable.Empty<string>()).ToLookup(GetFileKind);
+            var refused = byKind[FileKind.Unknown].ToList();
             if (refused.Count > 0)
                 message = "The logger opens a measurement description (.a2l) or a logger project only. Refused:\n" + string.Join("\n", refused);
-            string a2l = list.LastOrDefault(f => GetFileKind(f) == FileKind.A2L);
-            string project = list.LastOrDefault(f => GetFileKind(f) == FileKind.Project);
+            string a2l = byKind[FileKind.A2L].LastOrDefault();
+            string project = byKind[FileKind.Project].LastOrDefault();
             try
             {
                 if (project != null)
