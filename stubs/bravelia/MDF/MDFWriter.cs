@@ -91,8 +91,7 @@ namespace bravelia.MDF
             foreach (var m in measurements)
             {
                 var ch = fromA2L(m.Measurement);
-                if (m.Measurement.getArraySize() > 1)
-                    ch.Name += "[" + m.Index + "]";
+                ch.Name = m.ToString();                      // an array's element: Name[index]
                 add(g, ch, dataOffset);
                 dataOffset += m.Measurement.DataType.getSizeInByte();
             }
