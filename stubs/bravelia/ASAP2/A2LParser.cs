@@ -300,7 +300,7 @@ namespace bravelia.ASAP2
             var c = new A2LCHARACTERISTIC
             {
                 Type = A2LType.A2L_TYPE_CHARACTERISTIC, Name = b.Str(0), Description = b.Str(1),
-                CharType = b.Str(2) == "CUBE_4" ? CHAR_TYPE.CUBE_4 : b.Str(2) == "CUBE_5" ? CHAR_TYPE.CUBE_5 : (CHAR_TYPE)Enum.Parse(typeof(CHAR_TYPE), b.Str(2)),
+                CharType = (CHAR_TYPE)Enum.Parse(typeof(CHAR_TYPE), b.Str(2)),
                 Address = (uint)num(b.Str(3)), Deposit = b.Str(4), Conversion = b.Str(6),
                 LowerLimit = num(b.Str(7)), UpperLimit = num(b.Str(8)),
             };
