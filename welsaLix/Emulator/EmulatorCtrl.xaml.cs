@@ -30,9 +30,6 @@ namespace welsaLix.Emulator
 
         public EmulatorCtrl()
         {
-            var app = Application.Current;
-            if (app != null && !app.Resources.Contains("SelChar_Title"))
-                app.Resources.MergedDictionaries.Add(new ResourceDictionary { Source = new Uri("pack://application:,,,/welsaLix;component/Emulator/Strings.xaml") });
             InitializeComponent();
             tabDocuments.ContentTemplateSelector = new PanesTemplateSelector
             {
