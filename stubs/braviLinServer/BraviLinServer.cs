@@ -241,14 +241,14 @@ namespace braviLinServer
 
         private Reply Resource(string kind, string relPath)
         {
-            bool download = relPath.EndsWith("/download") && Find(kind, relPath.Substring(0, relPath.Length - 9), out _) != null;
-            if (download) relPath = relPath.Substring(0, relPath.Length - 9);
+            string environment;
+            string file = relPath.EndsWith("/download") ? Find(kind, relPath.Substring(0, relPath.Length - 9), out environment) : null;
+            if (file != null)
+                return Download(file);
 
-            string file = Find(kind, relPath, out string environment);
+            file = Find(kind, relPath, out environment);
             if (file == null)
                 return Fail(404, "not_found", "No " + kind + " " + relPath);
-            if (download)
-                return Download(file);
             return Json(new JsonObject { ["name"] = relPath, ["environment"] = environment });
         }
 
