@@ -52,7 +52,7 @@ namespace bravelia.ASAP2.WELSALIX
         /// <summary>Response timeout [ms].</summary>
         public double Timeout { get; set; } = 1000;
         public uint MaxRequestsPerSec { get; set; }
-        public uint RetryCountIfNoResponse { get; set; }
+        public uint RetryCountIfNoResponse { get; set; } = 1;
         public byte PrepSession { get; set; }
         public byte TermSession { get; set; }
         public byte[] TesterPresentCmd { get; set; } = { 0x3E, 0x00 };

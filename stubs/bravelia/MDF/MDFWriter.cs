@@ -28,6 +28,7 @@ namespace bravelia.MDF
             public DATA_TYPE DataType;
             public bool BigEndian;
             public int Offset;
+            public ulong BitMask = ulong.MaxValue;
             /// <summary>phys = Factor * raw + Offset0 when Table is null; else table raw → phys.</summary>
             public double Offset0, Factor = 1;
             public double[] Table;
@@ -110,6 +111,17 @@ namespace bravelia.MDF
             var rec = new byte[8 + g.RecordSize];
             BitConverter.GetBytes(seconds).CopyTo(rec, 0);
             Buffer.BlockCopy(data, 0, rec, 8, Math.Min(data.Length, g.RecordSize));
+            // a BIT_MASK measurement is recorded as its masked value, shifted down as the A2L codec reads it
+            foreach (var ch in g.Channels.Where(c => c.BitMask != ulong.MaxValue))
+            {
+                int n = ch.DataType.getSizeInByte(), at = 8 + ch.Offset;
+                ulong raw = 0;
+                for (int i = 0; i < n; i++)
+                    raw |= (ulong)rec[at + i] << 8 * (ch.BigEndian ? n - 1 - i : i);
+                raw = (raw & ch.BitMask) >> Extensions.getShiftCount(ch.BitMask);
+                for (int i = 0; i < n; i++)
+                    rec[at + i] = (byte)(raw >> 8 * (ch.BigEndian ? n - 1 - i : i));
+            }
             g.Records.Write(rec, 0, rec.Length);
             ++g.Count;
         }
@@ -150,7 +162,7 @@ namespace bravelia.MDF
             var ch = new Channel
             {
                 Name = m.Name, Unit = m.Unit, Description = m.Description, Min = m.LowerLimit, Max = m.UpperLimit,
-                DataType = m.DataType, BigEndian = m.ByteOrder == BYTEORDER_TYPE.MSB_FIRST,
+                DataType = m.DataType, BigEndian = m.ByteOrder == BYTEORDER_TYPE.MSB_FIRST, BitMask = m.BitMask,
             };
             var cm = m.RefCompuMethod;
             switch (cm.ConversionType)

@@ -20,6 +20,7 @@ namespace welsaLix.Tests.Comm
     /begin MEASUREMENT Temp ""coolant temperature"" UWORD CM_T 1 100 -40 200 ECU_ADDRESS 0x100 BYTE_ORDER MSB_FIRST /end MEASUREMENT
     /begin MEASUREMENT Torque """" FLOAT32_IEEE NO_COMPU_METHOD 1 100 -500 500 ECU_ADDRESS 0x104 /end MEASUREMENT
     /begin MEASUREMENT Knock """" SBYTE NO_COMPU_METHOD 1 100 -128 127 ECU_ADDRESS 0x200 MATRIX_DIM 4 1 1 /end MEASUREMENT
+    /begin MEASUREMENT Status """" UWORD NO_COMPU_METHOD 1 100 0 3 ECU_ADDRESS 0x202 BIT_MASK 0x30 BYTE_ORDER MSB_FIRST /end MEASUREMENT
   /end MODULE
 /end PROJECT");
 
@@ -150,6 +151,33 @@ namespace welsaLix.Tests.Comm
                 Assert.Equal(new[] { -5.0, 5.0 }, file[1].YValues);
                 Assert.Equal(new[] { 0.0, 0.5 }, file[1].XValues);
                 Assert.Equal((-40.0, 200.0), (file[0].Bounds.Preset.Min, file[0].Bounds.Preset.Max));
+            }
+            finally
+            {
+                File.Delete(path);
+            }
+        }
+
+        [Fact]
+        public void BitMaskedMeasurement_IsRecordedAsTheGaugeShowsIt()
+        {
+            var path = Path.Combine(Path.GetTempPath(), $"welsaLix_mask_{Guid.NewGuid():N}.mf4");
+            try
+            {
+                using (var master = new TestMaster())
+                using (var writer = new MDFWriter())
+                {
+                    master.configureMeasurements(new List<DAQMeasurement> { new DAQMeasurement(Meas("Status"), 0) });
+                    Assert.True(master.startMeasurements(false));
+                    writer.addMeasurements(0, new List<DAQMeasurement> { new DAQMeasurement(Meas("Status"), 0) });
+                    master.OnValuesReceived += (s, e) => writer.addDataEntry(e.DAQListNo, e.Seconds, e.Data);
+                    master.Receive(0, 0.0, new byte[] { 0x12, 0xA5 });             // bits 4..5 of 0x12A5: 2
+                    Assert.True(master.getDAQPhysValue(Meas("Status"), out double gauge));
+                    Assert.Equal(2.0, gauge);
+                    Assert.True(writer.save(path));
+                }
+
+                Assert.Equal(new[] { 2.0 }, welsaLixChartLib.MdfFileReader.Read(path).Single(c => c.Name == "Status").Values);
             }
             finally
             {

@@ -34,7 +34,8 @@ namespace welsaLix.Tests.Logging
       /begin IF_DATA WELSALIX /begin WELSALIX_BF_BLOB DIDs 0xF403 /end WELSALIX_BF_BLOB /end IF_DATA
     /end MEASUREMENT";
 
-        private const string Ecu = "Baudrate 500000 TxId 0x7E0 RxId 0x7E8 Timeout 100 RetryCountIfNoResponse 1 TesterPresentCmd 0x3E 0x00";
+        // without RetryCountIfNoResponse: each request is still sent once
+        private const string Ecu = "Baudrate 500000 TxId 0x7E0 RxId 0x7E8 Timeout 100 TesterPresentCmd 0x3E 0x00";
 
         private LogByAdrMaster adrMaster;
         private LogByIdMaster idMaster;

@@ -31,6 +31,19 @@ namespace welsaLix.Tests.Protocols
         }
 
         [Fact]
+        public void KwpRequestExpectingNoResponse_SucceedsWhenTheEcuIsSilent()
+        {
+            KwpOverKline kwp = new KwpOverKline(0xF1, 0x10);
+            EcuKline(0x83, 0xF1, 0x10, 0xC1, 0xEF, 0x8F, 0xC3);
+            Assert.True(kwp.FastInit(new MessageTransmissionParameters { ResponseTimeout = 500 }, 10400, 0, out ushort keyWord), kwp.GetErrorDescription());
+            Assert.True(kwp.SetSpecificationFromKeyBytes(keyWord));
+
+            // nothing queued: the UART read times out, which is the answer a reset without response expects
+            Assert.True(kwp.ECUReset(new MessageTransmissionParameters { ExpectingNoResponse = true, ResponseTimeout = 50 }, 0x01), kwp.GetErrorDescription());
+            Assert.Equal(new byte[] { 0x80, 0x10, 0xF1, 0x02, 0x11, 0x01, 0x95 }, Sent(KlineTx)[1]);
+        }
+
+        [Fact]
         public void Kw1281FiveBaudInitThenOneBlockEachWay()
         {
             Kw1281OverKline kw1281 = new Kw1281OverKline(0x01);

@@ -78,7 +78,7 @@ namespace welsaLix.Hardware.Global
         ERR_UART_NOT_IMPLEMENTED,
         ERR_UART_RX_BAD_FBYTE,
         ERR_UART_BAD_CHECKSUM,
-        ERR_UART_RX_TIMEOUT,
+        ERR_UART_RX_TIMEOUT = 0x10,
     }
 
     public enum ReturnStatus : uint
