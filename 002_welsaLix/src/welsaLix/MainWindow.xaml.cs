@@ -61,6 +61,11 @@ namespace welsaLix
       RtbOperationLog.ScrollToEnd();
     }
 
+    private void MyPageSelector_Click(object sender, RoutedEventArgs e)
+    {
+      (DataContext as BFViewModel).NavigationModel.Mode = (NavigationModel.PageMode)Enum.Parse(typeof(NavigationModel.PageMode), (string)(sender as Button).Tag);
+    }
+
     private void MyLogger_Drop(object sender, DragEventArgs e)
     {
       OnDrop(e);

@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Threading;
+using System.Xml.Linq;
 using welsaLix.Database;
 using welsaLix.ViewModels;
 using welsaLix.Worker;
@@ -12,6 +14,8 @@ namespace welsaLix.Tests.Start
 {
     public class StartTests
     {
+        private static string Here([CallerFilePath] string path = null) => Path.GetDirectoryName(path);
+
         // The start-up loop calls ImportDatabase every 200 ms: the shipped database is read once and Ready comes once.
         [Fact]
         public void DatabaseImportReadsTheShippedDatabaseOnceAndRaisesReadyOnce()
@@ -137,6 +141,26 @@ namespace welsaLix.Tests.Start
             Assert.Equal(fileGiven ? log : null, user.SelectedViewerFilePath);
             Assert.Empty(user.Middleware);
             Assert.Equal(fileGiven, navigation.IsLogReviewControlVisible);
+        }
+
+        // MainWindow's page selector: its handler sets the page its button's Tag names; while an operation runs it is disabled.
+        [Fact]
+        public void PageSelectorShowsExactlyTheChosenPageAndIsDisabledWhileAnOperationRuns()
+        {
+            var window = XDocument.Load(Path.Combine(Here(), "..", "..", "..", "002_welsaLix", "src", "welsaLix", "MainWindow.xaml"));
+            var tags = window.Descendants().Where(e => (string)e.Attribute("Click") == "MyPageSelector_Click").Select(e => (string)e.Attribute("Tag")).ToList();
+            Assert.Equal(new[] { "Programming", "Logger", "Emulator", "Viewer" }, tags);
+            var navigation = new NavigationModel();
+            foreach (string tag in tags)
+            {
+                navigation.Mode = (NavigationModel.PageMode)Enum.Parse(typeof(NavigationModel.PageMode), tag);
+                Assert.Equal(new[] { tag == "Programming", tag == "Logger", tag == "Emulator", tag == "Viewer" },
+                    new[] { navigation.IsTextBoxVisible, navigation.IsLoggerControlVisible, navigation.IsEmulatorControlVisible, navigation.IsLogReviewControlVisible });
+                Assert.True(navigation.IsMainControlEnabled);
+            }
+
+            navigation.Mode = NavigationModel.PageMode.ActiveProgramming;      // BFViewModel's page while the operation worker is busy
+            Assert.False(navigation.IsMainControlEnabled);
         }
     }
 }
