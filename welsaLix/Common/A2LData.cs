@@ -1,11 +1,12 @@
 // The logger's measurement description (welsaLix.Common), declared nowhere in the first commit: an A2L project read by
 // A2LParser, the measurements it logs, the interface its WELSALIX configuration names and the online connection
-// (OnlineCtrl) the measurement selection checks identifiers with.
+// (OnlineCtrl) the measurement selection checks identifiers with and the logger measures through.
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using bravelia.ASAP2;
 using bravelia.ASAP2.WELSALIX;
+using bravelia.Comm;
 using bravelia.Comm.CAN;
 using welsaLix.Common.Comm;
 
@@ -115,30 +116,34 @@ namespace welsaLix.Common
         }
 
         /// <summary>
-        /// The online connection of a description that logs by identifier: opens the interface on the configuration's
-        /// bit rate and connects a LogByIdMaster (session, tester present or identifier scan).
+        /// The online connection of a description that logs by identifier or by address: opens the interface on the
+        /// configuration's bit rate and connects a LogByIdMaster (session, tester present or identifier scan) or a LogByAdrMaster.
         /// </summary>
         public sealed class OnlineControl
         {
             private readonly welsaLixCAN provider;
-            private readonly WELSALIX_LOG_BY_IDENTIFIER config;
+            private readonly WELSALIX_BASE_CONFIG config;
 
             public OnlineControl(A2LData data, welsaLixCAN provider)
             {
                 this.provider = provider;
-                config = data.ActiveIf?.Config as WELSALIX_LOG_BY_IDENTIFIER;
+                config = data.ActiveIf?.Config is WELSALIX_LOG_BY_IDENTIFIER || data.ActiveIf?.Config is WELSALIX_LOG_BY_ADDRESS ? data.ActiveIf.Config : null;
             }
 
             /// <summary>Whether identifiers must be checked online before selecting measurements.</summary>
-            public bool RequiresConnection => config != null;
+            public bool RequiresConnection => config is WELSALIX_LOG_BY_IDENTIFIER;
 
-            public LogByIdMaster Master { get; private set; }
+            /// <summary>The master of the configuration: a LogByIdMaster, or by address a LogByAdrMaster.</summary>
+            public CommMaster Master { get; private set; }
 
-            /// <summary>Why the last EnsureConnected failed.</summary>
+            /// <summary>Why the last connection failed.</summary>
             public string LastError { get; private set; }
 
+            /// <summary>The connected master of a description that logs by identifier, else null (LastError if the interface or the ECU does not answer).</summary>
+            public LogByIdMaster EnsureConnected() => RequiresConnection ? Connect() as LogByIdMaster : null;
+
             /// <summary>The connected master, null (LastError) if the interface or the ECU does not answer.</summary>
-            public LogByIdMaster EnsureConnected()
+            public CommMaster Connect()
             {
                 if (config == null)
                     return null;
@@ -154,10 +159,10 @@ namespace welsaLix.Common
                         return null;
                     }
                     if (Master == null)
-                        Master = new LogByIdMaster(provider, config);
+                        Master = config is WELSALIX_LOG_BY_ADDRESS byAddress ? new LogByAdrMaster(provider, byAddress) : new LogByIdMaster(provider, (WELSALIX_LOG_BY_IDENTIFIER)config);
                     if (Master.Connect())
                         return Master;
-                    LastError = Master.LastUDSError ?? "The ECU does not answer";
+                    LastError = (Master as LogByIdMaster)?.LastUDSError ?? (Master as LogByAdrMaster)?.LastUDSError ?? "The ECU does not answer";
                 }
                 catch (Exception ex)
                 {

@@ -23,6 +23,7 @@ namespace welsaLix.Logger
         public enum FileKind { Unknown, A2L, Project }
 
         private HashSet<DAQMeasurement> configured = new HashSet<DAQMeasurement>();
+        private HashSet<DAQMeasurement> gauged = new HashSet<DAQMeasurement>();
         private Recording recording;
 
         private LoggerProject(A2LData a2l, ProjectStore store, string fileName)
@@ -133,6 +134,13 @@ namespace welsaLix.Logger
         /// </summary>
         public CommMaster UpdateMeasurements()
         {
+            // by address no group connects while the gauges are picked: gauges to measure connect (after a disconnect, once they change)
+            if (A2L.OnlineCtrl?.RequiresConnection == false && !gauged.SetEquals(A2L.MeasureDict))
+            {
+                gauged = new HashSet<DAQMeasurement>(A2L.MeasureDict);
+                if (gauged.Count > 0)
+                    A2L.OnlineCtrl.Connect();
+            }
             CommMaster master = A2L.OnlineCtrl?.Master;
             if (master == null || !master.Connected)
             {

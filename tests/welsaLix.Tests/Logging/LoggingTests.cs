@@ -91,7 +91,7 @@ namespace welsaLix.Tests.Logging
 
         private static byte[] Bytes(string hex) => hex.Split('-').Select(h => System.Convert.ToByte(h, 16)).ToArray();
 
-        private static List<string> Requests() => UciDevice.Received()
+        internal static List<string> Requests() => UciDevice.Received()
             .Where(c => c.Code == (ushort)FtdiInterface.CommandResponseByte.ISOTP_A_TX)
             .Select(c => BitConverter.ToString(c.Payload.Skip(8).ToArray())).ToList();
 
