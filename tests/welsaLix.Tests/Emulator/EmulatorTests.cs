@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -5,6 +6,7 @@ using System.Runtime.CompilerServices;
 using bravelia.ASAP2;
 using bravelia.ASAP2.Values;
 using welsaLix.Emulator;
+using welsaLix.Emulator.Properties;
 using Xunit;
 
 namespace welsaLix.Tests.Emulator
@@ -125,6 +127,15 @@ namespace welsaLix.Tests.Emulator
             Assert.True(vm.ResetAxisValues(HeaderType.Column, new[] { 1 }));
             Assert.Equal(new byte[] { 10, 20, 40 }, Work(ecu, 0x4012, 3));
             Assert.False(vm.ResetAxisValues(HeaderType.Column, new[] { 1 }));
+        }
+
+        [Fact]
+        public void FreshProfile_3DColors_AreTheDefaultGradient()
+        {
+            // read as ChartCtrl and DlgOptions read them: each int an ARGB colour (ExtensionMethods.ColorFromInt)
+            var colors = Settings.Default._3DColors.Select(c => BitConverter.GetBytes(c)).Select(b => (b[0], b[1], b[2], b[3]));
+            Assert.Equal(new (byte, byte, byte, byte)[] { (255, 25, 70, 255), (255, 60, 255, 220), (255, 128, 255, 90),
+                (255, 220, 255, 40), (255, 255, 170, 30), (255, 255, 40, 20) }, colors);   // ChartCtrl.DefaultColors
         }
     }
 }

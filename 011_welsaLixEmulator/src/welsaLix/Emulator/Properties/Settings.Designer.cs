@@ -357,6 +357,7 @@ namespace welsaLix.Emulator.Properties
 
 		[global::System.Configuration.UserScopedSetting]
 		[global::System.Diagnostics.DebuggerNonUserCode]
+		[global::System.Configuration.DefaultSettingValue("<ArrayOfInt><int>-12183041</int><int>-587252481</int><int>1526694143</int><int>687856895</int><int>514523135</int><int>338231295</int></ArrayOfInt>")]
 		public int[] _3DColors
 		{
 			get
