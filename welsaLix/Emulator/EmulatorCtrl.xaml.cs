@@ -155,7 +155,7 @@ namespace welsaLix.Emulator
             isConnected = master.Connect();
             if (isConnected)
             {
-                memory.Tag.Master = master;
+                memory.StartMeasuring(master, data.Documents.Select(d => d.Node));
                 foreach (var doc in data.Documents)
                     doc.IsMeasuring = true;
                 TransferProgressVal = 1;
@@ -168,6 +168,7 @@ namespace welsaLix.Emulator
         {
             if (!isConnected)
                 return;
+            master.stopMeasurements(false);
             master.Disconnect();
             isConnected = false;
             if (memory != null)

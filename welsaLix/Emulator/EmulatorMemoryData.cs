@@ -71,6 +71,17 @@ namespace welsaLix.Emulator
 
         public ProjectTag Tag { get; }
 
+        /// <summary>Measures over the master the axis inputs of the characteristics (the editors' operating points).</summary>
+        internal void StartMeasuring(CommMaster master, IEnumerable<A2LCHARACTERISTIC> characteristics)
+        {
+            Tag.Master = master;
+            var inputs = characteristics.SelectMany(c => c.getNodeList<A2LAXIS_DESCR>(false)).Select(a => a.RefMeasurement)
+                .Where(m => m != null).Select(m => new DAQMeasurement(m, 0)).Distinct().ToList();
+            master.configureMeasurements(inputs.ToList());      // a master may take the elements out of the list it is given
+            if (inputs.Count > 0)
+                master.startMeasurements(false);
+        }
+
         /// <summary>Start address of a binary file: the lowest MEMORY_SEGMENT address of the project (0 without segments).</summary>
         public static uint GetImageBase(A2LPROJECT project)
         {
