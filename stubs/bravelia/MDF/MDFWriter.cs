@@ -111,16 +111,11 @@ namespace bravelia.MDF
             var rec = new byte[8 + g.RecordSize];
             BitConverter.GetBytes(seconds).CopyTo(rec, 0);
             Buffer.BlockCopy(data, 0, rec, 8, Math.Min(data.Length, g.RecordSize));
-            // a BIT_MASK measurement is recorded as its masked value, shifted down as the A2L codec reads it
+            // a BIT_MASK measurement is recorded as its masked value, read as the A2L codec and the gauges read it
             foreach (var ch in g.Channels.Where(c => c.BitMask != ulong.MaxValue))
             {
-                int n = ch.DataType.getSizeInByte(), at = 8 + ch.Offset;
-                ulong raw = 0;
-                for (int i = 0; i < n; i++)
-                    raw |= (ulong)rec[at + i] << 8 * (ch.BigEndian ? n - 1 - i : i);
-                raw = (raw & ch.BitMask) >> Extensions.getShiftCount(ch.BitMask);
-                for (int i = 0; i < n; i++)
-                    rec[at + i] = (byte)(raw >> 8 * (ch.BigEndian ? n - 1 - i : i));
+                var bo = ch.BigEndian ? BYTEORDER_TYPE.MSB_FIRST : BYTEORDER_TYPE.MSB_LAST;
+                Extensions.getSingleRawValueBuffer(rec.getSingleRawValue(8 + ch.Offset, ch.DataType, bo, ch.BitMask), ch.DataType, bo).CopyTo(rec, 8 + ch.Offset);
             }
             g.Records.Write(rec, 0, rec.Length);
             ++g.Count;
