@@ -155,7 +155,7 @@ namespace welsaLix.Emulator
             isConnected = master.Connect();
             if (isConnected)
             {
-                memory.StartMeasuring(master, data.Documents.Select(d => d.Node));
+                memory.StartMeasuring(master, data.Documents.OfType<DocumentMultiValues>().SelectMany(d => d.MeasureList));
                 foreach (var doc in data.Documents)
                     doc.IsMeasuring = true;
                 TransferProgressVal = 1;

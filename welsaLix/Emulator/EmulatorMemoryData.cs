@@ -71,14 +71,13 @@ namespace welsaLix.Emulator
 
         public ProjectTag Tag { get; }
 
-        /// <summary>Measures over the master the axis inputs of the characteristics (the editors' operating points).</summary>
-        internal void StartMeasuring(CommMaster master, IEnumerable<A2LCHARACTERISTIC> characteristics)
+        /// <summary>Measures over the master the editors' axis inputs (their operating points).</summary>
+        internal void StartMeasuring(CommMaster master, IEnumerable<A2LMEASUREMENT> inputs)
         {
             Tag.Master = master;
-            var inputs = characteristics.SelectMany(c => c.getNodeList<A2LAXIS_DESCR>(false)).Select(a => a.RefMeasurement)
-                .Where(m => m != null).Select(m => new DAQMeasurement(m, 0)).Distinct().ToList();
-            master.configureMeasurements(inputs.ToList());      // a master may take the elements out of the list it is given
-            if (inputs.Count > 0)
+            var measurements = inputs.Select(m => new DAQMeasurement(m, 0)).Distinct().ToList();
+            master.configureMeasurements(measurements.ToList());      // a master may take the elements out of the list it is given
+            if (measurements.Count > 0)
                 master.startMeasurements(false);
         }
 

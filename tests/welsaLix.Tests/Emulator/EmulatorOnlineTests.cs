@@ -57,11 +57,12 @@ namespace welsaLix.Tests.Emulator
             Reply(0x62, 0xF4, 0x02, 0);                                // record size of the DID
             for (int i = 0; i < 10; i++)
                 Reply(0x62, 0xF4, 0x02, 5);                            // the values polled
-            ecu.StartMeasuring(master, new[] { curve });
+            var input = curve.getNodeList<A2LAXIS_DESCR>(false)[0].RefMeasurement;    // the curve editor's MeasureList
+            ecu.StartMeasuring(master, new[] { input });
 
             // what DocumentMultiValues.UpdateOperatingPoint reads for the curve's axis input
-            Assert.True(ecu.Tag.Master.getDAQPhysValue(curve.getNodeList<A2LAXIS_DESCR>(false)[0].RefMeasurement, out double input));
-            Assert.Equal(5.0, input);
+            Assert.True(ecu.Tag.Master.getDAQPhysValue(input, out double value));
+            Assert.Equal(5.0, value);
         }
     }
 }
