@@ -127,7 +127,7 @@ namespace welsaLix.Common
             public OnlineControl(A2LData data, welsaLixCAN provider)
             {
                 this.provider = provider;
-                config = data.ActiveIf?.Config is WELSALIX_LOG_BY_IDENTIFIER || data.ActiveIf?.Config is WELSALIX_LOG_BY_ADDRESS ? data.ActiveIf.Config : null;
+                config = data.ActiveIf?.Config is WELSALIX_LOG_BY_IDENTIFIER or WELSALIX_LOG_BY_ADDRESS ? data.ActiveIf.Config : null;
             }
 
             /// <summary>Whether identifiers must be checked online before selecting measurements.</summary>
