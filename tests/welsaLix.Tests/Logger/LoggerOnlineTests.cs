@@ -25,6 +25,9 @@ namespace welsaLix.Tests.Logger
     /begin MEASUREMENT Gear """" UBYTE NO_COMPU_METHOD 1 100 0 8 ECU_ADDRESS 0x1002
       /begin IF_DATA WELSALIX /begin WELSALIX_BF_BLOB DIDs 0xF402 /end WELSALIX_BF_BLOB /end IF_DATA
     /end MEASUREMENT
+    /begin MEASUREMENT WheelSpd """" UWORD NO_COMPU_METHOD 1 100 0 65535 ECU_ADDRESS 0x1010 MATRIX_DIM 2 1 1 BYTE_ORDER MSB_FIRST
+      /begin IF_DATA WELSALIX /begin WELSALIX_BF_BLOB DIDs 0xF420 0xF421 /end WELSALIX_BF_BLOB /end IF_DATA
+    /end MEASUREMENT
 /end MODULE /end PROJECT";
 
         private const string A2lByAddress = @"ASAP2_VERSION 1 71
@@ -66,7 +69,9 @@ namespace welsaLix.Tests.Logger
             File.WriteAllText(a2l, A2l);
             project = LoggerProject.Open(new[] { a2l }, out string message);
             var gear = project.A2L.Project.MeasDict["Gear"];
-            project.Store.Sheets[0].Groups.Add(new ProjectStore.MGroup { Gauges = { new ProjectStore.MGauge(GaugeType.Text, gear, 0, 0) } });
+            var wheelSpd = project.A2L.Project.MeasDict["WheelSpd"];
+            project.Store.Sheets[0].Groups.Add(new ProjectStore.MGroup { Gauges = { new ProjectStore.MGauge(GaugeType.Text, gear, 0, 0),
+                new ProjectStore.MGauge(GaugeType.Text, wheelSpd, 0, 0), new ProjectStore.MGauge(GaugeType.Text, wheelSpd, 1, 0) } });
             project.Save();
             project = LoggerProject.Open(new[] { project.FileName }, out message);
             Assert.Null(project.UpdateMeasurements());                 // offline
@@ -76,14 +81,23 @@ namespace welsaLix.Tests.Logger
             Reply(0x7E, 0x00);
             Assert.NotNull(project.A2L.OnlineCtrl.EnsureConnected());
 
-            Reply(0x62, 0xF4, 0x02, 0);                                // record size of the DID
+            Reply(0x62, 0xF4, 0x21, 0, 0);                             // record size of each DID
+            Reply(0x62, 0xF4, 0x20, 0, 0);
+            Reply(0x62, 0xF4, 0x02, 0);
+            Reply(0x62, 0xF4, 0x02, 0);                                // packing trials
+            Reply(0x62, 0xF4, 0x02, 0, 0xF4, 0x21, 0, 0);
+            Reply(0x62, 0xF4, 0x02, 0, 0xF4, 0x21, 0, 0, 0xF4, 0x20, 0, 0);
             for (int i = 0; i < 10; i++)
-                Reply(0x62, 0xF4, 0x02, 5);                            // the values polled
+                Reply(0x62, 0xF4, 0x02, 5, 0xF4, 0x21, 0x00, 0xC8, 0xF4, 0x20, 0x00, 0x64);   // the values polled
             var master = project.UpdateMeasurements();
 
             Assert.True(project.A2L.OnlineCtrl.Master.Connected);
+            Assert.Contains("22-F4-02-F4-21-F4-20", Requests());
             Assert.True(master.getDAQPhysValue(gear, 0, 0, out double value));
             Assert.Equal(5.0, value);
+            Assert.True(master.getDAQPhysValue(wheelSpd, 0, 0, out double wheel0));
+            Assert.True(master.getDAQPhysValue(wheelSpd, 1, 0, out double wheel1));    // the element's own DID F421
+            Assert.Equal((100.0, 200.0), (wheel0, wheel1));
             Assert.Same(master, project.UpdateMeasurements());
 
             DisconnectWithStatusLoop(status);

@@ -576,7 +576,7 @@ namespace welsaLix.Common.Comm
                 lock (mMeasDataStore)
                 {
                     DATA_TYPE dataType = measurement.DataType;
-                    int index = x > 0 || y > 0 ? dataType.getSizeInByte() * (y * measurement.MatrixDim[0] + x) : 0;
+                    int index = x > 0 || y > 0 ? y * measurement.MatrixDim[0] + x : 0;
                     WELSALIX_BF_BLOB.DIDType[] dids = measurement.DIDs;
                     if (dids == null || index >= dids.Length) return false;
                     byte[] data;
