@@ -185,7 +185,7 @@ namespace bravelia.Comm.CAN
         /// <returns>PGN (0..0x3FFFF)</returns>
         internal static uint getPGN(uint id)
         {
-            return ((id >> BITPOS_PS) & MASK_PGN);
+            return (getPDUFormat(id) == J1939PDUFormat.PDU1) ? ((id >> BITPOS_PS) & MASK_PGN & ~0xFFu) : ((id >> BITPOS_PS) & MASK_PGN);
         }
 
         /// <summary>
