@@ -248,6 +248,8 @@ namespace bravelia.Helpers
             try
             {
                 int i;
+                if (dataType == DATA_TYPE.SBYTE || dataType == DATA_TYPE.SWORD || dataType == DATA_TYPE.SLONG || dataType == DATA_TYPE.A_INT64)
+                    return ((long)rawValue).ToString();
                 ulong value = convertBack(rawValue, dataType, out i);
                 return value.ToString();
             }
@@ -354,7 +356,7 @@ namespace bravelia.Helpers
                 return ret;
             }
             else
-                return double.TryParse(par, style, CultureInfo.InvariantCulture, out result);
+                return double.TryParse(par, NumberStyles.Float, CultureInfo.InvariantCulture, out result);
         }
         public static Int64 parse2IntVal(string par)
         {
@@ -463,7 +465,7 @@ namespace bravelia.Helpers
 
                 buffer = Marshal.AllocHGlobal(totalsize);
                 // struct to ptr
-                Marshal.StructureToPtr(instance, buffer, true);
+                Marshal.StructureToPtr(instance, buffer, false);
                 byte[] b1 = new byte[totalsize];
                 // copy to raw
                 Marshal.Copy(buffer, b1, 0, _size);
