@@ -189,7 +189,7 @@ namespace welsaLix
             });
             task.ContinueWith((previous) =>
             {
-                tbEncodeDecodeLog.Text = previous.Result;
+                tbEncodeDecodeLog.Text = previous.IsFaulted ? previous.Exception.GetBaseException().Message : previous.Result;
                 pbBusy.Visibility = Visibility.Collapsed;
                 btnDecode.IsEnabled = true;
                 btnDecode.Opacity = 1;
@@ -247,7 +247,7 @@ namespace welsaLix
             });
             task.ContinueWith((previous) =>
             {
-                tbEncodeDecodeLog.Text = previous.Result;
+                tbEncodeDecodeLog.Text = previous.IsFaulted ? previous.Exception.GetBaseException().Message : previous.Result;
                 pbBusy.Visibility = Visibility.Collapsed;
                 btnDecode.IsEnabled = true;
                 btnDecode.Opacity = 1;
@@ -321,9 +321,18 @@ namespace welsaLix
             btnPatchA2L.IsEnabled = false;
 
             LivePatch.PatchedEcu.PatchConfiguration patch = config;
+            var originalTypes = patch.type;
             patch.type = new string[] { type };
             tbxPatchLog.Clear();
-            int result = LivePatch.PatchedEcu.ApplyPatch(patch, openFileDialog.FileName, saveFileDialog.FileName);
+            int result;
+            try
+            {
+                result = LivePatch.PatchedEcu.ApplyPatch(patch, openFileDialog.FileName, saveFileDialog.FileName);
+            }
+            finally
+            {
+                patch.type = originalTypes;
+            }
             tbxPatchLog.Text = LivePatch.PatchedEcu.GetPatchLog();
             if (result == 0)
             {
