@@ -132,7 +132,7 @@ namespace welsaLix.ViewModels
             string LastUpdate = UserAuthenticationModel.ServerModel.LastUpdate;
             string CurrentVersion = this.VersionModel.UserInterfaceVersion;
 
-            int lCompare = LastUpdate.CompareTo(CurrentVersion);
+            int lCompare = System.Version.TryParse(LastUpdate, out System.Version? lLast) && System.Version.TryParse(CurrentVersion, out System.Version? lCurrent) ? lLast.CompareTo(lCurrent) : LastUpdate.CompareTo(CurrentVersion);
             if(lCompare <= 0) { return; }
 
             string ukrainian = Application.Current.FindResource("UpdateAvailable").ToString();
