@@ -40,11 +40,11 @@ namespace welsaLix
     {
       Dictionary<DateTime, CompletedOperation> operations = (Dictionary<DateTime, CompletedOperation>)value;
       StringBuilder textBox = new StringBuilder();
-      foreach (KeyValuePair<DateTime, CompletedOperation> oper in operations)
+      foreach (KeyValuePair<DateTime, CompletedOperation> oper in operations ?? new Dictionary<DateTime, CompletedOperation>())
       {
         textBox.Append(oper.Key.ToString("dd MMMM yyyy HH:mm:ss").PadRight(30)).Append(oper.Value.OperationType.PadRight(30)).Append(oper.Value.OperationPath).Append("  ").Append(Environment.NewLine);
       }
-      return textBox;
+      return textBox.ToString();
     }
 
     public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
