@@ -179,7 +179,7 @@ namespace welsaLix.ViewModels
     { get { if (_pageMode == PageMode.Diagnostic) return true; return false; } }
 
     public bool IsDiagnosticControlVisible
-    { get { if (_pageMode == PageMode.Diagnostic) return true; return false; } }
+    { get { if ((_pageMode == PageMode.Diagnostic) || (_pageMode == PageMode.ActiveDiagnostic)) return true; return false; } }
     
     public bool IsLoggerControlVisible
     { get { if (_pageMode == PageMode.Datalogging) return true; return false; } }
