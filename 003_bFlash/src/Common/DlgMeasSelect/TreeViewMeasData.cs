@@ -573,7 +573,7 @@ namespace welsaLix.Common
 							if (_filterUncheckedFolders && !SelectedMeasurements.Contains(tvMeasFunc))
 								continue;
 
-							if (FEntfernen(tvMeasFunc))
+							if (!_filterGroup && FEntfernen(tvMeasFunc))
 								continue;
 
 							if (newTVFunction == null)
