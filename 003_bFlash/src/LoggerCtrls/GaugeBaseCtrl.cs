@@ -180,7 +180,7 @@ namespace welsaLix.Common.LoggerCtrls
 
          if (width == 0)
          {
-            MaxWidth = (Gauge.MaxWidth > 0 ? Gauge.MaxWidth : 4);
+            MaxWidth = (Gauge.MaxWidth > 0 ? Gauge.MaxWidth : double.PositiveInfinity);
             MinWidth = (Gauge.MaxWidth > 0 ? Gauge.MaxWidth : 0);
          }
       }
