@@ -51,7 +51,7 @@ namespace welsaLix.Common {
 				//---
 				List<string>	values	=	new List<string>();
 				foreach (double v in taba.Values.Values)
-					values.Add(v.ToString(CultureInfo.InvariantCulture));
+					values.Add(v.ToString("R", CultureInfo.InvariantCulture));
 				verbalItems	=	values.ToArray();
 				break;
 				}
@@ -86,6 +86,28 @@ namespace welsaLix.Common {
 			//---
 			if (VerbalItems!=null && VerbalItems.Length>0)
 				VerbalText				=	VerbalItems[0];
+			if (condition!=null && VerbalItems!=null && VerbalItems.Length>0) {
+				switch (c) {
+					case A2LCOMPU_TAB taba: {
+					foreach (var kvp in taba.Values)
+						if (kvp.Key==Condition.Operand)
+							VerbalText	=	kvp.Value.ToString("R", CultureInfo.InvariantCulture);
+					break;
+					}
+					case A2LCOMPU_VTAB vtaba: {
+					foreach (string s in VerbalItems)
+						if (vtaba.toRaw(s)==Condition.Operand)
+							VerbalText	=	s;
+					break;
+					}
+					case A2LCOMPU_VTAB_RANGE rtaba: {
+					foreach (string s in VerbalItems)
+						if (rtaba.toRaw(s)==Condition.Operand)
+							VerbalText	=	s;
+					break;
+					}
+				}
+			}
 		}
 
 		public double Value {
@@ -134,7 +156,7 @@ namespace welsaLix.Common {
 			//---
 			switch (gauge.RefCompuMethod.RefCompuTab) {
 				case A2LCOMPU_TAB taba: {
-				double parsedValue			=	double.Parse(VerbalText, NumberStyles.AllowDecimalPoint,
+				double parsedValue			=	double.Parse(VerbalText, NumberStyles.Float,
 												CultureInfo.InvariantCulture);
 				Condition.Operand			=	taba.Values.First(kvp=>kvp.Value==parsedValue).Key;
 				break;
