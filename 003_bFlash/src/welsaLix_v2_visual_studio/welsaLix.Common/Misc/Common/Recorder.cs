@@ -133,7 +133,7 @@ namespace welsaLix.Common
         private double _lastEvent;
 
         public VirtualCounterChannel(string name, string description = null) :
-            base(name, DATA_TYPE.UBYTE, null, description)
+            base(name, DATA_TYPE.ULONG, null, description)
         {
         }
 
