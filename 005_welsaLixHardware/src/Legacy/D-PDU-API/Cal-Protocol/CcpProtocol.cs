@@ -18,10 +18,10 @@ namespace welsaLix.Hardware.Legacy
 
         #region CCP
 
-        private static byte canChannel_busNumber;
-        private static CcpSlave slave;
+        private byte canChannel_busNumber;
+        private CcpSlave slave;
         private static CcpSlaveCommand slaveCommand;
-        private static CcpSlaveResponse slaveResponse;
+        private CcpSlaveResponse slaveResponse;
         private double timeout;
         private CcpXcpError ccpError = new CcpXcpError();
         private double Timeout
@@ -291,7 +291,7 @@ namespace welsaLix.Hardware.Legacy
             slaveCommand.command = (byte)CcpModes.UNLOCK; 
             slaveCommand.data = key.ToArray();
             if (!SendCommands()) return false;
-            if (slaveResponse.data.Length != 1)
+            if (slaveResponse.data.Length < 1)
             {
                 CcpError.ErrorType = CcpXcpError.ErrorCategory.INVALID_LENGTH;
                 CcpError.Description = string.Format("UNLOCK: response length messed up", new object[0]);
@@ -672,8 +672,8 @@ namespace welsaLix.Hardware.Legacy
             CcpError.Function = functionName;
             if (clearBuffers)
             {
-                CAN.ClearRxBuffer(0);
-                CAN.ClearTxBuffer(0);
+                CAN.ClearRxBuffer(canChannel_busNumber);
+                CAN.ClearTxBuffer(canChannel_busNumber);
             }
             this.Timeout = timeout;
         }
