@@ -196,20 +196,20 @@ namespace welsaLix.Hardware.UCI.Base
             {
                 IsOpen = false;
                 chrono.Stop(); chrono = null;
-                return ret;
+                return 0x05;
             }
             if (FtdiInterface.FlushFtdiBuffer(1) != 0)
             {
                 IsOpen = false;
                 chrono.Stop(); chrono = null;
-                return ret;
+                return 0x05;
             }
 
             if (Bootloader.SetBaudrate() != 0)
             {
                 IsOpen = false;
                 chrono.Stop(); chrono = null;
-                return ret;
+                return 0x05;
             }
             ret = 0x103;
             int retry = 0;
@@ -251,7 +251,7 @@ namespace welsaLix.Hardware.UCI.Base
             {
                 if (FtdiInterface.CloseInterface(0) != 0)
                 {
-                    return vErr;
+                    return 0x05;
                 }
             }
 
@@ -259,7 +259,7 @@ namespace welsaLix.Hardware.UCI.Base
             {
                 if (FtdiInterface.CloseInterface(1) != 0)
                 {
-                    return vErr;
+                    return 0x05;
                 }
             }
 
@@ -289,7 +289,7 @@ namespace welsaLix.Hardware.UCI.Base
             Thread.Sleep(200); // should return as soon as serial isn't busy anymore
             if (FtdiInterface.FlushFtdiBuffer(1) != 0)
             {
-                return ret;
+                return 1;
             }
 
             ret = SoftwareReset();
