@@ -37,22 +37,22 @@ namespace welsaLix.Hardware.UCI.Base
 
         private void Information_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            OnPropertyChanged("Voltage_USBPWR");
-            OnPropertyChanged("Voltage_INT_CORE");
-            OnPropertyChanged("Voltage_VDD_HV");
-            OnPropertyChanged("Voltage_VDD_LV");
-            OnPropertyChanged("Voltage_VCC_TR");
-            OnPropertyChanged("Voltage_VCU");
-            OnPropertyChanged("Voltage_VJACK");
-            OnPropertyChanged("Voltage_VINT");
-            OnPropertyChanged("Voltage_IVCU");
-            OnPropertyChanged("Voltage_DIAG_JACK_TIP_CON");
-            OnPropertyChanged("Voltage_BTM");
-            OnPropertyChanged("Voltage_CNF");
-            OnPropertyChanged("Voltage_RST");
-            OnPropertyChanged("Voltage_JCP");
-            OnPropertyChanged("Voltage_S1");
-            OnPropertyChanged("Voltage_S2");
+            OnPropertyChanged("UsbVoltage");
+            OnPropertyChanged("CoreUsbVoltage");
+            OnPropertyChanged("VddHvVoltage");
+            OnPropertyChanged("VddLvVoltage");
+            OnPropertyChanged("VccTrVoltage");
+            OnPropertyChanged("ControlUnitVoltage");
+            OnPropertyChanged("JackVoltage");
+            OnPropertyChanged("InternalVoltage");
+            OnPropertyChanged("ControlUnitCurrent");
+            OnPropertyChanged("JackDetect");
+            OnPropertyChanged("BootPin");
+            OnPropertyChanged("CnfPin");
+            OnPropertyChanged("RstPin");
+            OnPropertyChanged("JcpPin");
+            OnPropertyChanged("S1Pin");
+            OnPropertyChanged("S2Pin");
         }
 
         private void Information_GUI_PropertyChanged(object sender, PropertyChangedEventArgs e)
