@@ -342,7 +342,7 @@ namespace welsaLix.Hardware.UCI.Communication
             uint uStatus;
 
             // Test parameter value to verify if a non weaned parameter was used
-            if ((uint)Parameter < 33)
+            if (Parameter == J1850.Parameter.ADRR_FILTER)
             {
                 ErrorDescription = "Non-weaned parameter have been used so that no operation will be done.";
                 return (uint)ErrorType.J2534_Status.ERR_NOT_SUPPORTED;
