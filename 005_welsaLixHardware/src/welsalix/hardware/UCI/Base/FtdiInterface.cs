@@ -1074,8 +1074,7 @@ namespace welsaLix.Hardware.UCI.Base
                 {
                     uci_LastError = ErrorType.J2534_Status.DATA_CORRUPTED;
                     J2534Error_Description = "Empty response received from the device.";
-                    uci_LastError = ret;
-                    return ret;
+                    return uci_LastError;
                 }
 
                 if (thisResponseData[0] == (byte)CommandResponseByte.COMMAND_ERROR)
@@ -1723,7 +1722,7 @@ namespace welsaLix.Hardware.UCI.Base
                 nrRespInputByte = (ushort)(nrRespInputByte | rep[1]);
                 if (nrRespInputByte != MultipleCommandStack_NrCommands)
                 {
-                    J2534Error_Description = "ошибка: Multicommand message number mismatch: last command processed " + CommandOrResponseToString(new UCICommand_t() { Data = new byte[0], Function = (byte)(((ushort)(TmpMultiResp[nrRespInputByte].thisResponseType)) >> 8), SubFunction = (byte)TmpMultiResp[nrRespInputByte].thisResponseType });
+                    J2534Error_Description = "ошибка: Multicommand message number mismatch: commands processed " + nrRespInputByte.ToString() + " of " + MultipleCommandStack_NrCommands.ToString() + Environment.NewLine;
                     J2534Error_Description = J2534Error_Description + "Expected ForceRendering : " + ret.ToString();
                 }
                 // Extract response
