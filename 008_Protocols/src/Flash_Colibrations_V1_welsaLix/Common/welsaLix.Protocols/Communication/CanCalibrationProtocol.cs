@@ -14,28 +14,28 @@ namespace welsaLix.Protocols.Communication
         /// The address extension.
         /// This address extention could be change by class method 'SetTxExtAddr()'.
         /// </summary>
-        private static byte _extAddr = 0x00;
+        private byte _extAddr = 0x00;
 
         /// <summary>
         /// The read frame payload size for CAN. Filled up with zero's if not used.
         /// </summary>
-        private static byte _readFramePayloadSize = 5;
+        private byte _readFramePayloadSize = 5;
 
         /// <summary>
         /// The write frame payload size for CAN. Filled up with zero's if not used.
         /// </summary>
-        private static byte _writeFramePayloadSize = 5;
+        private byte _writeFramePayloadSize = 5;
 
         /// <summary>
         /// The address endianess. 'true' means big endianess.
         /// This address endianess could be change by class method 'SetAddressEndianess(bool)'.
         /// </summary>
-        private static bool _isBigEndianMainAddress = true;
+        private bool _isBigEndianMainAddress = true;
         /// <summary>
         /// The data endianess. 'true' means big endianess.
         /// This data endianess could be change by class method 'SetDataEndianess(bool)'.
         /// </summary>
-        private static bool _isBigEndianData = true;
+        private bool _isBigEndianData = true;
         /// <summary>
         /// use hardware accelaeration for uploads
         /// not supported by all cables
@@ -171,10 +171,10 @@ namespace welsaLix.Protocols.Communication
             EXT_ADDR = 0x00000005,
         }
 
-        private static CcpSlave myCCP_slave;
+        private CcpSlave myCCP_slave;
         private static CcpSlaveCommand myCCP_slaveCommand;
-        private static CcpSlaveResponse myCCP_slaveResponse;
-        private static byte _busNumber;
+        private CcpSlaveResponse myCCP_slaveResponse;
+        private byte _busNumber;
 
         public class CcpSlaveIdentificationInfo
         {
@@ -367,8 +367,8 @@ namespace welsaLix.Protocols.Communication
             };
             if (clearBuffers)
             {
-                CAN.ClearRxBuffer(0);
-                CAN.ClearTxBuffer(0);
+                CAN.ClearRxBuffer(_busNumber);
+                CAN.ClearTxBuffer(_busNumber);
             }
             Timeout = tout;
         }
