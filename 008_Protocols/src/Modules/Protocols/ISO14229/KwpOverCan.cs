@@ -1681,6 +1681,12 @@ namespace welsaLix.Protocols
                 return false;
             }
 
+            // Expecting no response and timeout, successfull request
+            if (messageTransmissionParameters.ExpectingNoResponse && rxMessage.Payload.Length == 0)
+            {
+                return true;
+            }
+
             // Validate response length
             if (rxMessage.Payload.Length < (ServiceIndex + 1))
             {

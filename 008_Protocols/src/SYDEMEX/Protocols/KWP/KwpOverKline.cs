@@ -1185,6 +1185,11 @@ namespace welsaLix.Protocols {
                 return false;
             }
 
+            // No response expected and none received: successful request
+            if (messageTransmissionParameters.ExpectingNoResponse && rxMessage.Payload.Length == 0) {
+                return true;
+            }
+
             // Response-Wrong-Length check
             if (rxMessage.Payload.Length < 1) {
                 KwpError.ErrorType = IsoTpError.ErrorCategory.NotRequested;

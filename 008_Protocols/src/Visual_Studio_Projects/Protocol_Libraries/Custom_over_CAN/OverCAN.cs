@@ -286,6 +286,8 @@ namespace welsaLix.Protocols
             request.Payload = IsoTp_MessageData.ToArray();
             if (!this.SendRequest(messageTransmissionParameters, request, out response))
                 return false;
+            if (messageTransmissionParameters.ExpectingNoResponse && (response.Payload == null || response.Payload.Length == 0))
+                return true;
             if (response.Payload.Length < 1)
             {
                 this.CustomError.ErrorType = IsoTpError.ErrorCategory.PositiveResponseEmpty;
