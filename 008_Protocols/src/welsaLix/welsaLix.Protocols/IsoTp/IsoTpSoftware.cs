@@ -261,8 +261,8 @@ public class IsoTpSoftware
     /// <param name="RAWCanBus">Used CAN bus (0 or 1)</param>
     public static uint Init(uint rx_id, uint rx_mask, uint fc_id, uint bdrate, byte RAWCanBus)
     {
-        SetFlowControlFilterCore(rx_id, rx_mask, fc_id);
         RAW_CAN_BUS = (byte)(RAWCanBus & 0x01);
+        SetFlowControlFilterCore(rx_id, rx_mask, fc_id);
         if (SetBaudRate(bdrate) != 0)
         {
             return 1;
@@ -312,9 +312,9 @@ public class IsoTpSoftware
         }
         else
         {
-            TX_STmax_user = new_value & 0xF0;
-            TX_STmin_user = new_value & 0xF0;
-            SEPARATION_TIME_TX = new_value & 0xF0;
+            TX_STmax_user = new_value & 0xFF;
+            TX_STmin_user = new_value & 0xFF;
+            SEPARATION_TIME_TX = new_value & 0xFF;
         }
     }
     public static void set_SEPARATION_TIME_MULTIPLIER(uint new_value)
@@ -653,6 +653,10 @@ public class IsoTpSoftware
                 last_error += "Tx timeout. Could partially send.";
                 return 1;
             }
+        }
+        if (can_message.PayloadLen == 0)
+        {
+            return 1;
         }
         return 0;
     }
