@@ -310,7 +310,7 @@ namespace welsaLix.Tools.Interaction
 
             message =
                     "[DTC]" + " " +
-                    ("0x" + dtcCode.ToString() + " ").PadRight(12) +
+                    ("0x" + dtcCode.ToString("X") + " ").PadRight(12) +
                     message;
 
             return message;
