@@ -18,8 +18,9 @@ internal sealed class LimitsByUnit : SortedList<string, LimitsEntry>
         LimitsEntry entry;
         if (this.TryGetValue(unit ?? string.Empty, out entry))
         {
-            entry.Limits = limits;
+            entry = new LimitsEntry(ref limits, GetIncrement(limits.Diff));
             entry.IsFixed = true;
+            this[unit ?? string.Empty] = entry;
         }
         else
         {
