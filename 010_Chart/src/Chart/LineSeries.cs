@@ -450,16 +450,16 @@ namespace welsaLix.Chart
             double[] array;
             if (parent == null)
             {
-                array = (double[])this.XValues;
+                array = this.XValues as double[] ?? this.XValues.ToArray();
                 this.FindRange(parentMinX, parentMaxX, out num, out num2);
             }
             else
             {
-                array = (double[])parent.YValues;
+                array = parent.YValues as double[] ?? parent.YValues.ToArray();
                 parent.FindRange(parentMinX, parentMaxX, out num, out num2);
             }
             int num3 = num2 - num + 1;
-            if (drawMode == DrawMode.Step)
+            if (drawMode == DrawMode.Step && num3 > 0)
             {
                 num3 += (num3 - 1);
             }
@@ -480,7 +480,7 @@ namespace welsaLix.Chart
             this.Bounds.Data.Max = Numbers.GetDouble(14);
             this.ViewLimits.Min = parentMinX;
             this.ViewLimits.Max = parentMaxX;
-            double[] array2 = (double[])this.XValues;
+            double[] array2 = this.XValues as double[] ?? this.XValues.ToArray();
             int num4 = 0;
             int num5;
             double num6 = Numbers.GetDouble(15);
@@ -497,7 +497,7 @@ namespace welsaLix.Chart
                 }
                 else
                 {
-                    num8 = Array.FindIndex<double>(array2, num4, (double x) => x == ((double[])parent.XValues)[i]);
+                    num8 = Array.FindIndex<double>(array2, num4, (double x) => x == parent.XValues[i]);
                 }
                 num5 = num8;
                 if (num5 == -1)
@@ -547,7 +547,7 @@ namespace welsaLix.Chart
         //     Output Max index.
         internal void FindRange(double min, double max, out int minIndex, out int maxIndex)
         {
-            double[] array = (double[])this.XValues;
+            double[] array = this.XValues as double[] ?? this.XValues.ToArray();
             minIndex = Array.FindIndex<double>(array, (double x) => x >= min);
             if (minIndex < 0)
             {
