@@ -50,6 +50,8 @@ public sealed partial class OpenGLControl : UserControl
 
     private readonly OpenGL openGL = new OpenGL();
 
+    private bool contextDestroyed;
+
     public OpenGLControl()
     {
         InitializeComponent();
@@ -65,6 +67,17 @@ public sealed partial class OpenGLControl : UserControl
 
     private void OpenGLControl_Loaded(object sender, RoutedEventArgs e)
     {
+        if (contextDestroyed)
+        {
+            contextDestroyed = false;
+            lock (openGL)
+            {
+                openGL.Create(OpenGLVersion.OpenGL3_1, RenderContextType.FBO, 1, 1, 32, null);
+            }
+
+            Initialized?.Invoke(this, openGLEventArgs);
+        }
+
         SizeChanged += UserControl1_SizeChanged;
         UserControl1_SizeChanged((int)RenderSize.Width, (int)RenderSize.Height);
     }
@@ -73,6 +86,7 @@ public sealed partial class OpenGLControl : UserControl
     {
         SizeChanged -= UserControl1_SizeChanged;
         openGL.Destroy();
+        contextDestroyed = true;
     }
 
     private void UserControl1_SizeChanged(object sender, SizeChangedEventArgs e)
