@@ -96,6 +96,10 @@ namespace welsaLix.Emulator
 	    {
 	        get
 	        {
+	            if (this.workValue == null || this.refValue == null)
+	            {
+	                return ChangedState.NoChange;
+	            }
 	            return (ChangedState)((IComparable)this.workValue.Value).CompareTo(this.refValue.Value);
 	        }
 	    }
@@ -163,6 +167,10 @@ namespace welsaLix.Emulator
 
 	    public void CopyRefToWork()
 	    {
+	        if (refValue == null)
+	        {
+	            return;
+	        }
 	        workValue.Value = refValue.Value;
 		    CharacteristicValue.setValue(projectTag.WorkData, workValue);
 		    host.SendMainCallback();
