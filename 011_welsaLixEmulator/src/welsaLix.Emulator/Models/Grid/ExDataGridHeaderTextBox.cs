@@ -196,8 +196,8 @@ namespace welsaLix.Emulator
                 ExDataGrid exDataGrid = this.GetParent<ExDataGrid>();
                 if (exDataGrid == null)
                     return;
-                DocumentMultiValues documentMultiValues = exDataGrid.GetParent<MultiValueCtrl>().DataContext as DocumentMultiValues;
-                if (documentMultiValues != null && (int)documentMultiValues.Value.Value.CharType <= 11)
+                DocumentMultiValues documentMultiValues = exDataGrid.GetParent<MultiValueCtrl>()?.DataContext as DocumentMultiValues;
+                if (documentMultiValues == null || (int)documentMultiValues.Value.Value.CharType <= 11)
                     return;
                 if (!exDataGrid.TryGetHeaderInfo(this, out HeaderType headerType, out int index))
                     return;
