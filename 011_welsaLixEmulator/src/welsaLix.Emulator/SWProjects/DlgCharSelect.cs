@@ -204,6 +204,7 @@ namespace welsaLix.Emulator
                 {
                     child.IsChecked = value;
                 }
+                OnPropertyChanged(nameof(IsChecked));
                 OnPropertyChanged(nameof(TVCharacteristic.ToolTip));
                 OnPropertyChanged(nameof(TVCharacteristic.Icon));
             }
