@@ -199,7 +199,7 @@ namespace welsaLix.Emulator
 
         private void LbConfigs_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            this.OnPropertyChanged("IsUpEnabled");
+            this.OnPropertyChanged("IsDeleteEnabled");
             this.OnPropertyChanged("IsUpEnabled");
             this.OnPropertyChanged("IsDownEnabled");
         }
