@@ -351,10 +351,10 @@ namespace welsaLix.Emulator
                     break;
                 case bravelia.ASAP2.CHAR_TYPE.MAP:
                     this.OnPropertyChanged("XAxisDescription");
-                    this.OnPropertyChanged("ZAxisDescription");
+                    this.OnPropertyChanged("YAxisDescription");
                     break;
                 case bravelia.ASAP2.CHAR_TYPE.CURVE:
-                    this.OnPropertyChanged("ZAxisDescription");
+                    this.OnPropertyChanged("XAxisDescription");
                     break;
             }
             this.RefreshValues(false);
@@ -412,10 +412,10 @@ namespace welsaLix.Emulator
                     break;
                 case bravelia.ASAP2.CHAR_TYPE.MAP:
                     this.OnPropertyChanged("XAxisDescription");
-                    this.OnPropertyChanged("ZAxisDescription");
+                    this.OnPropertyChanged("YAxisDescription");
                     break;
                 case bravelia.ASAP2.CHAR_TYPE.CURVE:
-                    this.OnPropertyChanged("ZAxisDescription");
+                    this.OnPropertyChanged("XAxisDescription");
                     break;
             }
         }
