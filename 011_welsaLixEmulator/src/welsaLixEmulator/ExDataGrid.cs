@@ -839,6 +839,7 @@ namespace welsaLix.Emulator
           }
         }
       }
+      InCellSelection = false;
     }
 
     private void AddVisual(Visual e)
