@@ -218,6 +218,7 @@ namespace welsaLix.Emulator
 				_sphereList = null;
 				_glInstance?.Destroy();
 				_glInstance = null;
+				_initialized = false;
 			}
 		}
 
