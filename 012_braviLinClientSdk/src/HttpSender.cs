@@ -68,8 +68,14 @@ internal class HttpSender
 						throw new PlatformDownException ();
 					}
 				}
-				var bodyEx = JsonConvert.DeserializeObject<ErrorResponse> (c);
-				throw new WebException (bodyEx.message, ec, ec.Status, ec.Response);
+				ErrorResponse bodyEx = null;
+				if (!string.IsNullOrEmpty (c)) {
+					try {
+						bodyEx = JsonConvert.DeserializeObject<ErrorResponse> (c);
+					} catch (JsonException) {
+					}
+				}
+				throw new WebException (bodyEx?.message ?? ec.Message, ec, ec.Status, ec.Response);
 			}
 		} while (retry);
 		return (null);
@@ -93,9 +99,9 @@ internal class HttpSender
 			HttpWebResponse describe = (HttpWebResponse)error.Response;
 			body = read_body_to_string (describe);
 
-			describe.Close();
 			Log.Error (StringTable.Get(39211), describe.ProtocolVersion, (int)describe.StatusCode, 
 				describe.StatusDescription, describe.Headers.ToString(), body);
+			describe.Close();
 		}
 		return (body);
 	}
