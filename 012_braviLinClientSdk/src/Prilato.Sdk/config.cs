@@ -135,6 +135,7 @@ internal class AppConfig
     }
     public static void Save()
     {
+        EnsureLoaded();
         StringCipher.WriteAllText(IniPath, exirData.ToString());
     }
     public static string ToIniText()
