@@ -145,8 +145,8 @@ internal class RequestBuilder
 				Profile.ApplyStatus (iv);
 		}
 		byte[] buffer = read_body(factory.response);
-		factory.response.Close ();
 		var md5 = factory.response.Headers[StringTable.Get(39822)];
+		factory.response.Close ();
 		if (md5 != null) {
 			byte[] respHash = System.Security.Cryptography.MD5.Create().ComputeHash(buffer);
 			var hashHex = BitConverter.ToString(respHash).Replace(StringTable.Get(39832), "").ToLower();
@@ -184,7 +184,7 @@ internal class RequestBuilder
 		string json = this.read_body_to_string (this.response);
 		this.response.Close ();
 		var obj = JsonConvert.DeserializeObject<LicenseEnvelope<T>> (json);
-		if (obj.data != null)
+		if (obj != null && obj.data != null)
 		{
 			if (obj.license != null) {
 				Profile.ApplyStatus(obj.license);
