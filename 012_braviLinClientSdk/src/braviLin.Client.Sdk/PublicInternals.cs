@@ -238,7 +238,7 @@ internal class RequestBuilder
 
         ApiResponse<T> parsed = JsonConvert.DeserializeObject<ApiResponse<T>>(stringResult);
 
-        if(parsed.data != null)
+        if(parsed != null && parsed.data != null)
         {
             if (parsed.license != null)
             {
@@ -398,7 +398,14 @@ internal class RequestExecutor
                     }
                 }
 
-                ErrorResponse ex = errorBody != null ? JsonConvert.DeserializeObject<ErrorResponse>(errorBody) : null;
+                ErrorResponse ex = null;
+                try
+                {
+                    ex = errorBody != null ? JsonConvert.DeserializeObject<ErrorResponse>(errorBody) : null;
+                }
+                catch (JsonException)
+                {
+                }
                 throw new WebException(ex != null ? ex.message : webEx.Message, webEx, webEx.Status, webEx.Response);
             }
         } while (retrying);
