@@ -115,7 +115,7 @@ namespace welsaLix.Tests.Asap2If
         public void SentAndReceivedFramesAreLoggedWithIdFilters_J1939Decoded()
         {
             Settings.Default.CANIDFilter.UnionWith(new uint[] { 0x100, 0x8CFEF117 });
-            Settings.Default.J1939IDFilter.Add(0x8CFEF117);
+            Settings.Default.J1939IDFilter.UnionWith(new uint[] { 0x8CFEF117, 0x98EAFF17 });
             using (var can = new LoopCAN())
             {
                 int n = 0;
@@ -126,7 +126,8 @@ namespace welsaLix.Tests.Asap2If
                 can.Receive(0x200, 0x02);
                 can.Receive(0x8CFEF117, 0x10, 0x20, 0x30, 0x40, 0x50, 0x60, 0x70, 0x80);
                 can.Receive(0x8CFEF200, 0x03);
-                WaitFor(() => n == 4);
+                can.Receive(0x98EAFF17, 0x00, 0xEE, 0x00);
+                WaitFor(() => n == 5);
             }
 
             string[] canLog = ReadLog(CANFrameQueue.Instance.LogFilePath);
@@ -137,8 +138,9 @@ namespace welsaLix.Tests.Asap2If
             Assert.Contains("\"Rx CFEF117(X)\";8;", canLog[3]);
 
             string[] j1939Log = ReadLog(J1939FrameQueue.Instance.LogFilePath);
-            Assert.Equal(2, j1939Log.Length);
+            Assert.Equal(3, j1939Log.Length);
             Assert.EndsWith(";\"loop\";\"CFEF117\";3;0;\"PDU2\";241;65265;23;8;\"10 20 30 40 50 60 70 80\";\". 0@P`p.\"", j1939Log[1]);
+            Assert.Contains(";\"PDU1\";255;59904;23;", j1939Log[2]);   // a PDU1 PGN leaves out the destination address
         }
 
         [Theory]

@@ -30,5 +30,11 @@ namespace welsaLix.Tests.Asap2If
             Assert.Equal(new byte[] { 0x0F, 0x00 }, raw);
             Assert.Equal(0xF, raw.getSingleRawValue(0, DATA_TYPE.BITFIELD, BYTEORDER_TYPE.MSB_FIRST, 0x0F00, 12));
         }
+
+        [Fact]
+        public void SignedRawValueIsShownAsANegativeDecimal()
+        {
+            Assert.Equal("-5", Extensions.toDecimalString(-5.0, DATA_TYPE.SBYTE));
+        }
     }
 }

@@ -66,6 +66,11 @@ namespace welsaLix.Tests.Protocols
             EcuIsoTp(0x54, 0xFF, 0x00);
             Assert.True(kwp.ClearDiagnosticInformation(Parameters(), 0xFF00), kwp.GetErrorDescription());
             Assert.Equal(new byte[] { 0x14, 0xFF, 0x00 }, Sent(IsoTpTx).Single().Skip(8).ToArray());
+
+            // a custom service sent without expecting an answer succeeds when the ECU stays silent
+            MessageTransmissionParameters quiet = Parameters(100);
+            quiet.ExpectingNoResponse = true;
+            Assert.True(kwp.CustomService(quiet, 0x3E, out _, new byte[] { 0x80 }), kwp.GetErrorDescription());
         }
 
         [Fact]
@@ -83,7 +88,7 @@ namespace welsaLix.Tests.Protocols
             // a request sent without expecting an answer (tester present): the quiet ECU is no crash, the master sees -1
             MessageTransmissionParameters quiet = Parameters(100);
             quiet.ExpectingNoResponse = true;
-            custom.CustomService(quiet, 0x3E, out _, new byte[] { 0x80 });
+            Assert.True(custom.CustomService(quiet, 0x3E, out _, new byte[] { 0x80 }));
             Assert.Equal(-1, custom.GetErrorCode());
             Assert.Equal(new byte[] { 0x3E, 0x80 }, Sent(IsoTpTx).Last().Skip(8).ToArray());
 
@@ -117,6 +122,13 @@ namespace welsaLix.Tests.Protocols
             EcuCan(0x7E8, 0x21, 0x5A, 0x5A, 0x5A, 0x31, 0x4A, 0x5A, 0x58);
             EcuCan(0x7E8, 0x22, 0x57, 0x30);
             Assert.Equal(15u, read.Result);
+
+            // the ECU refuses the first frame with an overflow flow control: the send is reported failed
+            UciDevice.ClearReceived();
+            send = Task.Run(() => IsoTpSoftware.SendMessage(new IsoTpMessage(0x7E0, request, false)));
+            WaitFor(() => SentCanData(0x7E0).Length == 1);
+            EcuCan(0x7E8, 0x32, 0x00, 0x00);
+            Assert.NotEqual(0u, send.Result);
         }
 
         [Fact]
@@ -142,6 +154,14 @@ namespace welsaLix.Tests.Protocols
             Assert.Equal(new byte[] { 0x01, 0x00, 0x39, 0x00, 0, 0, 0, 0 }, commands[0]);
             Assert.Equal(new byte[] { 0x02, 0x01, 0x00, 0x00, 0x00, 0x01, 0x23, 0x40 }, commands[1]);
             Assert.Equal(new byte[] { 0x04, 0x02, 0x05 }, commands[2].Take(3).ToArray());
+
+            // a protocol object for another ECU leaves this one's IDs; UNLOCK gives the privilege status
+            new CanCalibrationProtocol(0x0040, 0x7A0, 0x7A1);
+            UciDevice.QueueReply(1, CanTx, new byte[0]);
+            EcuCan(slave, 0xFF, 0x00, 0x04, 0x03, 0, 0, 0, 0);
+            Assert.True(ccp.Unlock(new byte[] { 0x12, 0x34 }, out byte privilege), ccp.GetErrorDescription());
+            Assert.Equal(0x03, privilege);
+            Assert.Equal(new byte[] { 0x13, 0x04, 0x12, 0x34 }, SentCanData(tester).Last().Take(4).ToArray());
         }
     }
 }

@@ -41,6 +41,9 @@ namespace welsaLix.Tests.Protocols
             // nothing queued: the UART read times out, which is the answer a reset without response expects
             Assert.True(kwp.ECUReset(new MessageTransmissionParameters { ExpectingNoResponse = true, ResponseTimeout = 50 }, 0x01), kwp.GetErrorDescription());
             Assert.Equal(new byte[] { 0x80, 0x10, 0xF1, 0x02, 0x11, 0x01, 0x95 }, Sent(KlineTx)[1]);
+
+            // so does a custom service (tester present)
+            Assert.True(kwp.CustomService(new MessageTransmissionParameters { ExpectingNoResponse = true, ResponseTimeout = 50 }, 0x3E, out _), kwp.GetErrorDescription());
         }
 
         [Fact]
