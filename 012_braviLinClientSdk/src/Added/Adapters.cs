@@ -1,4 +1,4 @@
-// The Gen A names the SDK's public classes use for the Gen B plumbing that is built (gaps/012.md §2b, §6).
+// The Gen A names the SDK's public classes use for the Gen B plumbing that is built.
 global using HttpClients = ApiClient;
 global using FormFile = FormParameter;
 global using FormField = MultipartFile;
