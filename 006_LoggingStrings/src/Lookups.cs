@@ -34,7 +34,7 @@ internal static class ResourceStringLoader
 internal partial class PatchMemory
 {
 	// logical (file) address of a physical address: the segment nibble stripped (0x80000000/0xA0000000 cached/uncached views)
-	internal static uint fw(uint physicalAddress)
+	internal static uint ToLogicalAddress(uint physicalAddress)
 	{
 		return physicalAddress & 0x0FFFFFFFu;
 	}

@@ -20,7 +20,7 @@ namespace welsaLix.Emulator
         }
 
         /// <summary>The point transformed by the matrix (w = 1); after a projection Z of the result holds w, which the caller divides by.</summary>
-        public static Vector3 gd(ref Vector3 v, ref Matrix4x4 m)
+        public static Vector3 Transform(ref Vector3 v, ref Matrix4x4 m)
         {
             var a = m.M;
             float x = a[0] * v.X + a[4] * v.Y + a[8] * v.Z + a[12];
@@ -44,7 +44,7 @@ namespace welsaLix.Emulator
         }
 
         /// <summary>Perspective projection (as gluPerspective; fovy in radians).</summary>
-        public static void dy(float fovy, float aspect, float near, float far, out Matrix4x4 result)
+        public static void Perspective(float fovy, float aspect, float near, float far, out Matrix4x4 result)
         {
             float f = 1f / (float)Math.Tan(fovy / 2f);
             result = new Matrix4x4(f / aspect, 0, 0, 0, 0, f, 0, 0, 0, 0, (far + near) / (near - far), -1, 0, 0, 2f * far * near / (near - far), 0);
@@ -59,7 +59,7 @@ namespace welsaLix.Emulator
         }
     }
 
-    /// <summary>A unit sphere (radius 1) as quad strips, drawn with cz().</summary>
+    /// <summary>A unit sphere (radius 1) as quad strips, drawn with Draw().</summary>
     internal sealed class SphereList : IDisposable
     {
         private OpenGL gl;
@@ -85,7 +85,7 @@ namespace welsaLix.Emulator
         }
 
         /// <summary>Draws the sphere at the current matrix.</summary>
-        public void cz()
+        public void Draw()
         {
             if (gl == null)
                 return;

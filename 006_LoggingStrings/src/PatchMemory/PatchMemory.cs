@@ -26,7 +26,7 @@ internal partial class PatchMemory
 
 		internal bool HaveValidEndPattern => (int)endPattern == bw.pz(45);
 
-		internal uint EndPatternAddress => PatchMemory.fw(physicalEnd);
+		internal uint EndPatternAddress => PatchMemory.ToLogicalAddress(physicalEnd);
 
 		internal uint OffsetAddress => physicalEnd - EndPatternAddress;
 

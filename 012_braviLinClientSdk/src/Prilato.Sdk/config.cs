@@ -110,38 +110,38 @@ internal class AppConfig
     {
         Set(section, key, value.ToString(StringTable.Get(39057), System.Globalization.CultureInfo.InvariantCulture));
     }
-    static IniDataParser exirParser = new IniDataParser();
-    static IniData exirData = null;
+    static IniDataParser iniParser = new IniDataParser();
+    static IniData iniData = null;
     private static string Get(string section, string key, string _default = null)
     {
         EnsureLoaded();
-        return exirData[section].ContainsKey(key) ? exirData[section][key] : _default;
+        return iniData[section].ContainsKey(key) ? iniData[section][key] : _default;
     }
     private static void Set(string section, string key, string value)
     {
         EnsureLoaded();
-        exirData[section][key] = value;
+        iniData[section][key] = value;
     }
     static void EnsureLoaded()
     {
-        if (exirData is not null) return;
+        if (iniData is not null) return;
         if (File.Exists(IniPath))
         {
             string iniContent = StringCipher.ReadAllText(IniPath);
-            exirData = exirParser.Parse(iniContent);
+            iniData = iniParser.Parse(iniContent);
         }
         else
-            exirData = new IniData();
+            iniData = new IniData();
     }
     public static void Save()
     {
         EnsureLoaded();
-        StringCipher.WriteAllText(IniPath, exirData.ToString());
+        StringCipher.WriteAllText(IniPath, iniData.ToString());
     }
     public static string ToIniText()
     {
         EnsureLoaded();
-        return exirData.ToString();
+        return iniData.ToString();
     }
     public static void ClearIniStorage()
     {
@@ -149,7 +149,7 @@ internal class AppConfig
         {
             File.Delete(IniPath);
         }
-        exirData = null;
+        iniData = null;
     }
     public static void ApplyProfile(DeviceLicense2 cls)
     {
@@ -562,7 +562,7 @@ internal class AppConfig
         }
         public static void RemoveSection()
         {
-            AppConfig.exirData.Sections.RemoveSection(__section);
+            AppConfig.iniData.Sections.RemoveSection(__section);
         }
         public static void CopyFrom(DeviceLicense2 cls)
         {
@@ -590,7 +590,7 @@ internal class AppConfig
         {
             EnsureLoaded();
             System.Collections.Generic.List<ns.IDevice> slaves = new System.Collections.Generic.List<ns.IDevice>();
-            foreach (SectionData section in AppConfig.exirData.Sections)
+            foreach (SectionData section in AppConfig.iniData.Sections)
             {
                 if (section.SectionName.StartsWith(StringTable.Get(40258)))
                 {
@@ -604,7 +604,7 @@ internal class AppConfig
         {
             EnsureLoaded();
             System.Collections.Generic.List<string> names = new System.Collections.Generic.List<string>();
-            foreach (SectionData section in AppConfig.exirData.Sections)
+            foreach (SectionData section in AppConfig.iniData.Sections)
             {
                 if (section.SectionName.StartsWith(StringTable.Get(40378)))
                 {
@@ -614,7 +614,7 @@ internal class AppConfig
 
             foreach (string name in names)
             {
-                AppConfig.exirData.Sections.RemoveSection(name);
+                AppConfig.iniData.Sections.RemoveSection(name);
             }
         }
         public static void CopyFrom(DeviceLicense2 cls)
@@ -781,7 +781,7 @@ internal class AppConfig
         {
             EnsureLoaded();
             System.Collections.Generic.List<ns.Environment> environments = new System.Collections.Generic.List<ns.Environment>();
-            foreach (SectionData section in AppConfig.exirData.Sections)
+            foreach (SectionData section in AppConfig.iniData.Sections)
             {
                 if (section.SectionName.StartsWith(StringTable.Get(40105)))
                 {
@@ -798,7 +798,7 @@ internal class AppConfig
         {
             EnsureLoaded();
             System.Collections.Generic.List<string> names = new System.Collections.Generic.List<string>();
-            foreach (SectionData section in AppConfig.exirData.Sections)
+            foreach (SectionData section in AppConfig.iniData.Sections)
             {
                 if (section.SectionName.StartsWith(StringTable.Get(40091)))
                 {
@@ -808,7 +808,7 @@ internal class AppConfig
 
             foreach (string name in names)
             {
-                AppConfig.exirData.Sections.RemoveSection(name);
+                AppConfig.iniData.Sections.RemoveSection(name);
             }
         }
         public static void CopyFrom(DeviceLicense2 cls)

@@ -135,10 +135,10 @@ namespace welsaLix.ViewModels
             int lCompare = System.Version.TryParse(LastUpdate, out System.Version? lLast) && System.Version.TryParse(CurrentVersion, out System.Version? lCurrent) ? lLast.CompareTo(lCurrent) : LastUpdate.CompareTo(CurrentVersion);
             if(lCompare <= 0) { return; }
 
-            string ukrainian = Application.Current.FindResource("UpdateAvailable").ToString();
+            string updateAvailable = Application.Current.FindResource("UpdateAvailable").ToString();
             Application.Current.Dispatcher.Invoke(new Action(() =>
             {
-                messageBoxResult = MessageBox.Show(ukrainian, MessageBox.MessageBoxType.Warning);
+                messageBoxResult = MessageBox.Show(updateAvailable, MessageBox.MessageBoxType.Warning);
             }));
 
             if (messageBoxResult == MessageBoxResult.Yes)

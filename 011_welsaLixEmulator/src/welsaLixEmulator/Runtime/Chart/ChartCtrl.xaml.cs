@@ -273,7 +273,7 @@ namespace welsaLix.Emulator
 				_glInstance.SetDimensions(width, height);
 				_glInstance.MatrixMode(SharpGL.Enumerations.MatrixMode.Projection);
 				_glInstance.LoadIdentity();
-				Matrix4x4.dy(1, (float)ActualWidth/(float)ActualHeight, 0.1f, 100, out projection);
+				Matrix4x4.Perspective(1, (float)ActualWidth/(float)ActualHeight, 0.1f, 100, out projection);
 				_glInstance.LoadMatrix((double[])projection);
 				_glInstance.MatrixMode(SharpGL.Enumerations.MatrixMode.Modelview);
 				_glInstance.LoadIdentity();
@@ -408,8 +408,8 @@ namespace welsaLix.Emulator
 
 		private void Project(ref Vector3 inPoint, out int screenX, out int screenY)
 		{
-			var result = Vector3.gd(ref inPoint, ref _matrixModelView);
-			result = Vector3.gd(ref result, ref _matrixProjection);
+			var result = Vector3.Transform(ref inPoint, ref _matrixModelView);
+			result = Vector3.Transform(ref result, ref _matrixProjection);
 			result.X /= result.Z;
 			result.Y /= result.Z;
 
@@ -435,7 +435,7 @@ namespace welsaLix.Emulator
 						-(_size.Z/35f) - _minimum.Z);
 					_glInstance.MatrixMode(SharpGL.Enumerations.MatrixMode.Projection);
 					_glInstance.LoadIdentity();
-					Matrix4x4.dy(1, (float)ActualWidth/(float)ActualHeight, 0.1f, 100, out _matrixProjection);
+					Matrix4x4.Perspective(1, (float)ActualWidth/(float)ActualHeight, 0.1f, 100, out _matrixProjection);
 					_glInstance.LoadMatrix((double[])_matrixProjection);
 					_glInstance.MatrixMode(SharpGL.Enumerations.MatrixMode.Modelview);
 					_glInstance.LoadIdentity();
@@ -949,7 +949,7 @@ namespace welsaLix.Emulator
 			_glInstance.PushMatrix();
 			_glInstance.Translate(xValue, yValue, zValue);
 			_glInstance.Scale(_pointScale.X, _pointScale.Y, _pointScale.Z);
-			_sphereList?.cz();
+			_sphereList?.Draw();
 			_glInstance.PopMatrix();
 		}
 
