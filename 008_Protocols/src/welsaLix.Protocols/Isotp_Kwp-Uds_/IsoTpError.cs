@@ -38,7 +38,7 @@ namespace welsaLix.Protocols
             IsotpUnknownService = KwpUdsServiceMismatch, UnexpectedServiceResponse = KwpUdsServiceMismatch, WrongService = KwpUdsServiceMismatch, Format = KwpUdsServiceMismatch,
             IsotpNegativeResponse = KwpUdsNegativeResponse, KwpErrorMessage = KwpUdsNegativeResponse, NegativeResponseIsotp = KwpUdsNegativeResponse, Negative = KwpUdsNegativeResponse,
             IsotpInvalidResponseFormat = KwpUdsInvalidPayload, WrongResponseLength = KwpUdsInvalidPayload, PositiveResponseEmpty = KwpUdsInvalidPayload, NotRequested = KwpUdsInvalidPayload,
-            IsotpResponseParsing = Exception, LibraryError = Exception, BadFormatIsossageTpM = Exception, Internal = Exception,
+            IsotpResponseParsing = Exception, LibraryError = Exception, BadFormatIsoTpMessage = Exception, Internal = Exception,
         }
         // MEMBERS--------------------------------------------------------------------------------
         private string _function = string.Empty;

@@ -245,7 +245,7 @@ namespace welsaLix.Protocols
                 str += this.CustomError.IsoTpLimitedMessage;
                 str += "]";
             }
-            else if (this.CustomError.ErrorType == IsoTpError.ErrorCategory.BadFormatIsossageTpM)
+            else if (this.CustomError.ErrorType == IsoTpError.ErrorCategory.BadFormatIsoTpMessage)
             {
                 str = this.CustomError.Description;
                 if (this.CustomError.Function.Length > 0)
@@ -301,7 +301,7 @@ namespace welsaLix.Protocols
             }
             catch (Exception)
             {
-                this.CustomError.ErrorType = IsoTpError.ErrorCategory.BadFormatIsossageTpM;
+                this.CustomError.ErrorType = IsoTpError.ErrorCategory.BadFormatIsoTpMessage;
                 this.CustomError.Description = "Negative array size for arrayLength, empty ServiceResponseParameter";
                 return false;
             }
