@@ -105,7 +105,7 @@ namespace welsaLix.Chart
         //     Thrown when x and y values have different length.
         public LineSeries(SeriesCollection series, string name, string desc, string unit, IList<double> xValues, IList<double> yValues, DrawMode drawMode = DrawMode.Continuous, double yMin = double.NaN, double yMax = double.NaN, int decimalCount = 3, double xMin = double.MinValue, double xMax = double.MaxValue)
         {
-            if (((IEnumerable<double>)xValues).Count() != ((IEnumerable<double>)yValues).Count())
+            if (xValues.Count != yValues.Count)
             {
                 throw new ArgumentOutOfRangeException("x and y values  have different length");
             }
@@ -236,7 +236,7 @@ namespace welsaLix.Chart
         {
             get
             {
-                return ((IEnumerable<double>)this.XValues).Count();
+                return this.XValues.Count;
             }
         }
 

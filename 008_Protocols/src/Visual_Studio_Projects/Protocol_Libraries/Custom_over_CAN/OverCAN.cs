@@ -274,7 +274,7 @@ namespace welsaLix.Protocols
           byte[] serviceParameter = null)
         {
             serviceResponseParameter = new byte[0];
-            this.PrepareRequest(string.Format("OverCAN:CustomService({0})", (object)service), messageTransmissionParameters.CleanBufferBeforeRequest, messageTransmissionParameters.ResponseTimeout, messageTransmissionParameters.ExpectingNoResponse);
+            this.PrepareRequest(string.Format("OverCAN:CustomService({0})", service), messageTransmissionParameters.CleanBufferBeforeRequest, messageTransmissionParameters.ResponseTimeout, messageTransmissionParameters.ExpectingNoResponse);
             IsoTpMessage request = this.CreateRequest();
             IsoTpMessage response = new IsoTpMessage();
             List<byte> IsoTp_MessageData = new List<byte>()
@@ -282,7 +282,7 @@ namespace welsaLix.Protocols
         service
       };
             if (serviceParameter != null)
-                IsoTp_MessageData.AddRange((IEnumerable<byte>)serviceParameter);
+                IsoTp_MessageData.AddRange(serviceParameter);
             request.Payload = IsoTp_MessageData.ToArray();
             if (!this.SendRequest(messageTransmissionParameters, request, out response))
                 return false;
@@ -297,7 +297,7 @@ namespace welsaLix.Protocols
             try
             {
                 serviceResponseParameter = new byte[response.Payload.Length - 1];
-                Array.Copy((Array)response.Payload, 1, (Array)serviceResponseParameter, 0, serviceResponseParameter.Length);
+                Array.Copy(response.Payload, 1, serviceResponseParameter, 0, serviceResponseParameter.Length);
             }
             catch (Exception)
             {
@@ -335,7 +335,7 @@ namespace welsaLix.Protocols
                     this.CustomStopwatch.Stop();
                     return false;
                 }
-                else if ((int)service != (int)serviceResponse.Service)
+                else if (service != serviceResponse.Service)
                 {
                     this.CustomError.ErrorType = IsoTpError.ErrorCategory.WrongService;
                     this.CustomError.Description = "(Expected " + service.ToString("X2") + ", receive " + serviceResponse.Service.ToString("X2");
@@ -417,11 +417,11 @@ namespace welsaLix.Protocols
 
         public uint SetFilterAndBaudrate(uint baudrate)
         {
-            if ((int)Communication.IsoTp.SetConfiguration(Communication.IsoTp.Parameter.BaudRate, baudrate) != 0)
+            if (Communication.IsoTp.SetConfiguration(Communication.IsoTp.Parameter.BaudRate, baudrate) != 0)
                 throw new Exception("Can't configure isotp lib");
-            if ((int)Communication.IsoTp.SetConfiguration(Communication.IsoTp.Parameter.SeparationTime, 3U) != 0)
+            if (Communication.IsoTp.SetConfiguration(Communication.IsoTp.Parameter.SeparationTime, 3U) != 0)
                 throw new Exception("Can't configure isotp lib");
-            if ((int)Communication.IsoTp.SetConfiguration(Communication.IsoTp.Parameter.TimeoutAss, uint.MaxValue) != 0)
+            if (Communication.IsoTp.SetConfiguration(Communication.IsoTp.Parameter.TimeoutAss, uint.MaxValue) != 0)
                 throw new Exception("Can't configure isotp lib");
             return !this.ExtendedMode ? Communication.IsoTp.SetFlowControlFilter(this.FcIdentifier, this.RxIdentifier, this.TxPadding) : Communication.IsoTp.SetExtFlowControlFilter(this.FcIdentifier, this.FcExtendedIdentifier, this.RxIdentifier, this.RxExtendedIdentifier, this.TxPadding);
         }
