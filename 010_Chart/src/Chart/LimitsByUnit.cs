@@ -15,17 +15,7 @@ internal sealed class LimitsByUnit : SortedList<string, LimitsEntry>
     internal void SetAxisDomain(string unit, double min, double max)
     {
         var limits = new welsaLix.Chart.DataLimits(System.Math.Min(min, max), System.Math.Max(min, max));
-        LimitsEntry entry;
-        if (this.TryGetValue(unit ?? string.Empty, out entry))
-        {
-            entry = new LimitsEntry(ref limits, GetIncrement(limits.Diff));
-            entry.IsFixed = true;
-            this[unit ?? string.Empty] = entry;
-        }
-        else
-        {
-            this.Add(unit ?? string.Empty, new LimitsEntry(ref limits, GetIncrement(limits.Diff)));
-        }
+        this[unit ?? string.Empty] = new LimitsEntry(ref limits, GetIncrement(limits.Diff));
     }
 
     /// <summary>
