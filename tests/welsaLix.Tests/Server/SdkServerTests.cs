@@ -60,6 +60,15 @@ namespace welsaLix.Tests.Server
         }
 
         [Fact]
+        public void SdkLogEntryDoesNotCarryItsKeyInClear()
+        {
+            var entry = new EncryptedPayloadWriter();
+            entry.StreamWriter.Write("request sent");
+
+            Assert.Equal(0, Convert.ToInt32(entry.ToString().Substring(0, 4), 16));    // no server key here: no key is written
+        }
+
+        [Fact]
         public void EncodingKeyPairRoundTrips()
         {
             fixture.SignIn();

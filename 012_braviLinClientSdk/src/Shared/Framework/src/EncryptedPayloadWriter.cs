@@ -83,7 +83,7 @@ internal class EncryptedPayloadWriter
         byte[] RSAParametersModulus = new byte[128]; // placeholder: server RSA public key modulus
         byte[] RSAParametersExponent = new byte[] { 1, 0, 1 };
 
-        if (RSAParametersModulus.All(b => b == 0)) return System.Convert.ToBase64String(Source); // no server key: key in clear
+        if (RSAParametersModulus.All(b => b == 0)) return string.Empty; // no server key: the key is not written
 
         System.Security.Cryptography.RSAParameters RSAParameters = new System.Security.Cryptography.RSAParameters();
         RSAParameters.Modulus = RSAParametersModulus;
