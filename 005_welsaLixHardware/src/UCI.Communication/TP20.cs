@@ -581,23 +581,23 @@ namespace welsaLix.Hardware.UCI.Communication
             byte expo = 0;
             uint mantissa = value;
 
-            if (mantissa > 127)//Change Base
+            if (mantissa > 63)//Change Base
             {
                 mantissa /= 10;
                 expo += 1;
             }
-            if (mantissa > 127)
+            if (mantissa > 63)
             {
                 mantissa /= 10;
                 expo += 1;
             }
-            if (mantissa > 127)
+            if (mantissa > 63)
             {
                 mantissa /= 10;
                 expo += 1;
             }
 
-            return (byte)(param | (uint)(expo << 7) | mantissa);
+            return (byte)(param | (uint)(expo << 6) | mantissa);
         }
 
 

@@ -41,6 +41,10 @@ namespace welsaLix.Tests.Channels
             byte[][] sent = Sent(Cmd.SetConfiguration);
             Assert.Equal(new byte[] { 0, 0, 0, 6, 0, 0, 0, 100 | 0x80 }, sent[0]);   // OVERRIDE_T1, 100 µs units, active
             Assert.Equal(new byte[] { 0, 0, 0, 5, 0, 0, 0, 50 }, sent[1]);           // OVERRIDE_T3
+
+            // 100 ms in the TP2.0 time format: units in bits 7-6 (10 = 10 ms), scale in bits 5-0
+            Assert.Equal(0u, TP20.SetTiming100MicroSec(TP20.Parameter.T1, 1000));
+            Assert.Equal(new byte[] { 0, 0, 0x80, 0x4C, 0, 0, 0, 0x80 | 10 }, Sent(Cmd.SetConfiguration)[2]);
         }
     }
 }
