@@ -36,14 +36,19 @@ namespace welsaLix.Tests.Channels
             identification[132] = 0x12;
             identification[133] = 0x34;
             UciDevice.QueueReply(0, (ushort)Cmd.CommandId_Identification, identification);
-            UciDevice.QueueReply(0, (ushort)Cmd.CommandId_FirmwareHash, new byte[] { 0xF2, 0x0C, 0x00, 0xDE, 0xAD, 0xBE, 0xEF });
+            byte[] hashReply = { 0xF2, 0x0C, 0x00, 0x96, 0xE0, 0x00, 0x00, 0x5C, 0xD1, 0xAD, 0xF8, 0xC2, 0x20, 0x03, 0x6F, 0x94, 0x00, 0x00, 0x00 };
+            UciDevice.QueueReply(0, (ushort)Cmd.CommandId_FirmwareHash, hashReply);
 
             Assert.Equal(0u, Bootloader.Identification());
             Assert.Equal(0u, Bootloader.GetFirmwareHash(0x0C, out string hash));
 
             Assert.Equal(0x18999699u, Bootloader.SerialNumber);     // CRC-32 of the serial-number bytes
-            Assert.Equal("DEADBEEF", hash);
+            Assert.Equal("96E000005CD1ADF8C220036F94000000", hash);
             Assert.Equal(new byte[] { 0x0C }, UciDevice.Received().Single(c => c.Channel == 0 && c.Code == (ushort)Cmd.CommandId_FirmwareHash).Payload);
+
+            UciDevice.QueueReply(0, (ushort)Cmd.CommandId_FirmwareHash, hashReply);
+            Assert.Equal(0u, Bootloader.CheckUpdateNeeded(out bool updateNeeded));
+            Assert.False(updateNeeded);     // the firmware carries the expected hash
         }
 
         [Fact]

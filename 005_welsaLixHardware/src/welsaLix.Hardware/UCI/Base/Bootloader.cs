@@ -261,7 +261,7 @@ namespace welsaLix.Hardware.UCI.Base
                 return 4;
             }
             Console.WriteLine(BitConverter.ToString(RspParamL));
-            if (RspParamL.Length != 7)
+            if (RspParamL.Length != 19)
             {
                 return 4;
             }
