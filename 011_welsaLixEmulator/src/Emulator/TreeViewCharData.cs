@@ -363,8 +363,6 @@ namespace welsaLix.Emulator
         /// </summary>
         private bool IsFilteredOut(TVBase _item)
         {
-            if (string.IsNullOrEmpty(sFilter))
-                return false;
             var comparison = bFilterTextCaseSensitive ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase;
             if (_item.Node.Type == A2LType.A2L_TYPE_CHARACTERISTIC)
             {
@@ -373,6 +371,8 @@ namespace welsaLix.Emulator
                 if (eFilterType > 0 && (((A2LCHARACTERISTIC)_item.Node).CharType & eFilterType) == 0)
                     return true;
             }
+            if (string.IsNullOrEmpty(sFilter))
+                return false;
             if (!bFilterTextContains)
                 return !_item.DisplayName.StartsWith(sFilter, comparison);
             return _item.DisplayName.IndexOf(sFilter, comparison) == -1;
