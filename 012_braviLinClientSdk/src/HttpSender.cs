@@ -15,7 +15,7 @@ internal class HttpSender
 		this.throwWebExceptionWhenErrorCode = throwWebExceptionWhenErrorCode;
 	}
 
-	public HttpWebResponse request(IWebRequest req, byte[] originalBody = null)
+	public HttpWebResponse request(IWebRequest req, byte[] originalBody = null, Func<IWebRequest> rebuild = null)
 	{
 		if (req == null)
 			return (null);
@@ -50,6 +50,7 @@ internal class HttpSender
 						return (null);
 					}
 					retry = true;
+					req = rebuild?.Invoke () ?? req;
 				} 
 				else {
 					return (null);

@@ -122,7 +122,7 @@ internal class RequestBuilder
 	public RequestBuilder request()
 	{
 		IWebRequest req = this.create ();
-		this.response = this.http.request(req, (bodyStream != null) ? bodyStream.ToArray() : null);
+		this.response = this.http.request(req, (bodyStream != null) ? bodyStream.ToArray() : null, this.create);
 		return this;
 	}
 	public T convert_body_to<T>()

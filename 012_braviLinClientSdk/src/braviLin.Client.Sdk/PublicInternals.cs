@@ -154,7 +154,7 @@ internal class RequestBuilder
     public RequestBuilder Execute()
     {
         IWebRequest req = SendRequest();
-        response = executor.Invoke(req, body != null ? body.ToArray() : null);
+        response = executor.Invoke(req, body != null ? body.ToArray() : null, SendRequest);
         return this;
     }
 
@@ -328,7 +328,7 @@ internal class RequestExecutor
         this.doNetworkCheck = doNetworkCheck;
     }
 
-    public HttpWebResponse Invoke(IWebRequest req, Byte[] body = null)
+    public HttpWebResponse Invoke(IWebRequest req, Byte[] body = null, Func<IWebRequest> rebuild = null)
     {
         if (req == null)
             return null;
@@ -370,6 +370,7 @@ internal class RequestExecutor
                 {
                     //刷新成功的状态下，retry一次
                     retrying = true;
+                    req = rebuild?.Invoke() ?? req;
 
                 }
                 else
